@@ -1,0 +1,123 @@
+namespace ScriptAssistant.Word;
+
+using BRIVIREN.PowerPoint.Rich;
+using NPOI.OpenXmlFormats.Wordprocessing;
+using NPOI.XWPF.UserModel;
+using ScriptAssistant.Documents;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+
+public class WordRichText : IRichText
+{
+    private readonly IEnumerable<XWPFParagraph> _paragraphs;
+
+    /* Given source paragraphs, prepare this object
+     * for proper reading of rich text and subsequent
+     * writing to PowerPoint.
+     */
+    public WordRichText(IEnumerable<XWPFParagraph> paragraphs)
+    {
+        _paragraphs = paragraphs;
+    }
+
+    static ParagraphProperties ParseStyle(XWPFParagraph para)
+    {
+
+        var fmt = para.GetNumFmt();
+        var ilvl = para.GetNumIlvl();
+        var levelText = para.NumLevelText;
+        var numStart = para.GetNumStartOverride();
+
+        int? bulletStart = null;
+        char? bulletChar = null;
+
+        // A bullet character is taken only when the level text is exactly one character.
+        // Symbol-font private-use codepoints become Unicode here, for example U+F0B7 becomes '•'.
+        if ((fmt == "bullet") && (levelText.Length == 1))
+            bulletChar = WingdingsMap.WingdingToUnicode(levelText[0]);
+
+        // A missing or non-numeric start override leaves the start unset, and the writer then
+        // falls back to 1.
+        if (!string.IsNullOrEmpty(numStart) && int.TryParse(numStart, out int b))
+            bulletStart = b;
+
+
+        var autoNumberStyle = AutoNumberStyle.None;
+        switch (fmt)
+        {
+            case "decimal":
+                autoNumberStyle = AutoNumberStyle.ArabicPeriod;
+                break;
+            case "lowerRoman":
+                autoNumberStyle = AutoNumberStyle.RomanLCPeriod;
+                break;
+            case "lowerLetter":
+                autoNumberStyle = AutoNumberStyle.AlphabeticLCPeriod;
+                break;
+            case "upperRoman":
+                autoNumberStyle = AutoNumberStyle.RomanUCPeriod;
+                break;
+            case "upperLetter":
+                autoNumberStyle = AutoNumberStyle.Alphabetic | AutoNumberStyle.UppercaseCharacter;
+                break;
+        }
+        // Punctuation flags come from the level text itself. For example, "(%1)" adds LeftParen
+        // and RightParen, and "%1." adds Period.
+        if (levelText != null && autoNumberStyle != AutoNumberStyle.None)
+        {
+            if (levelText.EndsWith(")")) autoNumberStyle |= AutoNumberStyle.RightParen;
+            if (levelText.StartsWith("(")) autoNumberStyle |= AutoNumberStyle.LeftParen;
+            if (levelText.Contains(".")) autoNumberStyle |= AutoNumberStyle.Period;
+        }
+
+        var paraProps = new ParagraphProperties()
+        {
+            BulletChar = bulletChar,
+            BulletNumberStart = bulletStart,
+            Level = int.TryParse(ilvl, out int i) ? i : 0,
+            BulletNumberStyle = autoNumberStyle
+        };
+        return paraProps;
+    }
+    public void Write(IRichTextBuilder builder)
+    {
+        foreach (var para in _paragraphs)
+        {
+            var paraProps = ParseStyle(para);
+            builder.BeginParagraph(paraProps);
+
+            foreach (var run in para.Runs)
+            {
+                // Skip tracked deletions — POI exposes them via the same Runs iterator
+                // as live content.
+                if (run.GetCTR().GetDelTextList().Count > 0)
+                    continue;
+
+                var style = new RichTextStyle
+                {
+                    Bold = run.IsBold,
+                    Italic = run.IsItalic,
+                    Strikethrough = run.IsStrikeThrough,
+                    Underline = run.Underline != UnderlinePatterns.None
+                };
+
+                style.SubSuperScript = run.Subscript switch
+                {
+                    VerticalAlign.SUPERSCRIPT => SubSuperScript.Superscript,
+                    VerticalAlign.SUBSCRIPT => SubSuperScript.Subscript,
+                    _ => null
+                };
+
+                // Each run becomes its own style span, so adjacent runs with equal formatting stay
+                // separate.
+                builder.BeginStyle(style);
+                builder.WriteText(run.Text);
+                builder.EndStyle(style);
+            }
+
+            builder.EndParagraph();
+        }
+    }
+}

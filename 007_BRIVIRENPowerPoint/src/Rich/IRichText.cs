@@ -1,0 +1,9 @@
+namespace BRIVIREN.PowerPoint.Rich;
+
+/// <summary>
+/// Rich text that replays itself as builder calls.
+/// </summary>
+public interface IRichText
+{
+    void Write(IRichTextBuilder builder);
+}
