@@ -1,0 +1,5 @@
+namespace Program.Tests;
+
+public class StdIOChannelTests
+{
+}
