@@ -143,7 +143,7 @@ namespace BRIVIREN.PowerPointThumbnails
                         response = await _automation.SendLine(job, timeout);
                         break;
                     }
-                    catch (SubProcessDiedException died) when (_settings.RetryOnSilentErrorsOnly && !string.IsNullOrWhiteSpace(died.Message))
+                    catch (SubProcessDiedException died) when (_settings.RetryOnSilentErrorsOnly && !string.IsNullOrWhiteSpace(died.StdError))
                     {
                         throw;
                     }
@@ -300,7 +300,7 @@ namespace BRIVIREN.PowerPointThumbnails
                 await ExportPresentation(temp, tempFolder, totalSlides, true, height);
                 // Images are consumed in the same order the slides were merged, using each job's
                 // slide count.
-                Queue<string> paths = new Queue<string>(Directory.GetFiles(tempFolder));
+                Queue<string> paths = new Queue<string>(SortedFiles(tempFolder));
 
                 while (jobSlideCounts.Count > 0)
                 {

@@ -20,12 +20,12 @@ public class NestableList : List
         ActualLevel = actualLevel;
         ListType = GetListType(style);
 
-        if (style.BulletNumberStyle.HasFlag(AutoNumberStyle.ArabicNoMajorBreaks))
+        if (style.BulletNumberStyle.HasFlag(AutoNumberStyle.Arabic))
             MarkerStyle = TextMarkerStyle.Decimal;
-        else if (style.BulletNumberStyle.HasFlag(AutoNumberStyle.AlphaLower))
-            MarkerStyle = style.BulletNumberStyle.HasFlag(AutoNumberStyle.AlphaUpper) ? TextMarkerStyle.UpperLatin : TextMarkerStyle.LowerLatin;
-        else if (style.BulletNumberStyle.HasFlag(AutoNumberStyle.RomanLower))
-            MarkerStyle = style.BulletNumberStyle.HasFlag(AutoNumberStyle.RomanUpper) ? TextMarkerStyle.UpperRoman : TextMarkerStyle.LowerRoman;
+        else if (style.BulletNumberStyle.HasFlag(AutoNumberStyle.Alpha))
+            MarkerStyle = style.BulletNumberStyle.HasFlag(AutoNumberStyle.Upper) ? TextMarkerStyle.UpperLatin : TextMarkerStyle.LowerLatin;
+        else if (style.BulletNumberStyle.HasFlag(AutoNumberStyle.Roman))
+            MarkerStyle = style.BulletNumberStyle.HasFlag(AutoNumberStyle.Upper) ? TextMarkerStyle.UpperRoman : TextMarkerStyle.LowerRoman;
         else if (style.HasBullet)
         {
             if (actualLevel == 0)
@@ -147,12 +147,12 @@ internal class FlowDocumentBuilder : IRichTextBuilder
         if (style.Bold) _currentStyleRun.FontWeight = FontWeights.Bold;
         if (style.Italic) _currentStyleRun.FontStyle = FontStyles.Italic;
         if (style.Strikethrough) _currentStyleRun.TextDecorations = TextDecorations.Strikethrough;
-        if (style.SubSuperScript == SubSuperScript.Subscript)
+        if (style.SubSuperScript == SubSuperScript.SubScript)
         {
             _currentStyleRun.BaselineAlignment = BaselineAlignment.Subscript;
             _currentStyleRun.FontSize = _defaultFontSize * SubSuperScriptSizeMultiplier;
         }
-        if (style.SubSuperScript == SubSuperScript.Superscript)
+        if (style.SubSuperScript == SubSuperScript.SuperScript)
         {
             _currentStyleRun.BaselineAlignment = BaselineAlignment.Superscript;
             _currentStyleRun.FontSize = _defaultFontSize * SubSuperScriptSizeMultiplier;

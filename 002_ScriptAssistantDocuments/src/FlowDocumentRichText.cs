@@ -129,19 +129,19 @@ public sealed class FlowDocumentRichText : IRichText
 
     private static SubSuperScript? BaselineToSubSuper(BaselineAlignment b) => b switch
     {
-        BaselineAlignment.Subscript => SubSuperScript.Subscript,
-        BaselineAlignment.Superscript => SubSuperScript.Superscript,
+        BaselineAlignment.Subscript => SubSuperScript.SubScript,
+        BaselineAlignment.Superscript => SubSuperScript.SuperScript,
         _ => null
     };
 
     private static AutoNumberStyle MarkerToNumberStyle(TextMarkerStyle marker) => marker switch
     {
-        TextMarkerStyle.Decimal => AutoNumberStyle.ArabicNoMajorBreaks,
-        TextMarkerStyle.UpperRoman => AutoNumberStyle.RomanUpper,
-        TextMarkerStyle.LowerRoman => AutoNumberStyle.RomanLower,
-        TextMarkerStyle.UpperLatin => AutoNumberStyle.AlphaUpper,
-        TextMarkerStyle.LowerLatin => AutoNumberStyle.AlphaLower,
-        _ => AutoNumberStyle.ArabicNoMajorBreaks
+        TextMarkerStyle.Decimal => AutoNumberStyle.Arabic | AutoNumberStyle.Period,
+        TextMarkerStyle.UpperRoman => AutoNumberStyle.Roman | AutoNumberStyle.Upper | AutoNumberStyle.Period,
+        TextMarkerStyle.LowerRoman => AutoNumberStyle.Roman | AutoNumberStyle.Period,
+        TextMarkerStyle.UpperLatin => AutoNumberStyle.Alpha | AutoNumberStyle.Upper | AutoNumberStyle.Period,
+        TextMarkerStyle.LowerLatin => AutoNumberStyle.Alpha | AutoNumberStyle.Period,
+        _ => AutoNumberStyle.Arabic | AutoNumberStyle.Period
     };
 
     // List context threaded down through nested Lists.

@@ -142,12 +142,12 @@ public class PowerPointScriptContainer : IScriptContainer, IDisposable
         int i = 0;
         foreach (PowerPointSlide slide in Presentation.Slides)
         {
-            GetSlideFriendlyId(slide);
             // Captured per iteration so each slide's thumbnail lambda uses its own index.
             int index = i;
             // Empty notes paragraphs are filled with the blank-line sentinel.
             SlideScript slideScript = new(slide.SlideNumber, () => thumbnailer(index), BlankLinePreservingRichText.Wrap(slide.NotesBody), slide.Section?.Name)
             {
+                FriendlyId = GetSlideFriendlyId(slide),
                 Title = GetSlideTitle(slide),
                 BodyText = GetSlideBodyText(slide)
             };
@@ -161,7 +161,7 @@ public class PowerPointScriptContainer : IScriptContainer, IDisposable
         // 16:9 deck.
         aspectRatio = (double)properties.WidthEmu / (double)properties.HeightEmu;
 
-        return Task.FromResult(new PresentationScript(slideScripts, aspectRatio));
+        return Task.FromResult(new PresentationScript(slideScripts, aspectRatio) { PptxFilePath = _powerPointPath });
     }
 
     public Task WriteScript(PresentationScript script)

@@ -185,14 +185,14 @@ namespace ScriptAssistant.Documents
                 if (s.Strikethrough) foreach (var d in TextDecorations.Strikethrough) decorations.Add(d);
                 run.TextDecorations = decorations;
             }
-            if (s.SubSuperScript == SubSuperScript.Subscript)
+            if (s.SubSuperScript == SubSuperScript.SubScript)
             {
                 run.BaselineAlignment = BaselineAlignment.Subscript;
                 // Sub- and superscript size comes from the default font size, not the surrounding
                 // run's. For example, 20 × 0.65 = 13.
                 run.FontSize = _defaultFontSize * SubSuperScriptSizeMultiplier;
             }
-            else if (s.SubSuperScript == SubSuperScript.Superscript)
+            else if (s.SubSuperScript == SubSuperScript.SuperScript)
             {
                 run.BaselineAlignment = BaselineAlignment.Superscript;
                 run.FontSize = _defaultFontSize * SubSuperScriptSizeMultiplier;

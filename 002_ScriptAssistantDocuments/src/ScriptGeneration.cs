@@ -15,7 +15,7 @@ namespace ScriptAssistant.Documents
 {
     public class ScriptGeneration
     {
-        private static PowerPointPresentation BlankSlide()
+        internal static PowerPointPresentation BlankSlide()
         {
             // The resource name is built from the namespace names, so it must match the assembly's
             // default namespace plus the embedded file name.
@@ -162,7 +162,9 @@ namespace ScriptAssistant.Documents
 ";
         }
 
-        public string FriendlyId => $"Slide {SlideNumber}";
+        private string? _friendlyId;
+        // The deck's "EvvaRex_VID" text when the container read one, otherwise for example "Slide 3".
+        public string FriendlyId { get => _friendlyId ?? $"Slide {SlideNumber}"; set => _friendlyId = value; }
         public int SlideNumber { get; }
         public Func<Task<byte[]>> Thumbnail { get; set; }
         public IRichText ScriptText { get; }

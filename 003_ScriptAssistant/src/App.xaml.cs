@@ -140,15 +140,16 @@ namespace ScriptAssistant
                 ShutdownMode = ShutdownMode.OnLastWindowClose;
                 if (!proceed)
                 {
-                    // Returning before base.OnStartup prevents StartupUri from ever creating the
-                    // main window.
+                    // StartupUri is loaded after OnStartup returns, whether or not base.OnStartup
+                    // ran, so it is cleared to keep the main window from ever being created.
+                    StartupUri = null;
                     Shutdown();
                     return;
                 }
             }
 
-            // Only reached with active access or a confirmed sign-in; this is where the StartupUri
-            // main window gets created.
+            // Only reached with active access or a confirmed sign-in; the StartupUri main window is
+            // created once this returns.
             base.OnStartup(e);
 
             // Refresh account/tier data in the background.

@@ -207,6 +207,21 @@ namespace ScriptAssistant
       }
     }
 
+    private async void RecentFileButton_Click(object sender, RoutedEventArgs e)
+    {
+      try
+      {
+        if (sender is FrameworkElement element && element.DataContext is FileInfo file)
+        {
+          await _viewModel.LoadPowerPointFile(file.FullName);
+        }
+      }
+      catch (Exception ex)
+      {
+        Errors.ShowError(ex);
+      }
+    }
+
     private void Window_KeyDown(object sender, KeyEventArgs e)
     {
       try

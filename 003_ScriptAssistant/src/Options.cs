@@ -17,6 +17,8 @@ namespace ScriptAssistant
         RehearsalTiming = 0,
         AiScriptGen = 1,
         VoiceSync = 2,
+        AiAnnotation = 3,
+        BringYourOwnAi = 4,
     }
 
     internal interface ICaptureHidden

@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Shapes;
 
 namespace ScriptAssistant
@@ -231,5 +233,18 @@ namespace ScriptAssistant
             }
             vm.ExportToWord_CustomLogoPath = "";
         }
+    }
+
+    /// <summary>
+    /// Checks a radio button while the bound enum holds the ConverterParameter value; checking it
+    /// sets that value.
+    /// </summary>
+    public class EnumToBooleanConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            => value != null && value.Equals(parameter);
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            => value is true ? parameter : Binding.DoNothing;
     }
 }

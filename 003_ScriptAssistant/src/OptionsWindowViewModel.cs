@@ -119,7 +119,7 @@ namespace ScriptAssistant
         }
 
         /// <summary>
-        /// Not called anywhere in this class. The commands close _window directly.
+        /// OK and Cancel close the window through this.
         /// </summary>
         public Action CloseAction { get; set; }
 
@@ -1449,7 +1449,7 @@ namespace ScriptAssistant
 
                         // The window closes last, so any exception above leaves it open with the
                         // edits still in place.
-                        _window.Close();
+                        CloseAction();
                     }
                     catch (Exception ex)
                     {
@@ -1470,7 +1470,7 @@ namespace ScriptAssistant
                         // Nothing is written to Settings. Only the mic meter is released before
                         // closing.
                         StopMicTest();
-                        _window.Close();
+                        CloseAction();
                     }
                     catch (Exception ex)
                     {

@@ -5,5 +5,5 @@ namespace ScriptAssistant.Word
     /// </summary>
     public enum ThumbnailLocationEnum { above, below }
     public enum ThumbnailAlignmentEnum { left, center, right }
-    public enum PrimaryOutputFormatEnum { table, thumbnailLocation, exportSingleSlide }
+    public enum PrimaryOutputFormatEnum { table, thumbnailLocation, exportSingleSlide, LegacyPlain = exportSingleSlide, WordPages = thumbnailLocation }
 }

@@ -48,19 +48,19 @@ public class WordRichText : IRichText
         switch (fmt)
         {
             case "decimal":
-                autoNumberStyle = AutoNumberStyle.ArabicPeriod;
+                autoNumberStyle = AutoNumberStyle.Arabic;
                 break;
             case "lowerRoman":
-                autoNumberStyle = AutoNumberStyle.RomanLCPeriod;
+                autoNumberStyle = AutoNumberStyle.Roman;
                 break;
             case "lowerLetter":
-                autoNumberStyle = AutoNumberStyle.AlphabeticLCPeriod;
+                autoNumberStyle = AutoNumberStyle.Alpha;
                 break;
             case "upperRoman":
-                autoNumberStyle = AutoNumberStyle.RomanUCPeriod;
+                autoNumberStyle = AutoNumberStyle.Roman | AutoNumberStyle.Upper;
                 break;
             case "upperLetter":
-                autoNumberStyle = AutoNumberStyle.Alphabetic | AutoNumberStyle.UppercaseCharacter;
+                autoNumberStyle = AutoNumberStyle.Alpha | AutoNumberStyle.Upper;
                 break;
         }
         // Punctuation flags come from the level text itself. For example, "(%1)" adds LeftParen
@@ -105,8 +105,8 @@ public class WordRichText : IRichText
 
                 style.SubSuperScript = run.Subscript switch
                 {
-                    VerticalAlign.SUPERSCRIPT => SubSuperScript.Superscript,
-                    VerticalAlign.SUBSCRIPT => SubSuperScript.Subscript,
+                    VerticalAlign.SUPERSCRIPT => SubSuperScript.SuperScript,
+                    VerticalAlign.SUBSCRIPT => SubSuperScript.SubScript,
                     _ => null
                 };
 

@@ -70,19 +70,19 @@ internal class AbstractNumberingBuilder
 
     private static ST_NumberFormat NumFmt(ParagraphProperties style)
     {
-        // ArabicPeriod is tested before Alphabetic and Roman, so a value carrying its flags always
+        // Arabic is tested before Alpha and Roman, so a value carrying its flags always
         // maps to decimal.
-        if ((style.BulletNumberStyle & AutoNumberStyle.ArabicPeriod) == AutoNumberStyle.ArabicPeriod)
+        if ((style.BulletNumberStyle & AutoNumberStyle.Arabic) == AutoNumberStyle.Arabic)
             return ST_NumberFormat.@decimal; // 1., 2., 3.
-        if ((style.BulletNumberStyle & AutoNumberStyle.Alphabetic) == AutoNumberStyle.Alphabetic)
+        if ((style.BulletNumberStyle & AutoNumberStyle.Alpha) == AutoNumberStyle.Alpha)
         {
-            if ((style.BulletNumberStyle & AutoNumberStyle.UppercaseCharacter) == AutoNumberStyle.UppercaseCharacter)
+            if ((style.BulletNumberStyle & AutoNumberStyle.Upper) == AutoNumberStyle.Upper)
                 return ST_NumberFormat.upperLetter; // A., B., C.
             return ST_NumberFormat.lowerLetter; // a., b., c.
         }
         if ((style.BulletNumberStyle & AutoNumberStyle.Roman) == AutoNumberStyle.Roman)
         {
-            if ((style.BulletNumberStyle & AutoNumberStyle.UppercaseCharacter) == AutoNumberStyle.UppercaseCharacter)
+            if ((style.BulletNumberStyle & AutoNumberStyle.Upper) == AutoNumberStyle.Upper)
                 return ST_NumberFormat.upperRoman; // I., II., III.
             return ST_NumberFormat.lowerRoman;
         }
@@ -366,9 +366,9 @@ public class WordRichTextBuilder : IRichTextBuilder, IDisposable
 
         // Vertical alignment is always set, and it resets to baseline when there is no sub- or
         // superscript.
-        runStyle.Subscript = style.SubSuperScript == SubSuperScript.Subscript
+        runStyle.Subscript = style.SubSuperScript == SubSuperScript.SubScript
             ? VerticalAlign.SUBSCRIPT
-            : (style.SubSuperScript == SubSuperScript.Superscript ? VerticalAlign.SUPERSCRIPT : VerticalAlign.BASELINE);
+            : (style.SubSuperScript == SubSuperScript.SuperScript ? VerticalAlign.SUPERSCRIPT : VerticalAlign.BASELINE);
 
         if (style.Underline)
             runStyle.Underline = UnderlinePatterns.Single;

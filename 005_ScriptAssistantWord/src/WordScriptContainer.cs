@@ -481,13 +481,12 @@ namespace ScriptAssistant.Word
                 // with an existing footer part.
                 XWPFFooter footerPart = (XWPFFooter)_document.CreateRelationship(XWPFRelation.FOOTER, XWPFFactory.GetInstance(), _document.FooterList.Count + 1);
                 footerPart.SetHeaderFooter(footer);
-                // A new section-properties element replaces any existing one, so earlier page size
-                // or margin settings are dropped.
+                // A new section-properties element replaces any existing one, so the margins are set in full here.
                 CT_SectPr sectionProperties = _document.Document.body.sectPr = new CT_SectPr();
                 CT_HdrFtrRef footerReference = sectionProperties.AddNewFooterReference();
                 footerReference.type = ST_HdrFtr.@default;
                 footerReference.id = footerPart.GetPackageRelationship().Id;
-                CT_PageMar pageMargins = new CT_PageMar();
+                CT_PageMar pageMargins = new CT_PageMar() { top = 1440, right = 1440, bottom = 1440, left = 1440, header = 720 };
                 sectionProperties.pgMar = pageMargins;
                 // 432 twips is 0.3" from the page bottom to the footer.
                 pageMargins.footer = 432;   // 0.3"
@@ -629,6 +628,7 @@ namespace ScriptAssistant.Word
                 int emuWidth = (int)Math.Round(EmusPerInch * widthInches);
                 int emuHeight = (int)Math.Round(EmusPerInch * heightInches);
                 XWPFParagraph logoParagraph = builder.BeginParagraph();
+                logoParagraph.Style = FileHeaderStyleId; // a file label, not script text of slide 1
                 XWPFRun run = logoParagraph.CreateRun();
                 using (MemoryStream imageStream = new MemoryStream(data))
                 {
@@ -1007,7 +1007,7 @@ namespace ScriptAssistant.Word
                 // prefix that the reader matches on.
                 run.AddPicture(stream, (int)PictureType.PNG, ThumbnailPrefix + slideIndex + ".png", pictureWidth, pictureHeight);
             }
-            ((CT_Drawing)run.GetCTR().Items[0]).inline[0].docPr.id = ThumbnailPictureId; // distinct from the logo's drawing id
+            ((CT_Drawing)run.GetCTR().Items[0]).inline[0].docPr.id = ThumbnailPictureId + (uint)slideIndex; // distinct from the logo's and each other's drawing ids
         }
 
         private async Task AddBorderedThumbnail(WordRichTextBuilder builder, SlideScript slideScript, int slideIndex, double? thumbnailAspectRatio)
@@ -1080,6 +1080,7 @@ namespace ScriptAssistant.Word
             // because an exact line height needs a positive value.
             int lineTwips = Math.Max(1, _thumbnailSpacingPoints * 20);
             XWPFParagraph paragraph = builder.BeginParagraph();
+            paragraph.Style = ThumbnailStyleId; // layout only, not a blank line of the script
             CT_PPr props = paragraph.GetCTP().pPr;
             if (props is null)
             {

@@ -51,7 +51,7 @@ namespace BRIVIREN.PowerPoint
                 var shape = NotesPlaceholder();
                 if (shape == null)
                 {
-                    shape = ShapeTree.AddShape(new TextBoxProperties { Name = "Notes Placeholder 1", Text = "" });
+                    shape = ShapeTree.AddShape(new TextBoxProperties { Name = "Notes Placeholder 1", Text = "" }, null);
                 }
                 shape.RichText = value;
                 _entry.SaveXml();

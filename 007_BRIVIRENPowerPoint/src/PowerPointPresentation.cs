@@ -439,7 +439,7 @@ namespace BRIVIREN.PowerPoint
                     {
                         // External targets are not parts in the package, so there is nothing to
                         // delete.
-                        if (r.Mode != RelsXml.ReferenceMode.Internal) continue;
+                        if (r.Mode != RelMode.Internal) continue;
                         if (r.Type == RelType.NotesSlide || r.Type == RelType.Tags || r.Type == RelType.Comments2018)
                         {
                             removed.Add(r.TargetContentPath);
@@ -784,9 +784,7 @@ namespace BRIVIREN.PowerPoint
             XElement sldIdLst = new(p14 + "sldIdLst");
             foreach (var id in SlideIds)
             {
-                // AddFirst puts each id in front of the last, so the written list is SlideIds in
-                // reverse order. Parse reads them back in document order.
-                sldIdLst.AddFirst(new XElement(p14 + "sldId", new XAttribute("id", (int)id)));
+                sldIdLst.Add(new XElement(p14 + "sldId", new XAttribute("id", (int)id)));
             }
             return new XElement(p14 + "section",
                 new XAttribute("name", Name),

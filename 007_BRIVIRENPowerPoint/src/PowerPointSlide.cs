@@ -115,7 +115,7 @@ namespace BRIVIREN.PowerPoint
                 notesMasterRels.AddRel(theme, "http://schemas.openxmlformats.org/officeDocument/2006/relationships/theme", false);
                 Doc.AddEntry(notesMasterRels.Entry);
 
-                RelsXml presRels = new RelsXml(Doc.FindRelsEntryFor("ppt/presentation.xml"));
+                RelsXml presRels = Presentation.PresentationXml.AssociatedRels;
                 RelsXml.Rel presToNotesMaster = presRels.AddRel(notesMaster, "http://schemas.openxmlformats.org/officeDocument/2006/relationships/notesMaster", false);
                 Presentation.PresentationXml.AddNotesMasterId(presToNotesMaster.Id);
             }

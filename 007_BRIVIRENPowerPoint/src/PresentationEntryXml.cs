@@ -143,6 +143,7 @@ internal class PresentationEntryXml : EntryXml, IMergeEntry, IRepairable
         var master = XNames.Element( "p:notesMasterId", ridAttr );
         CreateNotesMasterIdLst().Add( master );
         Save();
+        InvalidateRelRefs();
     }
 
     XElement? NotesMasterIdLst => _notesMasterIdLst ??= Doc.Root?.JumpDown( "p:notesMasterIdLst" );
@@ -422,8 +423,7 @@ internal class PresentationEntryXml : EntryXml, IMergeEntry, IRepairable
         if( !destSections.Any() && sourceSections.Any() )
         {
             // Destination slides that had no section are put in front of the first source section
-            // so no slide is left outside a section. The list was reversed when captured, so those
-            // slides appear in reverse order.
+            // so no slide is left outside a section.
             composedSections[0] = composedSections[0].WithSlideIds( originalTargetSlideListToInsertIntoFirstSection!.Concat( composedSections[0].SlideIds ) );
         }
         else if( destSections.Any() && !sourceSections.Any() && sourcePresXml.SldIdLst != null )
@@ -508,7 +508,6 @@ internal class PresentationEntryXml : EntryXml, IMergeEntry, IRepairable
         {
             originalTargetSlideListToInsertIntoFirstSection = destPresXml.SldIdLst.JumpDownMany( "p:sldId" )
                 .Select( x => uint.Parse( x.AttributeValue( "id" )! ) )
-                .Reverse()
                 .ToList();
         }
 

@@ -241,9 +241,9 @@ namespace BRIVIREN.PowerPoint
                         : TypeUri.EndsWith("hyperlink") ? RelType.Hyperlink
                         : TypeUri.EndsWith("customXml") ? RelType.CustomXml
                         : TypeUri.EndsWith("webextension") ? RelType.WebExtension
-                        : TypeUri.EndsWith("customXmlProps") ? RelType.CustomXmlProps
+                        : TypeUri.EndsWith("customXmlProps") ? RelType.ItemProps
                         : TypeUri.EndsWith("image") ? RelType.Image
-                        : TypeUri.EndsWith("office/2018/10/relationships/comments") ? RelType.Comments
+                        : TypeUri.EndsWith("office/2018/10/relationships/comments") ? RelType.Comments2018
                         : RelType.Other;
                     return _relType.Value;
                 }

@@ -222,8 +222,8 @@ namespace BRIVIREN.PowerPoint
             get
             {
                 var algn = P.JumpDown("a:pPr").AttributeValue("algn");
-                // Only "r" maps to Right; centred, justified or absent alignment all read as Left.
-                return algn == "r" ? HorizontalJustification.Right : HorizontalJustification.Left;
+                // Justified or absent alignment reads as Left.
+                return algn == "r" ? HorizontalJustification.Right : algn == "ctr" ? HorizontalJustification.Center : HorizontalJustification.Left;
             }
         }
 
@@ -232,8 +232,8 @@ namespace BRIVIREN.PowerPoint
             get
             {
                 var anchor = TxBody.JumpDown("a:bodyPr").AttributeValue("anchor");
-                // Only "b" maps to Bottom; centred or absent anchors read as Top.
-                return anchor == "b" ? VerticalJustification.Bottom : VerticalJustification.Top;
+                // An absent anchor reads as Top.
+                return anchor == "b" ? VerticalJustification.Bottom : anchor == "ctr" ? VerticalJustification.Center : VerticalJustification.Top;
             }
         }
 

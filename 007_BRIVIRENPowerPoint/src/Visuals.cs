@@ -167,11 +167,11 @@ namespace BRIVIREN.PowerPoint
                                 props.Bold ? new XAttribute("b", 1) : null,
                                 props.Italic ? new XAttribute("i", 1) : null,
                                 !props.OutlineColor.HasValue ? null : XNames.Element("a:ln", SolidFill(props.OutlineColor.Value)),
-                                (string.IsNullOrEmpty(props.Text) ? null : linkRid?.ToHLinkClick()),
                                 new XAttribute("sz", props.PointSize * 100),
                                 SolidFill(props.Color),
                                 XNames.Element("a:latin",
-                                    new XAttribute("typeface", props.TypeFace))
+                                    new XAttribute("typeface", props.TypeFace)),
+                                (string.IsNullOrEmpty(props.Text) ? null : linkRid?.ToHLinkClick())
                             ),
                             XNames.Element("a:t", props.Text)
                         )

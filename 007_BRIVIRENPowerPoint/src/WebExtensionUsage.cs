@@ -85,7 +85,7 @@ public class WebExtensionUsage
         XDocument xDoc = WebExtensionXml.Create(referenceId, properties, version, store, storeType);
         // Picks an unused numbered name under ppt/webextensions so existing add-ins are never
         // overwritten.
-        CIString contentPath = slide.Doc.GetUnusedContentPath(new(@"ppt/webextensions/webextension", ".xml"));
+        CIString contentPath = slide.Doc.GetUnusedContentPath(new ContentPathPattern(@"ppt/webextensions/webextension", ".xml"));
         DocumentEntry entry = new(contentPath, xDoc);
         slide.Doc.AddEntry(entry);
 

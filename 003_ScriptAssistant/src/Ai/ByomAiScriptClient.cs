@@ -42,7 +42,7 @@ namespace ScriptAssistant.Ai
                 Temperature = 0.7, // natural spoken variation; the script is the product, not deterministic fields
                 MaxTokens = prompt.MaxTokens
             };
-            ChatResponse response = await _transport.CompleteAsync(request, ct).ConfigureAwait(false);
+            ChatResult response = await _transport.CompleteAsync(request, ct).ConfigureAwait(false);
             // A null response or null text becomes an empty script and does not throw.
             return (response?.Text ?? "").Trim();
         }
@@ -82,7 +82,7 @@ namespace ScriptAssistant.Ai
             IChatCompletionTransport transport;
             switch (cfg.Protocol)
             {
-                case ByomProtocol.OpenAiChatCompletions:
+                case ByomProtocol.OpenAi:
                     transport = new OpenAiChatTransport(cfg.Endpoint, cfg.Model, auth);
                     break;
                 default:

@@ -5,14 +5,6 @@ namespace ScriptAssistant.Enterprise
         PolicyKeySnapshot Read();
     }
 
-    public enum PolicyStatus
-    {
-        NotPresent = 0,
-        Loaded = 1,
-        RefusedInsecureAcl = 2,
-        Error = 3,
-    }
-
     public enum SsoProviderKind
     {
         Entra = 0,

@@ -38,5 +38,6 @@ internal sealed class SsoSignInResult
 /// </summary>
 public sealed class SsoReauthRequiredException : Exception
 {
+    public SsoReauthRequiredException(string message) : base(message) { }
     public SsoReauthRequiredException(string message, Exception inner) : base(message, inner) { }
 }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Identity.Client;
 using Microsoft.Identity.Client.Extensions.Msal;
+using ScriptAssistant.Account.Auth;
 using Utilities;
 
 namespace ScriptAssistant.Enterprise
@@ -57,7 +58,7 @@ namespace ScriptAssistant.Enterprise
                 .WithRedirectUri(RedirectUri);
             // Azure AD gets authority validation; any other provider goes through the OIDC
             // authority, which needs the experimental-features switch.
-            if (cfg.Provider == SsoProvider.AzureAd)
+            if (cfg.Provider == SsoProviderKind.Entra)
                 builder = builder.WithAuthority(cfg.MsalAuthority, validateAuthority: true);
             else // Any other OIDC provider.
                 builder = builder.WithExperimentalFeatures().WithOidcAuthority(cfg.MsalAuthority);

@@ -45,8 +45,8 @@ internal class RichTextRun : IRichText
             {
                 // Baselines within ±20000 stay normal text; for example 30000 is superscript and
                 // -25000 is subscript.
-                if (baselineValue > 20000) SubSuperScript = SubSuperScript.SuperScript;
-                if (baselineValue < -20000) SubSuperScript = SubSuperScript.SubScript;
+                if (baselineValue > 20000) SubSuperScript = Rich.SubSuperScript.SuperScript;
+                if (baselineValue < -20000) SubSuperScript = Rich.SubSuperScript.SubScript;
             }
         }
 

@@ -1,0 +1,4 @@
+// ShapeXml.cs imports this namespace; nothing in it is called.
+namespace ZalrebexSourceTools
+{
+}

@@ -1,0 +1,156 @@
+using BRIVIREN.PowerPointThumbnails;
+using BRIVIREN.StdIOControl;
+using System.Buffers.Binary;
+using System.IO.Compression;
+
+namespace Program.Tests;
+
+/// <summary>
+/// Through Thumbnailer and the real worker beside the tests, on the PowerPoint stand-in. Workers share one export
+/// folder, so tests that start one run in this collection, one at a time.
+/// </summary>
+[Collection("Thumbnail worker")]
+public class ThumbnailsTests : IDisposable
+{
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+    readonly string _dir = Directory.CreateTempSubdirectory("thumbs").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    string Deck(string name, int slides, int cx = 12192000, int cy = 6858000)
+    {
+        const string Ns = "xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"";
+        const string Tree = "<p:cSld><p:spTree><p:nvGrpSpPr><p:cNvPr id=\"1\" name=\"\"/><p:cNvGrpSpPr/><p:nvPr/></p:nvGrpSpPr><p:grpSpPr/></p:spTree></p:cSld>";
+        const string Ct = "application/vnd.openxmlformats-officedocument.";
+        static string Rels(params (string Type, string Target)[] rels) =>
+            "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" + string.Concat(rels.Select((r, i) =>
+                $"<Relationship Id=\"rId{i + 1}\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/{r.Type}\" Target=\"{r.Target}\"/>")) + "</Relationships>";
+        var numbers = Enumerable.Range(1, slides).ToArray();
+        string path = Path.Combine(_dir, name);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        void Add(string part, string xml)
+        {
+            using var w = new StreamWriter(zip.CreateEntry(part).Open());
+            w.Write(xml);
+        }
+        Add("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>"
+            + $"<Override PartName=\"/ppt/presentation.xml\" ContentType=\"{Ct}presentationml.presentation.main+xml\"/><Override PartName=\"/ppt/slideMasters/slideMaster1.xml\" ContentType=\"{Ct}presentationml.slideMaster+xml\"/>"
+            + $"<Override PartName=\"/ppt/slideLayouts/slideLayout1.xml\" ContentType=\"{Ct}presentationml.slideLayout+xml\"/><Override PartName=\"/ppt/theme/theme1.xml\" ContentType=\"{Ct}theme+xml\"/>"
+            + string.Concat(numbers.Select(n => $"<Override PartName=\"/ppt/slides/slide{n}.xml\" ContentType=\"{Ct}presentationml.slide+xml\"/>")) + "</Types>");
+        Add("_rels/.rels", Rels(("officeDocument", "ppt/presentation.xml")));
+        Add("ppt/presentation.xml", $"<p:presentation {Ns}><p:sldMasterIdLst><p:sldMasterId id=\"2147483648\" r:id=\"rId1\"/></p:sldMasterIdLst><p:sldIdLst>"
+            + string.Concat(numbers.Select(n => $"<p:sldId id=\"{255 + n}\" r:id=\"rId{n + 2}\"/>")) + $"</p:sldIdLst><p:sldSz cx=\"{cx}\" cy=\"{cy}\"/><p:notesSz cx=\"6858000\" cy=\"9144000\"/></p:presentation>");
+        Add("ppt/_rels/presentation.xml.rels", Rels([("slideMaster", "slideMasters/slideMaster1.xml"), ("theme", "theme/theme1.xml"), .. numbers.Select(n => ("slide", $"slides/slide{n}.xml"))]));
+        Add("ppt/slideMasters/slideMaster1.xml", $"<p:sldMaster {Ns}>{Tree}<p:clrMap bg1=\"lt1\" tx1=\"dk1\" bg2=\"lt2\" tx2=\"dk2\" accent1=\"accent1\" accent2=\"accent2\" accent3=\"accent3\" accent4=\"accent4\" accent5=\"accent5\" accent6=\"accent6\" hlink=\"hlink\" folHlink=\"folHlink\"/>"
+            + "<p:sldLayoutIdLst><p:sldLayoutId id=\"2147483649\" r:id=\"rId1\"/></p:sldLayoutIdLst></p:sldMaster>");
+        Add("ppt/slideMasters/_rels/slideMaster1.xml.rels", Rels(("slideLayout", "../slideLayouts/slideLayout1.xml"), ("theme", "../theme/theme1.xml")));
+        Add("ppt/slideLayouts/slideLayout1.xml", $"<p:sldLayout {Ns}>{Tree}</p:sldLayout>");
+        Add("ppt/slideLayouts/_rels/slideLayout1.xml.rels", Rels(("slideMaster", "../slideMasters/slideMaster1.xml")));
+        Add("ppt/theme/theme1.xml", "<a:theme xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" name=\"Blank\"><a:themeElements/></a:theme>");
+        foreach (int n in numbers)
+        {
+            Add($"ppt/slides/slide{n}.xml", $"<p:sld {Ns}>{Tree}</p:sld>");
+            Add($"ppt/slides/_rels/slide{n}.xml.rels", Rels(("slideLayout", "../slideLayouts/slideLayout1.xml")));
+        }
+        return path;
+    }
+
+    static (int Width, int Height) PngSize(string path)
+    {
+        var header = File.ReadAllBytes(path).AsSpan(16, 8);
+        return (BinaryPrimitives.ReadInt32BigEndian(header), BinaryPrimitives.ReadInt32BigEndian(header[4..]));
+    }
+
+    [Fact]
+    public async Task CheckInstalledGetsAnAnswerFromTheWorker()
+    {
+        // A first start on a busy machine may take longer than the 2 s the app allows.
+        using var thumbnailer = new Thumbnailer(new ThumbnailerSettings { PingTimeout = Wait });
+        await thumbnailer.CheckInstalled();
+    }
+
+    [Fact]
+    public async Task ExportPresentationWritesEachSlideToItsPath()
+    {
+        using var thumbnailer = new Thumbnailer(new ThumbnailerSettings());
+        string[] outputs = ["a.png", "b.png", "c.png"];
+        outputs = outputs.Select(o => Path.Combine(_dir, o)).ToArray();
+
+        await thumbnailer.ExportPresentation(new Thumbnailer.PresentationExport { Path = Deck("three.pptx", 3, 9144000, 6858000), OutputPaths = outputs, Height = 240 });
+
+        Assert.All(outputs, o => Assert.Equal((320, 240), PngSize(o)));
+    }
+
+    [Fact]
+    public async Task ExportPresentationRefusesAnotherNumberOfSlides()
+    {
+        using var thumbnailer = new Thumbnailer(new ThumbnailerSettings());
+        var export = new Thumbnailer.PresentationExport { Path = Deck("three.pptx", 3), OutputPaths = [Path.Combine(_dir, "a.png"), Path.Combine(_dir, "b.png")] };
+
+        await Assert.ThrowsAsync<UnexpectedNumberOfSlidesException>(() => thumbnailer.ExportPresentation(export));
+        Assert.False(File.Exists(export.OutputPaths[0]));
+    }
+
+    [Fact]
+    public async Task ExportSlidesRendersTheFirstSlideOfEachDeck()
+    {
+        // A batch of three: two wide decks merged into one render, a 4:3 deck on its own; then an unreadable one alone.
+        File.WriteAllText(Path.Combine(_dir, "broken.pptx"), "not a presentation");
+        var jobs = new[] { Deck("two.pptx", 2), Deck("one.pptx", 1), Deck("square.pptx", 3, 9144000, 6858000), Path.Combine(_dir, "broken.pptx") }
+            .Select(d => new ThumbnailerJob { InputFileName = d, OutputFileName = d + ".png" }).ToList();
+        var progress = new Steps();
+        using var thumbnailer = new Thumbnailer(new ThumbnailerSettings { RenderBatchSize = 3 });
+
+        var results = await thumbnailer.ExportSlides(progress, jobs);
+
+        Assert.Equal([0, 1, 2, 3], progress.Values);
+        Assert.Equal(jobs, results.Select(r => r.Job));
+        Assert.Equal([true, true, true, false], results.Select(r => r.IsSuccess));
+        Assert.Equal([(1280, 720), (1280, 720), (960, 720)], jobs.Take(3).Select(j => PngSize(j.OutputFileName)));
+        Assert.False(File.Exists(jobs[3].OutputFileName));
+    }
+
+    [Fact]
+    public async Task AWorkerThatDiesIsRetriedUnlessItSaidWhy()
+    {
+        // PowerPoint refuses a negative size, so the worker dies with the error on its error output.
+        var export = new Thumbnailer.PresentationExport { Path = Deck("one.pptx", 1), OutputPaths = [Path.Combine(_dir, "a.png")], Height = -1 };
+        var log = new List<string>();
+        using (var thumbnailer = new Thumbnailer(new ThumbnailerSettings { Log = log.Add }))
+        {
+            var died = await Assert.ThrowsAsync<SubProcessDiedException>(() => thumbnailer.ExportPresentation(export));
+            Assert.Contains("ArgumentOutOfRangeException", died.StdError);
+            Assert.Equal(3, log.Count);
+        }
+        log.Clear();
+        using (var thumbnailer = new Thumbnailer(new ThumbnailerSettings { Log = log.Add, RetryOnSilentErrorsOnly = true }))
+        {
+            await Assert.ThrowsAsync<SubProcessDiedException>(() => thumbnailer.ExportPresentation(export));
+            Assert.Empty(log);
+        }
+    }
+
+    [Fact]
+    public async Task WorkerAnswersPingJobsAndNothingElse()
+    {
+        using var worker = new StdIOChannel(Path.Combine(AppContext.BaseDirectory, "EvvaRex.PowerPointThumbnails.Worker.exe"));
+        string deck = Deck("two.pptx", 2), output = Path.Combine(_dir, "out");
+
+        Assert.Equal("ping", await worker.SendLine("ping", Wait));
+        Assert.Equal("???", await worker.SendLine("two.pptx", Wait));
+        Assert.Equal($"id|{deck}|{output}|90", await worker.SendLine($"id|{deck}|{output}|90", Wait));
+        Assert.Equal(["0000.png", "0001.png"], Directory.GetFiles(output).Select(Path.GetFileName).Order());
+        // The echo is the job as the worker read it, so a line it reads otherwise does not come back as sent.
+        Assert.Equal($"id|{deck}|{output}|90", await worker.SendLine($"id|{deck}|{output}|90|extra", Wait));
+        var died = await Assert.ThrowsAsync<SubProcessDiedException>(() => worker.SendLine($"id|{_dir}/missing.pptx|{output}", Wait));
+        Assert.Contains("missing.pptx", died.StdError);
+        Assert.Equal("ping", await worker.SendLine("ping", Wait));
+    }
+
+    sealed class Steps : IProgress<int>
+    {
+        public List<int> Values { get; } = [];
+
+        public void Report(int value) => Values.Add(value);
+    }
+}
