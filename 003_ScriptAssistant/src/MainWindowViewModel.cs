@@ -255,6 +255,263 @@ namespace ScriptAssistant
             OnPropertyChanged(nameof(RecentFilesVisibility));
         }
 
+        // ---- Presenting ----
+
+        FullScreenWindow? _presenter;
+        (bool SlidePane, bool Overlay) _presenterMode;
+        List<PresentationScript> _presenterScripts = new List<PresentationScript>();
+        EditSlideScript? _slideEditor;
+
+        public ICommand PresentCommand => new ActionCommand(() => StartPresenter(false, false));
+        public ICommand RehearseCommand => new ActionCommand(() => StartPresenter(true, false));
+        public ICommand OverlayCommand => new ActionCommand(() => StartPresenter(false, true));
+        public ICommand OnCameraCommand => new ActionCommand(StartOnCamera);
+        public ICommand EditSlideCommand => new ActionCommand(async () =>
+        {
+            var tab = CurrentTab;
+            if (tab != null) await EditSlideAsync(ScriptsDictionary[tab], SelectedSlideIndex(tab));
+        });
+        public ICommand CancelEditCommand => new ActionCommand(() => { if (_slideEditor != null) _slideEditor.IsCancelled = true; });
+
+        /// <summary>
+        /// Opens the presenter on all open scripts in tab order at the selected tab and slide; an
+        /// open presenter in the same mode on the same scripts moves there instead. When it closes,
+        /// the main window shows where it stopped.
+        /// </summary>
+        void StartPresenter(bool showSlidePane, bool overlayMode)
+        {
+            try
+            {
+                var current = CurrentTab;
+                if (current == null) return;
+                var tabs = _window.PreviewTabControl.Items.OfType<TabItem>().ToList();
+                var scripts = tabs.Select(t => ScriptsDictionary[t]).ToList();
+                int scriptIndex = tabs.IndexOf(current), slideIndex = SelectedSlideIndex(current);
+                if (_presenter != null && _presenterMode == (showSlidePane, overlayMode) && _presenterScripts.SequenceEqual(scripts))
+                {
+                    _ = _presenter.PresentFrom(scriptIndex, slideIndex);
+                    return;
+                }
+                _presenter?.Close();
+
+                var presenter = new FullScreenWindow(scripts, showSlidePane, overlayMode)
+                {
+                    StartScriptIndex = scriptIndex,
+                    StartSlideIndex = slideIndex,
+                    EditSlideRequested = EditSlideAsync
+                };
+                presenter.Closed += (s, e) =>
+                {
+                    if (_presenter == presenter) _presenter = null;
+                    int last = presenter.LastScriptIndex;
+                    if (last >= 0 && last < tabs.Count && _window.PreviewTabControl.Items.Contains(tabs[last]))
+                    {
+                        _window.PreviewTabControl.SelectedItem = tabs[last];
+                        SelectSlide(tabs[last], presenter.LastSlideIndex);
+                    }
+                };
+                _presenter = presenter;
+                _presenterMode = (showSlidePane, overlayMode);
+                _presenterScripts = scripts;
+                presenter.Show();
+            }
+            catch (Exception ex)
+            {
+                Errors.ShowError(ex);
+            }
+        }
+
+        /// <summary>
+        /// Opens the on-camera strip on the current script at the selected slide.
+        /// </summary>
+        void StartOnCamera()
+        {
+            try
+            {
+                var tab = CurrentTab;
+                if (tab == null) return;
+                var strip = new OnCameraScriptWindow(ScriptsDictionary[tab])
+                {
+                    StartSlideIndex = SelectedSlideIndex(tab),
+                    EditSlideRequested = EditSlideAsync
+                };
+                strip.Closed += (s, e) =>
+                {
+                    if (!_window.PreviewTabControl.Items.Contains(tab)) return;
+                    _window.PreviewTabControl.SelectedItem = tab;
+                    SelectSlide(tab, strip.LastSlideIndex);
+                };
+                strip.Show();
+            }
+            catch (Exception ex)
+            {
+                Errors.ShowError(ex);
+            }
+        }
+
+        /// <summary>
+        /// Edits one slide's script in Word behind the edit cover, whose Cancel ends the wait. An
+        /// edit marks the script dirty; its tab is shown afresh at that slide.
+        /// </summary>
+        public async Task EditSlideAsync(PresentationScript script, int slideIndex)
+        {
+            if (_slideEditor != null) return;  // the cover serves one edit at a time
+            _slideEditor = new EditSlideScript();
+            _window.CoverDuringEdit.Visibility = Visibility.Visible;
+            try
+            {
+                await _slideEditor.Edit(script, slideIndex);
+            }
+            catch (Exception ex)
+            {
+                Errors.ShowError(ex);
+            }
+            finally
+            {
+                _slideEditor = null;
+                _window.CoverDuringEdit.Visibility = Visibility.Collapsed;
+            }
+
+            var tab = ScriptsDictionary.FirstOrDefault(kv => kv.Value == script).Key;
+            if (tab != null && script.IsDirty)
+            {
+                LoadDocumentsIntoTabs(_window.PreviewTabControl.Items.IndexOf(tab));
+                SelectSlide(tab, slideIndex);
+            }
+        }
+
+        // ---- Word and AI ----
+
+        public ICommand ExportToWordCommand => new ActionCommand(async () => await ExportToWordAsync());
+        public ICommand ImportFromWordCommand => new ActionCommand(async () => await ImportFromWordAsync());
+        public ICommand WriteSlideScriptCommand => new ActionCommand(async () => await WriteSlideScriptAsync());
+
+        /// <summary>
+        /// Exports the current script to a Word file the user picks, formatted as the options set.
+        /// </summary>
+        async Task ExportToWordAsync()
+        {
+            var tab = CurrentTab;
+            if (tab == null) return;
+            var script = ScriptsDictionary[tab];
+            var dialog = new Microsoft.Win32.SaveFileDialog
+            {
+                Filter = "Word document (*.docx)|*.docx",
+                FileName = Path.ChangeExtension(script.PptxFileName ?? "Script", ".docx"),
+                InitialDirectory = Path.GetDirectoryName(script.PptxFilePath) ?? ""
+            };
+            if (dialog.ShowDialog(_window) != true) return;
+
+            _window.TransparentCoverForWaiting.Visibility = Visibility.Visible;
+            try
+            {
+                await WordTransfer.ExportAsync(script, dialog.FileName);
+            }
+            catch (Exception ex)
+            {
+                Errors.ShowError(ex);
+            }
+            finally
+            {
+                _window.TransparentCoverForWaiting.Visibility = Visibility.Collapsed;
+            }
+        }
+
+        /// <summary>
+        /// Reviews a Word file exported from the current script in the merge window; what the user
+        /// merges replaces the script, unsaved.
+        /// </summary>
+        async Task ImportFromWordAsync()
+        {
+            var tab = CurrentTab;
+            if (tab == null) return;
+            var current = ScriptsDictionary[tab];
+            var dialog = new Microsoft.Win32.OpenFileDialog
+            {
+                Filter = "Word document (*.docx)|*.docx",
+                FileName = current.ExportedDocxFilePath ?? ""
+            };
+            if (dialog.ShowDialog(_window) != true) return;
+
+            try
+            {
+                WordImport import = await WordTransfer.ImportAsync(dialog.FileName);
+                int slideIndex = SelectedSlideIndex(tab);
+                var merge = new MergeWindow(current, import.Script, current.SlideScripts[slideIndex].SlideNumber,
+                    import.ChangedSlideNumbers, import.WordChanges) { Owner = _window };
+                if (merge.ShowDialog() != true) return;
+
+                var merged = merge.MergedScript;
+                merged.PptxFilePath = current.PptxFilePath;
+                merged.ExportedDocxFilePath = current.ExportedDocxFilePath;
+                merged.ExportedTimestamp = current.ExportedTimestamp;
+                merged.IsDirty = true;
+                ScriptsDictionary[tab] = merged;
+                LoadDocumentsIntoTabs(_window.PreviewTabControl.Items.IndexOf(tab));
+                SelectSlide(tab, slideIndex);
+            }
+            catch (Exception ex)
+            {
+                Errors.ShowError(ex);
+            }
+        }
+
+        /// <summary>
+        /// Has AI write the selected slide's script (Pro) and puts it in the slide's notes, unsaved.
+        /// </summary>
+        async Task WriteSlideScriptAsync()
+        {
+            var tab = CurrentTab;
+            if (tab == null) return;
+            if (!Ai.AiPreference.IsEnabled)
+            {
+                if (MessageBox.Show(_window, "AI script writing is turned off. Turn it on?", "ScriptAssist",
+                        MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                    return;
+                Ai.AiPreference.SetByUser(true);
+                Properties.Settings.Default.Save();
+            }
+            if (!Entitlements.Has(Feature.AiScriptGen))
+            {
+                Account.UpgradePrompt.ShowProFeature("AI script writing");
+                return;
+            }
+
+            var script = ScriptsDictionary[tab];
+            int slideIndex = SelectedSlideIndex(tab);
+            _window.TransparentCoverForWaiting.Visibility = Visibility.Visible;
+            try
+            {
+                await Ai.AiSlideScriptWriter.WriteForSlideAsync(script, slideIndex, Ai.AiScriptClientFactory.Create(),
+                    Ai.AiSlideScriptWriter.OptionsFromSettings());
+                LoadDocumentsIntoTabs(_window.PreviewTabControl.Items.IndexOf(tab));
+                SelectSlide(tab, slideIndex);
+            }
+            catch (Exception ex)
+            {
+                Errors.ShowError(ex);
+            }
+            finally
+            {
+                _window.TransparentCoverForWaiting.Visibility = Visibility.Collapsed;
+            }
+        }
+
+        static ListBox? Navigator(TabItem tab) => (tab.Content as DockPanel)?.Children.OfType<ListBox>().FirstOrDefault();
+
+        static int SelectedSlideIndex(TabItem tab) => Math.Max(0, Navigator(tab)?.SelectedIndex ?? 0);
+
+        /// <summary>Selects the slide in the tab's navigator, which scrolls the preview to it, once the tab is laid out.</summary>
+        void SelectSlide(TabItem tab, int slideIndex)
+        {
+            _window.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                var navigator = Navigator(tab);
+                if (navigator != null && slideIndex >= 0 && slideIndex < navigator.Items.Count)
+                    navigator.SelectedIndex = slideIndex;
+            }), System.Windows.Threading.DispatcherPriority.Loaded);
+        }
+
         static string[] SlideTexts(PresentationScript script)
         {
             return script.SlideScripts.Select(s => s.ToString()).ToArray();

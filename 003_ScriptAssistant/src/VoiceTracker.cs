@@ -94,7 +94,9 @@ namespace ScriptAssistant
                     await Task.Run(() =>
                     {
                         _factory = WhisperFactory.FromPath(model);
-                        _processor = _factory.CreateBuilder().WithLanguage("auto").WithNoContext().WithSingleSegment().Build();
+                        // English-only models (ggml-*.en.bin) cannot detect the language.
+                        string language = Path.GetFileName(model).Contains(".en.", StringComparison.OrdinalIgnoreCase) ? "en" : "auto";
+                        _processor = _factory.CreateBuilder().WithLanguage(language).WithNoContext().WithSingleSegment().Build();
                     });
                 }
             }
@@ -230,7 +232,7 @@ namespace ScriptAssistant
                     }
                     Log($"heard \"{text.ToString().Trim()}\" ({chunk.Length * 1000 / SampleRate} ms): word {before} -> {after}");
                     if (after != before)
-                        _dispatcher.BeginInvoke(new Action(() => PositionChanged?.Invoke(after)));
+                        _ = _dispatcher.BeginInvoke(new Action(() => PositionChanged?.Invoke(after)));
                 }
             }
             catch (OperationCanceledException) { }
@@ -238,7 +240,7 @@ namespace ScriptAssistant
             {
                 Utilities.Logger.Default.Write(ex, "VoiceSync recognition");
                 Log("recognition failed: " + ex);
-                _dispatcher.BeginInvoke(new Action(() => { Stop(); Fail("Speech recognition stopped:\n" + ex.Message); }));
+                _ = _dispatcher.BeginInvoke(new Action(() => { Stop(); Fail("Speech recognition stopped:\n" + ex.Message); }));
             }
         }
 

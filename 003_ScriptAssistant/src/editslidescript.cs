@@ -85,12 +85,13 @@ namespace ScriptAssistant
 
                     var richTextBody = ((WordScriptContainer)container).ReadSingleSlideBody();
 
-                    // Title and BodyText are carried over from the old slide; only the rich-text
+                    // Title, BodyText and the slide id are carried over from the old slide; only the rich-text
                     // body is taken from Word.
                     presentationScript.SlideScripts[slideIndex] = new SlideScript(slide.SlideNumber, origSlideThumbnail, richTextBody, origSlideSectionName)
                     {
                         Title = slide.Title,
                         BodyText = slide.BodyText,
+                        FriendlyId = slide.FriendlyId,
                     };
 
                     presentationScript.IsDirty = true;

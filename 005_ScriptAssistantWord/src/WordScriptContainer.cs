@@ -186,6 +186,7 @@ namespace ScriptAssistant.Word
             }
 
             int? currentSlideNumber = null;
+            string? currentFriendlyId = null;
             Func<Task<byte[]?>>? currentSlideThumbnail = null;
             List<XWPFParagraph> currentSlideParagraphs = new List<XWPFParagraph>();
 
@@ -198,7 +199,7 @@ namespace ScriptAssistant.Word
                 {
                     if (currentSlideNumber.HasValue)
                     {
-                        yield return new SlideScript(currentSlideNumber.Value, currentSlideThumbnail, BlankLinePreservingRichText.Wrap(new WordRichText(currentSlideParagraphs)), null);
+                        yield return new SlideScript(currentSlideNumber.Value, currentSlideThumbnail, BlankLinePreservingRichText.Wrap(new WordRichText(currentSlideParagraphs)), null) { FriendlyId = currentFriendlyId };
                         currentSlideThumbnail = null;
                         currentSlideParagraphs = new List<XWPFParagraph>();
                     }
@@ -210,6 +211,8 @@ namespace ScriptAssistant.Word
                     {
                         currentSlideNumber = slideNumber;
                     }
+                    // The header is the slide's id as exported, which write-back and merging match on.
+                    currentFriendlyId = headerCollapsed;
                 }
                 else if (paragraph.Style == ThumbnailStyleId)
                 {
@@ -235,7 +238,7 @@ namespace ScriptAssistant.Word
             // The last slide has no following header to close it, so it is yielded here.
             if (currentSlideNumber.HasValue)
             {
-                yield return new SlideScript(currentSlideNumber.Value, currentSlideThumbnail, BlankLinePreservingRichText.Wrap(new WordRichText(currentSlideParagraphs)), null);
+                yield return new SlideScript(currentSlideNumber.Value, currentSlideThumbnail, BlankLinePreservingRichText.Wrap(new WordRichText(currentSlideParagraphs)), null) { FriendlyId = currentFriendlyId };
             }
         }
 

@@ -591,6 +591,10 @@ namespace BRIVIREN.PowerPoint
             // references to the removed copies.
             PresentationXml.RemoveDuplicateCustomXml(Doc);
             Doc.Salvage();
+            // The package-level salvage may drop relationships, so the part wrappers are read
+            // again from the salvaged package.
+            _presentationXml = null;
+            InvalidateCachedMembers();
             TableStylesXml?.Salvage();
             CommentAuthors2018Xml?.Salvage();
             PresentationXml.Salvage();

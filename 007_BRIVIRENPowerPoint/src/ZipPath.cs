@@ -87,10 +87,12 @@ internal static class ZipPath
     }
 
     /// <summary>
-    /// Every ".." moves one level up; "." is treated as an ordinary segment and appended.
+    /// Every ".." moves one level up; "." is treated as an ordinary segment and appended. A path
+    /// starting with "/" is taken from the package root.
     /// </summary>
     public static CIString ResolveRelativePath(CIString currentPath, CIString relativePath)
     {
+        if (relativePath.StartsWith("/")) return relativePath.TrimStart('/');
         // A trailing slash is trimmed so that the first ".." removes a real segment.
         if (currentPath.EndsWith("/")) currentPath = currentPath.TrimEnd('/');
 

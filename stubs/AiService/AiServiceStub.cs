@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace AiService;
 
@@ -50,9 +51,11 @@ public sealed class AiServiceStub : IDisposable
     private void Answer(HttpListenerContext ctx)
     {
         var req = ctx.Request;
-        if (req.HttpMethod != "POST" || !req.Url!.AbsolutePath.EndsWith("/chat/completions"))
+        // OpenAI's route (an OpenAI-compatible base ends in /v1) and Azure OpenAI's deployment route.
+        string path = req.Url!.AbsolutePath;
+        if (req.HttpMethod != "POST" || (path != "/v1/chat/completions" && !Regex.IsMatch(path, "^/openai/deployments/[^/]+/chat/completions$")))
         {
-            Reply(ctx.Response, 404, Error("No such route: " + req.HttpMethod + " " + req.Url!.AbsolutePath));
+            Reply(ctx.Response, 404, Error("No such route: " + req.HttpMethod + " " + path));
             return;
         }
         if (_key != null && !req.Headers.AllKeys.Any(h => req.Headers[h] == _key || req.Headers[h] == "Bearer " + _key))

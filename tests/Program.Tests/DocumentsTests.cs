@@ -8,6 +8,7 @@ namespace Program.Tests;
 
 // Part 002: scripts read from and written to a .pptx through the factory and container, new decks,
 // HTML and text of slide scripts, thumbnails and the AI prompt builder and sample client.
+[Collection("Thumbnail worker")]
 public class DocumentsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("docs-").FullName;

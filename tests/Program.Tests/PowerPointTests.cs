@@ -1,6 +1,8 @@
 using System.IO.Compression;
 using System.Text;
+using System.Text.RegularExpressions;
 using BRIVIREN.PowerPoint;
+using BRIVIREN.PowerPoint.MatchingFactors;
 using BRIVIREN.PowerPoint.Rich;
 
 namespace Program.Tests;
@@ -219,18 +221,6 @@ public class PowerPointTests
     }
 
     [Fact]
-    public void MergeAfterNotesEditKeepsRelationshipIdsDistinct()
-    {
-        using var dest = Open(new TestDeck.Slide("A"));
-        dest.Slides.First().NotesBody = new PlainTextInput("first notes");
-        using var src = Open(new TestDeck.Slide("B", "b notes"));
-        dest.Merge(src);
-        using var reopened = new PowerPointPresentation(dest.Save());
-        Assert.Equal(new[] { "first notes", "b notes" }, reopened.Slides.Select(s => TestDeck.Plain(s.NotesBody)));
-        Assert.True(reopened.IsValid(), string.Join("\n", reopened.Validate()));
-    }
-
-    [Fact]
     public void SectionsAreWrittenAndReadBackInSlideOrder()
     {
         using var pres = Open(new TestDeck.Slide("A"), new TestDeck.Slide("B"), new TestDeck.Slide("C"));
@@ -251,18 +241,37 @@ public class PowerPointTests
         Assert.Equal(reopened.Slides.Select(s => s.IdInPresentation), reopened.Sections.Single().SlideIds);
     }
 
-    [Fact]
-    public void RichTextGoesToHtmlAndPlainText()
+    class BulletNotes : IRichText
     {
-        var rich = new ConcatenatedRichText(new PlainTextInput("a < b"), new PlainTextInput("c"));
-        var html = new RichTextAdapter(new HtmlOutput(false, System.Net.WebUtility.HtmlEncode));
-        rich.Write(html);
-        Assert.Equal("<p class=\"indent-level-0\">a &lt; b</p><p class=\"indent-level-0\">c</p>", html.ToMarkup());
-        Assert.Equal("a < b" + Environment.NewLine + "c", TestDeck.Plain(rich));
+        public void Write(IRichTextBuilder b)
+        {
+            foreach (var (text, bold) in new[] { ("a < b", true), ("c", false) })
+            {
+                b.BeginParagraph(new ParagraphProperties { BulletChar = '*' });
+                var style = new RichTextStyle { Bold = bold };
+                b.BeginStyle(style);
+                b.WriteText(text);
+                b.EndStyle(style);
+                b.EndParagraph();
+            }
+        }
     }
 
     [Fact]
-    public void MergeShareslIdenticalMastersLayoutsAndMedia()
+    public void NotesRichTextGoesToHtmlAndPlainText()
+    {
+        using var pres = Open(new TestDeck.Slide("A", "old"));
+        pres.Slides.First().NotesBody = new BulletNotes();
+        using var reopened = new PowerPointPresentation(pres.Save());
+        var notes = reopened.Slides.First().NotesBody!;
+        var html = new RichTextAdapter(new HtmlOutput(false, System.Net.WebUtility.HtmlEncode));
+        notes.Write(html);
+        Assert.Equal("<ul><li class=\"indent-level-0\"><span style=\"font-weight:bold;\">a &lt; b</span></li><li class=\"indent-level-0\">c</li></ul>", html.ToMarkup());
+        Assert.Equal("* a < b" + Environment.NewLine + "* c", TestDeck.Plain(notes));
+    }
+
+    [Fact]
+    public void MergeSharesIdenticalMastersLayoutsAndMedia()
     {
         var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
         PowerPointPresentation WithPic(string title)
@@ -380,7 +389,7 @@ public class PowerPointTests
         Assert.True(reopened.IsValid(), string.Join("\n", reopened.Validate()));
         reopened.Slides.ElementAt(1).RemovePics(n => n == "logo");
         using var again = new PowerPointPresentation(reopened.Save());
-        Assert.Equal(new[] { 1, 1 }, new[] { 1, 2 }.Select(n => System.Text.RegularExpressions.Regex.Matches(TestDeck.Text(again.Save(), $"ppt/slides/slide{n}.xml"), "<p:pic>").Count));
+        Assert.Equal(new[] { 1, 1 }, new[] { 1, 2 }.Select(n => Regex.Matches(TestDeck.Text(again.Save(), $"ppt/slides/slide{n}.xml"), "<p:pic>").Count));
     }
 
     [Fact]
@@ -458,15 +467,19 @@ public class PowerPointTests
         {
             f["ppt/slides/_rels/slide1.xml.rels"] = f["ppt/slides/_rels/slide1.xml.rels"].Replace("</Relationships>", "<Relationship Id=\"rId9\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/image\" Target=\"../media/missing.png\"/></Relationships>");
             f["ppt/slides/slide1.xml"] = f["ppt/slides/slide1.xml"].Replace("</p:spTree>", "<p:pic><p:nvPicPr><p:cNvPr id=\"9\" name=\"p\"/><p:cNvPicPr/><p:nvPr/></p:nvPicPr><p:blipFill><a:blip r:embed=\"rId9\"/></p:blipFill><p:spPr/></p:pic></p:spTree>");
+            f["ppt/_rels/presentation.xml.rels"] = f["ppt/_rels/presentation.xml.rels"].Replace("</Relationships>", "<Relationship Id=\"rId77\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/font\" Target=\"fonts/font1.fntdata\"/></Relationships>");
+            f["ppt/presentation.xml"] = f["ppt/presentation.xml"].Replace("<p:sldSz", "<p:embeddedFontLst><p:embeddedFont><p:font typeface=\"X\"/><p:regular r:id=\"rId77\"/></p:embeddedFont></p:embeddedFontLst><p:sldSz").Replace("<p:presentation ", "<p:presentation embedTrueTypeFonts=\"1\" ");
         }, new TestDeck.Slide("A"));
         using var pres = new PowerPointPresentation(bytes);
-        Assert.Equal(new[] { "ppt/slides/_rels/slide1.xml.rels: rId9 targets missing part ppt/media/missing.png" }, pres.Validate());
+        Assert.Equal(2, pres.Validate().Count);
+        Assert.Contains("ppt/slides/_rels/slide1.xml.rels: rId9 targets missing part ppt/media/missing.png", pres.Validate());
         pres.Repair();
         Assert.False(pres.IsValid());
         pres.Salvage();
         using var reopened = new PowerPointPresentation(pres.Save());
         Assert.True(reopened.IsValid(), string.Join("\n", reopened.Validate()));
         Assert.DoesNotContain("rId9", TestDeck.Text(reopened.Save(), "ppt/slides/slide1.xml"));
+        Assert.False(reopened.EmbedTrueTypeFonts);
     }
 
     [Fact]
@@ -500,12 +513,12 @@ public class PowerPointTests
         using var pres = new PowerPointPresentation(bytes);
         pres.RemoveDuplicateCustomXml();
         var saved = pres.Save();
-        Assert.Equal(new[] { "customXml/item1.xml", "customXml/item3.xml" }, TestDeck.Entries(saved).Where(e => System.Text.RegularExpressions.Regex.IsMatch(e, "item\\d")).Order());
+        Assert.Equal(new[] { "customXml/item1.xml", "customXml/item3.xml" }, TestDeck.Entries(saved).Where(e => Regex.IsMatch(e, "^customXml/item\\d")).Order());
         Assert.True(new PowerPointPresentation(saved).IsValid(), string.Join("\n", new PowerPointPresentation(saved).Validate()));
         using var merged = PowerPointPresentation.Compile(new[] { saved, bytes });
         merged.Salvage();
         var mergedBytes = merged.Save();
-        Assert.Equal(2, TestDeck.Entries(mergedBytes).Count(e => System.Text.RegularExpressions.Regex.IsMatch(e, "^customXml/item\\d")));
+        Assert.Equal(2, TestDeck.Entries(mergedBytes).Count(e => Regex.IsMatch(e, "^customXml/item\\d")));
         Assert.True(new PowerPointPresentation(mergedBytes).IsValid(), string.Join("\n", new PowerPointPresentation(mergedBytes).Validate()));
     }
 
@@ -520,12 +533,11 @@ public class PowerPointTests
         sfnt.CopyTo(eot, 36);
         var bytes = Tweaked(f =>
         {
-            f["[Content_Types].xml"] = f["[Content_Types].xml"].Replace("presentationml.presentation.main+xml", "no").Replace(Ct("no"), "application/vnd.ms-powerpoint.presentation.macroEnabled.main+xml");
+            f["[Content_Types].xml"] = f["[Content_Types].xml"].Replace("application/vnd.openxmlformats-officedocument.presentationml.presentation.main+xml", "application/vnd.ms-powerpoint.presentation.macroEnabled.main+xml");
             AddPart(f, "ppt/vbaProject.bin", "application/vnd.ms-office.vbaProject", "vba", "<Relationship Id=\"rId70\" Type=\"http://schemas.microsoft.com/office/2006/relationships/vbaProject\" Target=\"vbaProject.bin\"/>");
             AddPart(f, "docProps/custom.xml", "application/vnd.openxmlformats-officedocument.custom-properties+xml", "<Properties xmlns=\"http://schemas.openxmlformats.org/officeDocument/2006/custom-properties\"><property name=\"_MarkAsFinal\"/><property name=\"keep\"/></Properties>");
             AddPart(f, "ppt/fonts/font1.fntdata", "application/x-fontdata", "font", "<Relationship Id=\"rId71\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/font\" Target=\"fonts/font1.fntdata\"/>");
         }, new TestDeck.Slide("A"));
-        static string Ct(string s) => s;
         using var pres = new PowerPointPresentation(bytes);
         pres.Doc.FindEntry("ppt/fonts/font1.fntdata")!.Content = eot;
         pres.RemoveMacros();
@@ -568,11 +580,11 @@ public class PowerPointTests
     [Fact]
     public void MatchingFactorsTellDecksApart()
     {
-        BRIVIREN.PowerPoint.MatchingFactors.IMatchingFactor[] factors =
+        IMatchingFactor[] factors =
         {
-            new BRIVIREN.PowerPoint.MatchingFactors.CreationIdMatchingFactor(), new BRIVIREN.PowerPoint.MatchingFactors.NotesMatchingFactor(),
-            new BRIVIREN.PowerPoint.MatchingFactors.SlideTextMatchingFactor(), new BRIVIREN.PowerPoint.MatchingFactors.XmlStructureMatchingFactor(),
-            new BRIVIREN.PowerPoint.MatchingFactors.RelStructureMatchingFactor(), new BRIVIREN.PowerPoint.MatchingFactors.EmbeddedContentMatchingFactor(),
+            new CreationIdMatchingFactor(), new NotesMatchingFactor(),
+            new SlideTextMatchingFactor(), new XmlStructureMatchingFactor(),
+            new RelStructureMatchingFactor(), new EmbeddedContentMatchingFactor(),
         };
         var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 5 };
         PowerPointPresentation Deck(string title, string notes)
@@ -606,5 +618,61 @@ public class PowerPointTests
         Assert.Same(doc.FindEntry("PPT/Slides/Slide1.XML"), doc.FindEntry("ppt/slides/slide1.xml"));
         Assert.Equal("ppt/slideLayouts/slideLayout1.xml", (string)doc.FindRelsXmlFor("ppt/slides/slide2.xml").Rels.Single().TargetContentPath);
         Assert.Empty(doc.FindRelsXmlFor("ppt/theme/theme1.xml").Rels);
+    }
+
+    [Fact]
+    public void AbsoluteRelationshipTargetsAreResolved()
+    {
+        var bytes = Tweaked(f => f["ppt/_rels/presentation.xml.rels"] = f["ppt/_rels/presentation.xml.rels"].Replace("Target=\"slides/slide1.xml\"", "Target=\"/ppt/slides/slide1.xml\""), new TestDeck.Slide("A"));
+        using var pres = new PowerPointPresentation(bytes);
+        Assert.Equal("A", pres.Slides.Single().AllText());
+        Assert.True(pres.IsValid(), string.Join("\n", pres.Validate()));
+    }
+
+    [Fact]
+    public void CompileTakesTheNotesMasterFromALaterDeckOnce()
+    {
+        var plain = TestDeck.Build(new TestDeck.Slide("A"));
+        var withNotes = TestDeck.Build(new TestDeck.Slide("B", "nb"));
+        using var merged = PowerPointPresentation.Compile(new[] { plain, withNotes, withNotes });
+        using var reopened = new PowerPointPresentation(merged.Save());
+        Assert.Equal(new[] { "", "nb", "nb" }, reopened.Slides.Select(s => TestDeck.Plain(s.NotesBody)));
+        Assert.Single(TestDeck.Entries(reopened.Save()), e => e.StartsWith("ppt/notesMasters/notesMaster"));
+        Assert.True(reopened.IsValid(), string.Join("\n", reopened.Validate()));
+    }
+
+    [Fact]
+    public void RepeatedMergesOfEditedBlankDecksKeepEachSlidesNotesAndVid()
+    {
+        var blank = TestDeck.Build(new TestDeck.Slide("Blank"));
+        using var pres = new PowerPointPresentation(blank);
+        for (var i = 0; i < 4; i++)
+        {
+            var part = i == 0 ? pres : new PowerPointPresentation(blank);
+            part.Slides.First().NotesBody = new PlainTextInput($"script {i}");
+            part.Slides.First().SetText("EvvaRex_VID", n => n == "EvvaRex_VID", new VidStyleOptions(), $"id{i}");
+            if (part != pres)
+            {
+                pres.Merge(part);
+                part.Dispose();
+            }
+        }
+        using var reopened = new PowerPointPresentation(pres.Save());
+        Assert.Equal(Enumerable.Range(0, 4).Select(i => $"script {i}"), reopened.Slides.Select(s => TestDeck.Plain(s.NotesBody)));
+        Assert.Equal(Enumerable.Range(0, 4).Select(i => $"id{i}"), reopened.Slides.Select(s => s.ReadShapes(n => n == "EvvaRex_VID").Single()));
+        Assert.Single(TestDeck.Entries(reopened.Save()), e => e.StartsWith("ppt/notesMasters/notesMaster"));
+        Assert.True(reopened.IsValid(), string.Join("\n", reopened.Validate()));
+    }
+
+    [Fact]
+    public void NotesMasterAddedToASourceIsListedAfterMerge()
+    {
+        using var dest = Open(new TestDeck.Slide("A"));
+        using var src = Open(new TestDeck.Slide("B"));
+        src.Slides.First().NotesBody = new PlainTextInput("b");
+        dest.Merge(src);
+        var saved = dest.Save();
+        Assert.Contains("notesMasterId", TestDeck.Text(saved, "ppt/presentation.xml"));
+        Assert.Equal("b", TestDeck.Plain(new PowerPointPresentation(saved).Slides.Last().NotesBody));
     }
 }

@@ -9,6 +9,7 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace Program.Tests;
 
+[Collection("Thumbnail worker")]
 public class WordTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("word-tests").FullName;
@@ -147,7 +148,7 @@ public class WordTests : IDisposable
     }
 
     [Fact]
-    public async Task Import_SkipsSectionsHeadersAndLayout_WithAndWithoutThumbnails()
+    public async Task ExportWithSectionsAndACustomLogo_ImportsToTheSameRichText()
     {
         PresentationScript script = Script("Intro", "Intro", "Main");
         string square = Path.Combine(_dir, "square.png");
