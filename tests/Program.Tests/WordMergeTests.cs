@@ -6,6 +6,7 @@ using ScriptAssistant.Documents;
 namespace Program.Tests;
 
 // Export to Word and import back for the merge window, as the main window calls them.
+[Collection("Thumbnail worker")]
 public class WordMergeTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("merge-tests").FullName;
