@@ -5,7 +5,8 @@ namespace ScriptAssistant.Documents;
 public class PowerPointScriptContainerFactory : IScriptContainerFactory
 {
     /// <summary>
-    /// A deck with no slides, made from the embedded blank slide; WriteScript and Merge fill it.
+    /// A deck with no slides, made from the embedded blank slide; Merge fills it (WriteScript only
+    /// writes notes to slides the deck already has).
     /// </summary>
     public IScriptContainer Create()
     {

@@ -523,7 +523,7 @@ namespace ScriptAssistant
         /// </summary>
         public static void NormalizeInlinePageBreaks(BlockCollection blocks)
         {
-            const string marker = "[B]"; // FullScreenWindow.PageBreakMarker
+            const string marker = FullScreenWindow.PageBreakMarker;
 
             foreach (Block block in blocks.ToList())
             {

@@ -30,13 +30,13 @@ namespace ScriptAssistant
 
         private static readonly object LogLock = new object();
 
-        public static string AppDataFolder => Path.Combine(
+        private static string AppDataFolder => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ScriptAssist");
         public static string LogFolder => Path.Combine(AppDataFolder, "Logs");
         public static string LogFilePath => Path.Combine(LogFolder, "VoiceSync.log");
 
         /// <summary>Where the Whisper model (a ggml-*.bin file) is looked for: beside the app, then the user's folder.</summary>
-        public static string[] ModelFolders => new[]
+        private static string[] ModelFolders => new[]
         {
             Path.Combine(AppContext.BaseDirectory, "Models"),
             Path.Combine(AppDataFolder, "Models")
@@ -115,7 +115,8 @@ namespace ScriptAssistant
             _cts = new CancellationTokenSource();
             var reader = _chunks.Reader;
             var token = _cts.Token;
-            _worker = Task.Run(() => RecogniseLoop(reader, token));
+            var processor = _processor;
+            _worker = Task.Run(() => RecogniseLoop(reader, processor, token));
             try
             {
                 _capture = new AudioCaptureSource(Settings.Default.Present_VoiceInputDeviceId, Settings.Default.Present_VoiceChannel);
@@ -213,14 +214,15 @@ namespace ScriptAssistant
             }
         }
 
-        private async Task RecogniseLoop(ChannelReader<float[]> reader, CancellationToken token)
+        // The processor is passed in because Dispose clears the field while this may still run.
+        private async Task RecogniseLoop(ChannelReader<float[]> reader, WhisperProcessor processor, CancellationToken token)
         {
             try
             {
                 await foreach (float[] chunk in reader.ReadAllAsync(token))
                 {
                     var text = new StringBuilder();
-                    await foreach (SegmentData segment in _processor.ProcessAsync(chunk, token))
+                    await foreach (SegmentData segment in processor.ProcessAsync(chunk, token))
                         text.Append(segment.Text).Append(' ');
                     List<string> heard = ScriptWordFollower.WordsOf(text.ToString());
                     if (heard.Count == 0) continue;

@@ -3,6 +3,7 @@
 // deck's aspect (p:sldSz) and the height asked for; a renderer is not rebuilt.
 using Microsoft.Office.Core;
 using System;
+using System.Buffers.Binary;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -178,8 +179,8 @@ namespace Microsoft.Office.Interop.PowerPoint
                 for (int y = 0; y < height; y++) z.Write(row);
             }
             var header = new byte[13];
-            WriteBigEndian(header, 0, (uint)width);
-            WriteBigEndian(header, 4, (uint)height);
+            BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(0), (uint)width);
+            BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(4), (uint)height);
             header[8] = 8;
             using (var f = File.Create(path))
             {
@@ -193,21 +194,13 @@ namespace Microsoft.Office.Interop.PowerPoint
         static void WriteChunk(Stream s, string type, byte[] data)
         {
             var chunk = new byte[data.Length + 12];
-            WriteBigEndian(chunk, 0, (uint)data.Length);
+            BinaryPrimitives.WriteUInt32BigEndian(chunk.AsSpan(0), (uint)data.Length);
             for (int i = 0; i < 4; i++) chunk[4 + i] = (byte)type[i];
             data.CopyTo(chunk, 8);
             uint crc = 0xFFFFFFFF;
             for (int i = 4; i < data.Length + 8; i++) crc = CrcTable[(crc ^ chunk[i]) & 0xFF] ^ (crc >> 8);
-            WriteBigEndian(chunk, data.Length + 8, crc ^ 0xFFFFFFFF);
+            BinaryPrimitives.WriteUInt32BigEndian(chunk.AsSpan(data.Length + 8), crc ^ 0xFFFFFFFF);
             s.Write(chunk);
-        }
-
-        static void WriteBigEndian(byte[] b, int offset, uint v)
-        {
-            b[offset] = (byte)(v >> 24);
-            b[offset + 1] = (byte)(v >> 16);
-            b[offset + 2] = (byte)(v >> 8);
-            b[offset + 3] = (byte)v;
         }
     }
 }

@@ -19,11 +19,7 @@ namespace WpfScreenHelper
 
         public static IEnumerable<Screen> AllScreens => System.Windows.Forms.Screen.AllScreens.Select(s => new Screen(s));
 
-        public static Screen PrimaryScreen => new Screen(System.Windows.Forms.Screen.PrimaryScreen!);
-
         public bool Primary => _screen.Primary;
-
-        public string DeviceName => _screen.DeviceName;
 
         /// <summary>The monitor's bounds in device pixels.</summary>
         public Rect Bounds => ToRect(_screen.Bounds, 1.0);
@@ -31,12 +27,8 @@ namespace WpfScreenHelper
         /// <summary>The monitor's bounds in device-independent units.</summary>
         public Rect WpfBounds => ToRect(_screen.Bounds, ScaleFactor);
 
-        public Rect WorkingArea => ToRect(_screen.WorkingArea, 1.0);
-
-        public Rect WpfWorkingArea => ToRect(_screen.WorkingArea, ScaleFactor);
-
         /// <summary>Device pixels per device-independent unit on this monitor (1.0 at 96 DPI).</summary>
-        public double ScaleFactor
+        private double ScaleFactor
         {
             get
             {

@@ -17,14 +17,8 @@ namespace Wpf.Ui.Appearance
 
     public static class ApplicationThemeManager
     {
-        public static ApplicationTheme CurrentTheme { get; private set; } = ApplicationTheme.Unknown;
-
-        public static WindowBackdropType CurrentBackdrop { get; private set; } = WindowBackdropType.None;
-
         public static void Apply(ApplicationTheme applicationTheme, WindowBackdropType backgroundEffect = WindowBackdropType.Mica, bool updateAccent = true)
         {
-            CurrentTheme = applicationTheme;
-            CurrentBackdrop = backgroundEffect;
             var resources = Application.Current?.Resources;
             if (resources != null)
             {

@@ -34,7 +34,7 @@ public class DocumentsTests : IDisposable
 
     private static Notes Plain(string text) => new((new ParagraphProperties(), false, text));
 
-    private static SlideScript Script(int number, IRichText notes, string? section = null) => new(number, null!, notes, section);
+    private static SlideScript Script(int number, IRichText notes) => new(number, null!, notes);
 
     // A deck made by GeneratePowerPoint, then given titles, body text and sections with 007.
     private string MakeDeck(params SlideScript[] scripts)

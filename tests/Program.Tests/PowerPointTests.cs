@@ -633,7 +633,16 @@ public class PowerPointTests
     public void CompileTakesTheNotesMasterFromALaterDeckOnce()
     {
         var plain = TestDeck.Build(new TestDeck.Slide("A"));
-        var withNotes = TestDeck.Build(new TestDeck.Slide("B", "nb"));
+        // Numbered 2, its notes master lands as number 1, where the later decks must find it.
+        var withNotes = TestDeck.Build(new[] { new TestDeck.Slide("B", "nb") }, tweak: f =>
+        {
+            foreach (var path in f.Keys.ToList())
+            {
+                var text = f[path];
+                f.Remove(path);
+                f[path.Replace("notesMaster1", "notesMaster2")] = text.Replace("notesMaster1", "notesMaster2");
+            }
+        });
         using var merged = PowerPointPresentation.Compile(new[] { plain, withNotes, withNotes });
         using var reopened = new PowerPointPresentation(merged.Save());
         Assert.Equal(new[] { "", "nb", "nb" }, reopened.Slides.Select(s => TestDeck.Plain(s.NotesBody)));

@@ -1,7 +1,6 @@
 using BRIVIREN.PowerPointThumbnails;
 using BRIVIREN.StdIOControl;
 using System.Buffers.Binary;
-using System.IO.Compression;
 
 namespace Program.Tests;
 
@@ -19,39 +18,9 @@ public class ThumbnailsTests : IDisposable
 
     string Deck(string name, int slides, int cx = 12192000, int cy = 6858000)
     {
-        const string Ns = "xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"";
-        const string Tree = "<p:cSld><p:spTree><p:nvGrpSpPr><p:cNvPr id=\"1\" name=\"\"/><p:cNvGrpSpPr/><p:nvPr/></p:nvGrpSpPr><p:grpSpPr/></p:spTree></p:cSld>";
-        const string Ct = "application/vnd.openxmlformats-officedocument.";
-        static string Rels(params (string Type, string Target)[] rels) =>
-            "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" + string.Concat(rels.Select((r, i) =>
-                $"<Relationship Id=\"rId{i + 1}\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/{r.Type}\" Target=\"{r.Target}\"/>")) + "</Relationships>";
-        var numbers = Enumerable.Range(1, slides).ToArray();
         string path = Path.Combine(_dir, name);
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        void Add(string part, string xml)
-        {
-            using var w = new StreamWriter(zip.CreateEntry(part).Open());
-            w.Write(xml);
-        }
-        Add("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>"
-            + $"<Override PartName=\"/ppt/presentation.xml\" ContentType=\"{Ct}presentationml.presentation.main+xml\"/><Override PartName=\"/ppt/slideMasters/slideMaster1.xml\" ContentType=\"{Ct}presentationml.slideMaster+xml\"/>"
-            + $"<Override PartName=\"/ppt/slideLayouts/slideLayout1.xml\" ContentType=\"{Ct}presentationml.slideLayout+xml\"/><Override PartName=\"/ppt/theme/theme1.xml\" ContentType=\"{Ct}theme+xml\"/>"
-            + string.Concat(numbers.Select(n => $"<Override PartName=\"/ppt/slides/slide{n}.xml\" ContentType=\"{Ct}presentationml.slide+xml\"/>")) + "</Types>");
-        Add("_rels/.rels", Rels(("officeDocument", "ppt/presentation.xml")));
-        Add("ppt/presentation.xml", $"<p:presentation {Ns}><p:sldMasterIdLst><p:sldMasterId id=\"2147483648\" r:id=\"rId1\"/></p:sldMasterIdLst><p:sldIdLst>"
-            + string.Concat(numbers.Select(n => $"<p:sldId id=\"{255 + n}\" r:id=\"rId{n + 2}\"/>")) + $"</p:sldIdLst><p:sldSz cx=\"{cx}\" cy=\"{cy}\"/><p:notesSz cx=\"6858000\" cy=\"9144000\"/></p:presentation>");
-        Add("ppt/_rels/presentation.xml.rels", Rels([("slideMaster", "slideMasters/slideMaster1.xml"), ("theme", "theme/theme1.xml"), .. numbers.Select(n => ("slide", $"slides/slide{n}.xml"))]));
-        Add("ppt/slideMasters/slideMaster1.xml", $"<p:sldMaster {Ns}>{Tree}<p:clrMap bg1=\"lt1\" tx1=\"dk1\" bg2=\"lt2\" tx2=\"dk2\" accent1=\"accent1\" accent2=\"accent2\" accent3=\"accent3\" accent4=\"accent4\" accent5=\"accent5\" accent6=\"accent6\" hlink=\"hlink\" folHlink=\"folHlink\"/>"
-            + "<p:sldLayoutIdLst><p:sldLayoutId id=\"2147483649\" r:id=\"rId1\"/></p:sldLayoutIdLst></p:sldMaster>");
-        Add("ppt/slideMasters/_rels/slideMaster1.xml.rels", Rels(("slideLayout", "../slideLayouts/slideLayout1.xml"), ("theme", "../theme/theme1.xml")));
-        Add("ppt/slideLayouts/slideLayout1.xml", $"<p:sldLayout {Ns}>{Tree}</p:sldLayout>");
-        Add("ppt/slideLayouts/_rels/slideLayout1.xml.rels", Rels(("slideMaster", "../slideMasters/slideMaster1.xml")));
-        Add("ppt/theme/theme1.xml", "<a:theme xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" name=\"Blank\"><a:themeElements/></a:theme>");
-        foreach (int n in numbers)
-        {
-            Add($"ppt/slides/slide{n}.xml", $"<p:sld {Ns}>{Tree}</p:sld>");
-            Add($"ppt/slides/_rels/slide{n}.xml.rels", Rels(("slideLayout", "../slideLayouts/slideLayout1.xml")));
-        }
+        File.WriteAllBytes(path, TestDeck.Build(Enumerable.Range(1, slides).Select(n => new TestDeck.Slide($"Slide {n}")),
+            tweak: f => f["ppt/presentation.xml"] = f["ppt/presentation.xml"].Replace("<p:sldSz cx=\"12192000\" cy=\"6858000\"/>", $"<p:sldSz cx=\"{cx}\" cy=\"{cy}\"/>")));
         return path;
     }
 

@@ -10,9 +10,7 @@ namespace Utilities
     {
         private static readonly object Sync = new object();
 
-        public static Logger Default { get; } = new Logger(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "VALMEMEX Script Assistant", "error.log"));
+        public static Logger Default { get; } = new Logger(Path.Combine(CommonFiles.Folder, "error.log"));
 
         public Logger(string filePath)
         {

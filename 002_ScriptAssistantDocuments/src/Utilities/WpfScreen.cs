@@ -7,13 +7,10 @@ namespace Utilities
     /// <summary>The monitor a window is on, in WPF's device-independent units.</summary>
     public class WpfScreen
     {
-        private WpfScreen(Rect bounds, Rect workingArea)
+        private WpfScreen(Rect workingArea)
         {
-            DeviceBounds = bounds;
             WorkingArea = workingArea;
         }
-
-        public Rect DeviceBounds { get; }
 
         /// <summary>The monitor's area less the taskbar and docked bars.</summary>
         public Rect WorkingArea { get; }
@@ -24,12 +21,12 @@ namespace Utilities
             var handle = new WindowInteropHelper(window).Handle;
             var info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
             if (handle == IntPtr.Zero || !GetMonitorInfo(MonitorFromWindow(handle, 2 /* MONITOR_DEFAULTTONEAREST */), ref info))
-                return new WpfScreen(SystemParameters.WorkArea, SystemParameters.WorkArea);
+                return new WpfScreen(SystemParameters.WorkArea);
 
             // Device pixels to device-independent units at the window's DPI.
             var source = PresentationSource.FromVisual(window);
             var toDip = source?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity;
-            return new WpfScreen(ToRect(info.rcMonitor, toDip), ToRect(info.rcWork, toDip));
+            return new WpfScreen(ToRect(info.rcWork, toDip));
         }
 
         private static Rect ToRect(RECT r, System.Windows.Media.Matrix toDip) =>

@@ -21,9 +21,9 @@ namespace ScriptAssistant.Account
     {
         private const string DefaultBaseAddress = "https://app.example";
 
-        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        internal static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
-        private static readonly JsonSerializerOptions Json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+        internal static readonly JsonSerializerOptions Json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 
         /// <summary>What the service says about an address's organization: whether it signs in with SSO, and how.</summary>
         internal sealed class SsoDiscovery

@@ -15,8 +15,6 @@ namespace ScriptAssistant.Account
     /// </summary>
     internal static class AccountPortal
     {
-        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-
         private sealed class PortalLink
         {
             public string Url { get; set; }
@@ -33,11 +31,10 @@ namespace ScriptAssistant.Account
                     using (var request = new HttpRequestMessage(HttpMethod.Post, AccountApi.BaseAddress + "/billing/portal"))
                     {
                         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                        using (var response = await Http.SendAsync(request))
+                        using (var response = await AccountApi.Http.SendAsync(request))
                         {
                             if (response.IsSuccessStatusCode)
-                                url = (await response.Content.ReadFromJsonAsync<PortalLink>(
-                                    new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web)))?.Url;
+                                url = (await response.Content.ReadFromJsonAsync<PortalLink>(AccountApi.Json))?.Url;
                         }
                     }
                 }

@@ -16,8 +16,7 @@ namespace ScriptAssistant.Account
     /// </summary>
     internal static class AuthSession
     {
-        private static readonly string SessionFile = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VALMEMEX Script Assistant", "session.dat");
+        private static readonly string SessionFile = Path.Combine(CommonFiles.Folder, "session.dat");
 
         /// <summary>The verified claims of the current token; null when there is none or it didn't verify.</summary>
         private static VerifiedLicense _license;
