@@ -102,7 +102,7 @@ namespace ScriptAssistant
             // indices. This assumes the Word script has at least one slide and numbers its slides
             // consecutively in the same order as the project.
             StartSlideNumber = _slideNumberDelta = _toImportWordScript.SlideScripts[0].SlideNumber;
-            CurrentSlideNumber = StartSlideNumber;
+            CurrentSlideNumber = startingSlideNumber;
         }
 
         /// <summary>
