@@ -140,17 +140,16 @@ namespace ScriptAssistant
                 ShutdownMode = ShutdownMode.OnLastWindowClose;
                 if (!proceed)
                 {
-                    // StartupUri is loaded after OnStartup returns, whether or not base.OnStartup
-                    // ran, so it is cleared to keep the main window from ever being created.
-                    StartupUri = null;
+                    // Returning here, before the main window is created, ends the app without it.
                     Shutdown();
                     return;
                 }
             }
 
-            // Only reached with active access or a confirmed sign-in; the StartupUri main window is
-            // created once this returns.
+            // Only reached with active access or a confirmed sign-in; this is where the main
+            // window gets created.
             base.OnStartup(e);
+            new MainWindow().Show();
 
             // Refresh account/tier data in the background.
             Account.AccountApi.RefreshAsync();

@@ -6,10 +6,9 @@ namespace ScriptAssistant
 {
     internal static class Entitlements
     {
-        public static bool Has (Feature feature) => Has(feature, AuthSession.CurrentTier);
-
-        internal static bool Has (Feature feature, string tier)
+        public static bool Has (Feature feature)
         {
+            var tier = AuthSession.CurrentTier;
             if (tier == null) return false;
 
             // A signed-in user with no tier gets nothing; unlisted features are allowed for any
