@@ -36,6 +36,7 @@ namespace BRIVIREN.PowerPointThumbnails
                 {
                     fromR.CopyTo(toD);
                 }
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode("EvvaRex.PowerPointThumbnails.Worker.exe", File.GetUnixFileMode("EvvaRex.PowerPointThumbnails.Worker.exe") | UnixFileMode.UserExecute);
             }
 
             _automation = new StdIOChannel("EvvaRex.PowerPointThumbnails.Worker.exe");

@@ -1,10 +1,9 @@
 // Stand-in for the AI services: starts the local chat-completions server (AiServiceStub).
-// Usage: dotnet run --project stubs/AiService [-- --port 5077] [--key KEY]
-// (or AISERVICE_PORT / AISERVICE_KEY); stops on Enter or Ctrl+C.
+// Usage: dotnet run --project stubs/AiService [-- --port 5077] [--key KEY]; stops on Enter or Ctrl+C.
 using AiService;
 
-int port = int.TryParse(Environment.GetEnvironmentVariable("AISERVICE_PORT"), out int p) ? p : 5077;
-string? key = Environment.GetEnvironmentVariable("AISERVICE_KEY");
+int port = 5077;
+string? key = null;
 for (int i = 0; i + 1 < args.Length; i++)
 {
     if (args[i] == "--port") port = int.Parse(args[i + 1]);

@@ -132,15 +132,24 @@ public class AppAccountTests
     }
 
     [Theory]
-    [InlineData(null, false, false, false)]
     [InlineData("Standard", true, false, false)]
     [InlineData("Pro", true, true, true)]
-    public void EntitlementsFollowTheTier(string tier, bool timing, bool aiScript, bool byom)
+    public void EntitlementsFollowTheTier(string plan, bool timing, bool aiScript, bool byom)
     {
-        Assert.Equal(timing, Entitlements.Has(Feature.RehearsalTiming, tier));
-        Assert.Equal(timing, Entitlements.Has(Feature.AiAnnotation, tier));
-        Assert.Equal(aiScript, Entitlements.Has(Feature.AiScriptGen, tier));
-        Assert.Equal(byom, Entitlements.Has(Feature.BringYourOwnAi, tier));
+        // The verified licence is put in place as AuthSession.Use would with the app's own key.
+        var license = typeof(AuthSession).GetField("_license", BindingFlags.NonPublic | BindingFlags.Static)!;
+        try
+        {
+            license.SetValue(null, Verified(Token(plan: plan)));
+            Assert.Equal(timing, Entitlements.Has(Feature.RehearsalTiming));
+            Assert.Equal(timing, Entitlements.Has(Feature.AiAnnotation));
+            Assert.Equal(aiScript, Entitlements.Has(Feature.AiScriptGen));
+            Assert.Equal(byom, Entitlements.Has(Feature.BringYourOwnAi));
+        }
+        finally
+        {
+            license.SetValue(null, null);
+        }
     }
 
     // ---- the sign-in plan

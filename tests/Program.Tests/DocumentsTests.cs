@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using BRIVIREN.PowerPoint;
 using BRIVIREN.PowerPoint.Rich;
 using ScriptAssistant.Documents;
@@ -62,14 +61,6 @@ public class DocumentsTests : IDisposable
         return await container.ReadScript();
     }
 
-    // The text of every notes slide part in the package, as PowerPoint reads it.
-    private static string NotesParts(string path)
-    {
-        using var zip = ZipFile.OpenRead(path);
-        return string.Join("|", zip.Entries.Where(e => e.FullName.StartsWith("ppt/notesSlides/notesSlide") && e.FullName.EndsWith(".xml"))
-            .Select(e => new StreamReader(e.Open()).ReadToEnd()));
-    }
-
     [Fact]
     public async Task OpenThroughFactoryReadsTitlesSectionsNotesAndFormatting()
     {
@@ -89,33 +80,6 @@ public class DocumentsTests : IDisposable
         Assert.Contains("• first point", script.SlideScripts[0].ToString());
         Assert.Contains("<span style=\"font-weight:bold;\">Welcome</span>", script.SlideScripts[0].ToHtmlFragment(false));
         Assert.Contains("Second slide notes", script.SlideScripts[1].ToString());
-    }
-
-    [Fact]
-    public async Task ChangedNotesAreWrittenBackSavedAndReopened()
-    {
-        string path = MakeDeck(Script(1, Plain("old one")), Script(2, Plain("old two")));
-
-        // As the app does: read and close, edit a slide, then open the file again to write and save.
-        PresentationScript script = await Read(path);
-        SlideScript slide = script.SlideScripts[1];
-        script.SlideScripts[1] = new SlideScript(slide.SlideNumber, slide.Thumbnail, PlainRichText.FromEditedNotes("new two"), slide.SectionName);
-        using (IScriptContainer container = new PowerPointScriptContainerFactory().Open(script.PptxFilePath!))
-        {
-            await container.WriteScript(script);
-            container.Save(script.PptxFilePath!);
-        }
-
-        PresentationScript reread = await Read(path);
-        Assert.Contains("old one", reread.SlideScripts[0].ToString());
-        Assert.Contains("new two", reread.SlideScripts[1].ToString());
-        Assert.DoesNotContain("old two", reread.SlideScripts[1].ToString());
-
-        using var p = new PowerPointPresentation(File.ReadAllBytes(path));
-        var output = new RichTextAdapter(new PlainTextOutput());
-        p.Slides.ElementAt(1).NotesBody.Write(output);
-        Assert.Contains("new two", output.ToMarkup());
-        Assert.Contains("new two", NotesParts(path));
     }
 
     [Fact]

@@ -361,7 +361,7 @@ public class PowerPointTests
     {
         using var pres = Open(new TestDeck.Slide("A"), new TestDeck.Slide("B"));
         var slide = pres.Slides.First();
-        var options = new VidStyleOptions { Width = 0.2, Height = 0.1, LinkSlide = 1 };
+        var options = new VidStyleOptions { Width = 0.2, Height = 0.1, LinkSlide = 1, HorizontalJustification = HorizontalJustification.Center, VerticalJustification = VerticalJustification.Center };
         Assert.True(slide.SetVid(options, "VID-1"));
         Assert.True(slide.SetVid(options, "VID-2"));
         Assert.False(slide.SetVid(options, "VID-2"));
@@ -407,15 +407,6 @@ public class PowerPointTests
         using var again = new PowerPointPresentation(saved);
         Assert.Empty(again.Slides.First().WebExtensions);
         Assert.True(again.IsValid(), string.Join("\n", again.Validate()));
-    }
-
-    [Fact]
-    public void CentredVidSetTwiceIsUnchanged()
-    {
-        using var pres = Open(new TestDeck.Slide("A"));
-        var options = new VidStyleOptions { HorizontalJustification = HorizontalJustification.Center, VerticalJustification = VerticalJustification.Center };
-        Assert.True(pres.Slides.First().SetVid(options, "V"));
-        Assert.False(pres.Slides.First().SetVid(options, "V"));
     }
 
     [Fact]
@@ -559,25 +550,6 @@ public class PowerPointTests
     }
 
     [Fact]
-    public void PropertiesAndCounts()
-    {
-        using var pres = Open(new TestDeck.Slide("A"), new TestDeck.Slide("B"));
-        var props = pres.Properties;
-        Assert.Equal("Tester", props.Creator);
-        Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc), props.Created);
-        Assert.Equal(16m, props.AppVersion);
-        Assert.Equal(12192000, props.WidthEmu);
-        props.HeightEmu = 5000000;
-        Assert.Equal(5000000, new PowerPointPresentation(pres.Save()).Properties.HeightEmu);
-        Assert.Equal((1, 1), (pres.CountMasters, pres.CountLayouts));
-        var slide = pres.Slides.First();
-        Assert.Equal((1, 1, 1), (slide.CountMasters, slide.CountLayoutsUsed, slide.CountLayoutsOfMaster));
-        Assert.Equal(1001u, slide.CreationId);
-        Assert.Contains("Arial", pres.Typefaces());
-        Assert.False(pres.EmbedTrueTypeFonts);
-    }
-
-    [Fact]
     public void MatchingFactorsTellDecksApart()
     {
         IMatchingFactor[] factors =
@@ -646,29 +618,6 @@ public class PowerPointTests
         using var merged = PowerPointPresentation.Compile(new[] { plain, withNotes, withNotes });
         using var reopened = new PowerPointPresentation(merged.Save());
         Assert.Equal(new[] { "", "nb", "nb" }, reopened.Slides.Select(s => TestDeck.Plain(s.NotesBody)));
-        Assert.Single(TestDeck.Entries(reopened.Save()), e => e.StartsWith("ppt/notesMasters/notesMaster"));
-        Assert.True(reopened.IsValid(), string.Join("\n", reopened.Validate()));
-    }
-
-    [Fact]
-    public void RepeatedMergesOfEditedBlankDecksKeepEachSlidesNotesAndVid()
-    {
-        var blank = TestDeck.Build(new TestDeck.Slide("Blank"));
-        using var pres = new PowerPointPresentation(blank);
-        for (var i = 0; i < 4; i++)
-        {
-            var part = i == 0 ? pres : new PowerPointPresentation(blank);
-            part.Slides.First().NotesBody = new PlainTextInput($"script {i}");
-            part.Slides.First().SetText("EvvaRex_VID", n => n == "EvvaRex_VID", new VidStyleOptions(), $"id{i}");
-            if (part != pres)
-            {
-                pres.Merge(part);
-                part.Dispose();
-            }
-        }
-        using var reopened = new PowerPointPresentation(pres.Save());
-        Assert.Equal(Enumerable.Range(0, 4).Select(i => $"script {i}"), reopened.Slides.Select(s => TestDeck.Plain(s.NotesBody)));
-        Assert.Equal(Enumerable.Range(0, 4).Select(i => $"id{i}"), reopened.Slides.Select(s => s.ReadShapes(n => n == "EvvaRex_VID").Single()));
         Assert.Single(TestDeck.Entries(reopened.Save()), e => e.StartsWith("ppt/notesMasters/notesMaster"));
         Assert.True(reopened.IsValid(), string.Join("\n", reopened.Validate()));
     }

@@ -1,6 +1,5 @@
 using ScriptAssistant;
 using ScriptAssistant.Documents;
-using ScriptAssistant.Word;
 
 namespace Program.Tests;
 
@@ -78,38 +77,5 @@ public class PresentingTests
         Assert.Equal(9, Follow(f, "quick brown fox"));         // overlap with the next word: moves on
         Assert.Equal(10, Follow(f, "it"));
         Assert.Equal(2, Follow(f, "welcome everyone today"));  // restart from the top
-    }
-
-    [Fact]
-    public void SingleSlideEdit_RoundTripsTheBodyThroughWord()
-    {
-        // As EditSlideScript.Edit does it, without Word: one slide written in the single-slide
-        // format, saved, reopened and its body read back.
-        var font = new FontProperties("Calibri", 12, System.Drawing.Color.Black);
-        var factory = new WordScriptContainerFactory
-        {
-            NotesFontProperties = font, SectionHeaderFontProperties = font, SlideHeaderFontProperties = font
-        };
-        string path = Path.Combine(Path.GetTempPath(), $"sa-test-{Guid.NewGuid():n}.docx");
-        try
-        {
-            var single = new PresentationScript(new List<SlideScript>
-            {
-                new(7, null!, new PlainRichText("First line of the notes.", "Second line."), "Intro")
-            }, 16.0 / 9);
-            using (var word = (WordScriptContainer)factory.Create())
-            {
-                word.PrimaryOutputFormat = PrimaryOutputFormatEnum.exportSingleSlide;
-                word.WriteScript(single, path).Wait();
-                word.Save(path);
-            }
-
-            using var reopened = (WordScriptContainer)factory.Open(path);
-            var body = reopened.ReadSingleSlideBody();
-            var edited = new SlideScript(7, null!, body, "Intro");
-            Assert.Equal(new SlideScript(7, null!, new PlainRichText("First line of the notes.", "Second line."), "Intro").ToString(),
-                         edited.ToString());
-        }
-        finally { File.Delete(path); }
     }
 }

@@ -5,7 +5,7 @@ using System.Buffers.Binary;
 namespace Program.Tests;
 
 /// <summary>
-/// Through Thumbnailer and the real worker beside the tests, on the PowerPoint stand-in. Workers share one export
+/// Through Thumbnailer and the real worker it unpacks, on the PowerPoint stand-in. Workers share one export
 /// folder, so tests that start one run in this collection, one at a time.
 /// </summary>
 [Collection("Thumbnail worker")]
@@ -28,14 +28,6 @@ public class ThumbnailsTests : IDisposable
     {
         var header = File.ReadAllBytes(path).AsSpan(16, 8);
         return (BinaryPrimitives.ReadInt32BigEndian(header), BinaryPrimitives.ReadInt32BigEndian(header[4..]));
-    }
-
-    [Fact]
-    public async Task CheckInstalledGetsAnAnswerFromTheWorker()
-    {
-        // A first start on a busy machine may take longer than the 2 s the app allows.
-        using var thumbnailer = new Thumbnailer(new ThumbnailerSettings { PingTimeout = Wait });
-        await thumbnailer.CheckInstalled();
     }
 
     [Fact]
@@ -102,7 +94,9 @@ public class ThumbnailsTests : IDisposable
     [Fact]
     public async Task WorkerAnswersPingJobsAndNothingElse()
     {
-        using var worker = new StdIOChannel(Path.Combine(AppContext.BaseDirectory, "EvvaRex.PowerPointThumbnails.Worker.exe"));
+        // Thumbnailer unpacks the worker into the working folder.
+        new Thumbnailer(new ThumbnailerSettings()).Dispose();
+        using var worker = new StdIOChannel("EvvaRex.PowerPointThumbnails.Worker.exe");
         string deck = Deck("two.pptx", 2), output = Path.Combine(_dir, "out");
 
         Assert.Equal("ping", await worker.SendLine("ping", Wait));

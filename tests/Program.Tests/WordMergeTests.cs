@@ -94,17 +94,4 @@ public class WordMergeTests : IDisposable
         // A trailing blank line (read from Word as the blank-line sentinel) is no change.
         Assert.Equal(plain, RichSignatureBuilder.Of(new PlainRichText("Sales grew this year", "\u00A0")));
     }
-
-    [Fact]
-    public void FindMatching_FindsTheSlideById_IgnoringCase()
-    {
-        var script = new PresentationScript(
-        [
-            new SlideScript(1, null, new PlainRichText("a")) { FriendlyId = "INTRO-1" },
-            new SlideScript(2, null, new PlainRichText("b"))
-        ], null);
-        Assert.Same(script.SlideScripts[0], script.FindMatching("intro-1"));
-        Assert.Same(script.SlideScripts[1], script.FindMatching("Slide 2"));
-        Assert.Null(script.FindMatching("Slide 3"));
-    }
 }

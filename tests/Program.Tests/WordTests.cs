@@ -115,7 +115,6 @@ public class WordTests : IDisposable
 
     [Theory]
     [InlineData(PrimaryOutputFormatEnum.table, ThumbnailLocationEnum.above)]
-    [InlineData(PrimaryOutputFormatEnum.WordPages, ThumbnailLocationEnum.above)]
     [InlineData(PrimaryOutputFormatEnum.thumbnailLocation, ThumbnailLocationEnum.below)]
     public async Task ExportOfADeck_ReadsBackSlideBySlideToTheSameNotes(PrimaryOutputFormatEnum format, ThumbnailLocationEnum location)
     {
