@@ -465,11 +465,8 @@ namespace ScriptAssistant
             if (tab == null) return;
             if (!Ai.AiPreference.IsEnabled)
             {
-                if (MessageBox.Show(_window, "AI script writing is turned off. Turn it on?", "ScriptAssist",
-                        MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-                    return;
-                Ai.AiPreference.SetByUser(true);
-                Properties.Settings.Default.Save();
+                MessageBox.Show(_window, "AI script writing is turned off. Turn it on in Options, AI.", "ScriptAssist");
+                return;
             }
             if (!Entitlements.Has(Feature.AiScriptGen))
             {
