@@ -94,7 +94,7 @@ namespace ScriptAssistant
             ScriptsDictionary[tab] = script;
             _savedText[tab] = SlideTexts(script);
             _window.PreviewTabControl.Items.Add(tab);
-            LoadDocumentsIntoTabs(_window.PreviewTabControl.Items.IndexOf(tab));
+            LoadDocumentIntoTab(tab);
             OnPropertyChanged(nameof(HomeVisibility));
 
             RecentFiles.Add(path);
@@ -144,7 +144,7 @@ namespace ScriptAssistant
             {
                 await SavePowerPointScriptAsync(script);
                 _savedText[tab] = SlideTexts(script);
-                LoadDocumentsIntoTabs(_window.PreviewTabControl.Items.IndexOf(tab));
+                LoadDocumentIntoTab(tab);
             }
 
             return true;
@@ -176,63 +176,67 @@ namespace ScriptAssistant
         }
 
         /// <summary>
-        /// Rebuilds the preview of every tab from the given index on: a header per slide, its
-        /// notes, and the navigator beside them.
+        /// Rebuilds the preview of every tab from the given index on.
         /// </summary>
         public void LoadDocumentsIntoTabs(int from)
         {
-            var fontProperties = NotesFontProperties;
             for (int t = Math.Max(0, from); t < _window.PreviewTabControl.Items.Count; t++)
+                LoadDocumentIntoTab((TabItem)_window.PreviewTabControl.Items[t]);
+        }
+
+        /// <summary>
+        /// Builds one tab's preview: a header per slide, its notes, and the navigator beside them.
+        /// </summary>
+        void LoadDocumentIntoTab(TabItem tab)
+        {
+            var fontProperties = NotesFontProperties;
+            var script = ScriptsDictionary[tab];
+            _savedText.TryGetValue(tab, out var savedText);
+
+            var document = new FlowDocument
             {
-                var tab = (TabItem)_window.PreviewTabControl.Items[t];
-                var script = ScriptsDictionary[tab];
-                _savedText.TryGetValue(tab, out var savedText);
-
-                var document = new FlowDocument
+                FontFamily = new FontFamily(fontProperties.Name),
+                FontSize = fontProperties.Size
+            };
+            var navItems = new List<SlideNavItem>();
+            for (int i = 0; i < script.SlideScripts.Count; i++)
+            {
+                var slide = script.SlideScripts[i];
+                var header = new Paragraph(new Run(slide.HeaderPlainText))
                 {
-                    FontFamily = new FontFamily(fontProperties.Name),
-                    FontSize = fontProperties.Size
+                    FontWeight = FontWeights.Bold,
+                    Margin = new Thickness(0, i == 0 ? 0 : 18, 0, 6)
                 };
-                var navItems = new List<SlideNavItem>();
-                for (int i = 0; i < script.SlideScripts.Count; i++)
+                document.Blocks.Add(header);
+
+                // The slide's blocks move from its own document into the tab's.
+                var slideDocument = slide.ToFlowDocument(fontProperties);
+                var blocks = slideDocument.Blocks.ToList();
+                slideDocument.Blocks.Clear();
+                document.Blocks.AddRange(blocks);
+
+                navItems.Add(new SlideNavItem
                 {
-                    var slide = script.SlideScripts[i];
-                    var header = new Paragraph(new Run(slide.HeaderPlainText))
-                    {
-                        FontWeight = FontWeights.Bold,
-                        Margin = new Thickness(0, i == 0 ? 0 : 18, 0, 6)
-                    };
-                    document.Blocks.Add(header);
-
-                    // The slide's blocks move from its own document into the tab's.
-                    var slideDocument = slide.ToFlowDocument(fontProperties);
-                    var blocks = slideDocument.Blocks.ToList();
-                    slideDocument.Blocks.Clear();
-                    document.Blocks.AddRange(blocks);
-
-                    navItems.Add(new SlideNavItem
-                    {
-                        Label = slide.FriendlyId,
-                        Section = slide.SectionName,
-                        Anchor = header,
-                        IsChanged = savedText != null && (i >= savedText.Length || savedText[i] != slide.ToString())
-                    });
-                }
-
-                var navigator = new ListBox { ItemsSource = navItems, Width = 200 };
-                navigator.SelectionChanged += (s, e) => (navigator.SelectedItem as SlideNavItem)?.Anchor.BringIntoView();
-                DockPanel.SetDock(navigator, Dock.Left);
-
-                tab.Header = script.PptxFileName;
-                tab.Content = new DockPanel
-                {
-                    Children =
-                    {
-                        navigator,
-                        new FlowDocumentScrollViewer { Document = document, IsToolBarVisible = false }
-                    }
-                };
+                    Label = slide.FriendlyId,
+                    Section = slide.SectionName,
+                    Anchor = header,
+                    IsChanged = savedText != null && (i >= savedText.Length || savedText[i] != slide.ToString())
+                });
             }
+
+            var navigator = new ListBox { ItemsSource = navItems, Width = 200 };
+            navigator.SelectionChanged += (s, e) => (navigator.SelectedItem as SlideNavItem)?.Anchor.BringIntoView();
+            DockPanel.SetDock(navigator, Dock.Left);
+
+            tab.Header = script.PptxFileName;
+            tab.Content = new DockPanel
+            {
+                Children =
+                {
+                    navigator,
+                    new FlowDocumentScrollViewer { Document = document, IsToolBarVisible = false }
+                }
+            };
         }
 
         public void RerenderOpenTabs()
@@ -375,7 +379,7 @@ namespace ScriptAssistant
             var tab = ScriptsDictionary.FirstOrDefault(kv => kv.Value == script).Key;
             if (tab != null && script.IsDirty)
             {
-                LoadDocumentsIntoTabs(_window.PreviewTabControl.Items.IndexOf(tab));
+                LoadDocumentIntoTab(tab);
                 SelectSlide(tab, slideIndex);
             }
         }
@@ -447,7 +451,7 @@ namespace ScriptAssistant
                 merged.ExportedTimestamp = current.ExportedTimestamp;
                 merged.IsDirty = true;
                 ScriptsDictionary[tab] = merged;
-                LoadDocumentsIntoTabs(_window.PreviewTabControl.Items.IndexOf(tab));
+                LoadDocumentIntoTab(tab);
                 SelectSlide(tab, slideIndex);
             }
             catch (Exception ex)
@@ -481,7 +485,7 @@ namespace ScriptAssistant
             {
                 await Ai.AiSlideScriptWriter.WriteForSlideAsync(script, slideIndex, Ai.AiScriptClientFactory.Create(),
                     Ai.AiSlideScriptWriter.OptionsFromSettings());
-                LoadDocumentsIntoTabs(_window.PreviewTabControl.Items.IndexOf(tab));
+                LoadDocumentIntoTab(tab);
                 SelectSlide(tab, slideIndex);
             }
             catch (Exception ex)
