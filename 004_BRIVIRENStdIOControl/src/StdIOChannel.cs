@@ -87,6 +87,9 @@ namespace BRIVIREN.StdIOControl
 
         private void ProcOnExited( object sender, EventArgs eventArgs )
         {
+            // The exit can be seen before the error output is read to its end; waiting without a
+            // timeout drains it, so the exception carries all that the process wrote there.
+            ( (Process)sender ).WaitForExit();
             TaskCompletionSource<string> taskToFail;
 
             lock( _sync )

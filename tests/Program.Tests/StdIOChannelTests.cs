@@ -5,7 +5,7 @@ namespace Program.Tests;
 public class StdIOChannelTests : IDisposable
 {
     // The child: echoes each line, answers nothing to "silent", and dies with an error line on "die".
-    const string Script = "#!/bin/sh\nwhile read -r line; do\n  case \"$line\" in\n    silent) ;;\n    die) echo \"cannot go on\" >&2; sleep 0.2; exit 3 ;;\n    *) echo \"$line\" ;;\n  esac\ndone\n";
+    const string Script = "#!/bin/sh\nwhile read -r line; do\n  case \"$line\" in\n    silent) ;;\n    die) echo \"cannot go on\" >&2; exit 3 ;;\n    *) echo \"$line\" ;;\n  esac\ndone\n";
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     readonly string _child = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("n") + ".sh");
 
