@@ -1,7 +1,5 @@
 using System.Net;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text.Json;
 using AiService;
 using ScriptAssistant;
 using ScriptAssistant.Account;
@@ -21,7 +19,6 @@ namespace Program.Tests;
 public class AiTests : IDisposable
 {
     const string Key = "byom-test-key";
-    static readonly ECDsa TestKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     static readonly string[] EnvNames = ["SCRIPTASSIST_AZURE_OPENAI_ENDPOINT", "SCRIPTASSIST_AZURE_OPENAI_KEY", "SCRIPTASSIST_AZURE_OPENAI_DEPLOYMENT", "SCRIPTASSIST_AI_SERVICE_URL"];
     readonly AiServiceStub _service = new(0, Key);
     readonly string _dir = Directory.CreateTempSubdirectory("ai-tests").FullName;
@@ -35,11 +32,9 @@ public class AiTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
     /// <summary>
-    /// Signs in with a licence token signed by a test key and verified through LicenseVerifier's key
-    /// overload. AuthSession.Use accepts only the app's own key, so the verified licence is put in
+    /// Signs in with a licence token signed by the account tests' key and verified through
+    /// LicenseVerifier's key overload. AuthSession.Use accepts only the app's own key, so the verified licence is put in
     /// place as Use would, and the BYOM config resolved from it as Use does (a policy that is not
     /// present, built directly as the registry loader needs Windows; the API key as the machine
     /// secret file would give it).
@@ -50,12 +45,8 @@ public class AiTests : IDisposable
         AuthSessionData data = null;
         if (plan != null)
         {
-            var claims = new Dictionary<string, object> { ["email"] = "ann@corp.example", ["plan"] = plan, ["status"] = "Active",
-                ["exp"] = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds() };
-            if (byom != null) { claims["aiProvider"] = "byom"; claims["byom"] = byom; }
-            byte[] payload = JsonSerializer.SerializeToUtf8Bytes(claims);
-            string token = B64(payload) + "." + B64(TestKey.SignData(payload, HashAlgorithmName.SHA256));
-            Assert.True(LicenseVerifier.TryVerify(token, Convert.ToBase64String(TestKey.ExportSubjectPublicKeyInfo()), out license));
+            string token = AppAccountTests.Token(plan: plan, byom: byom, aiProvider: byom != null ? "byom" : null);
+            license = AppAccountTests.Verified(token);
             data = new AuthSessionData { Email = license.Email, Token = token, Plan = license.Plan, Status = license.Status };
         }
         typeof(AuthSession).GetField("_license", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, license);

@@ -24,7 +24,7 @@ public class AppAccountTests
 
     static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    static string Token(string status = "Active", string plan = "Pro", DateTime? exp = null, DateTime? trialEnds = null, object byom = null, string aiProvider = null)
+    internal static string Token(string status = "Active", string plan = "Pro", DateTime? exp = null, DateTime? trialEnds = null, object byom = null, string aiProvider = null)
     {
         var claims = new Dictionary<string, object>
         {
@@ -38,7 +38,7 @@ public class AppAccountTests
         return B64(payload) + "." + B64(TestKey.SignData(payload, HashAlgorithmName.SHA256));
     }
 
-    static VerifiedLicense Verified(string token)
+    internal static VerifiedLicense Verified(string token)
     {
         Assert.True(LicenseVerifier.TryVerify(token, TestKeySpki, out var license));
         return license;
