@@ -14,24 +14,11 @@ public class DocumentsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // Notes as (paragraph properties, bold, text) triples.
-    private sealed class Notes(params (ParagraphProperties Props, bool Bold, string Text)[] paras) : IRichText
-    {
-        public void Write(IRichTextBuilder builder)
-        {
-            foreach (var (props, bold, text) in paras)
-            {
-                builder.BeginParagraph(props);
-                RichTextStyle style = new() { Bold = bold };
-                builder.BeginStyle(style);
-                builder.WriteText(text);
-                builder.EndStyle(style);
-                builder.EndParagraph();
-            }
-        }
-    }
+    // Notes as (paragraph properties, bold, text) triples, one run a paragraph.
+    private static IRichText Notes(params (ParagraphProperties Props, bool Bold, string Text)[] paras) =>
+        new TestDeck.Rich(b => { foreach (var (props, bold, text) in paras) TestDeck.Para(b, props, (text, bold, false)); });
 
-    private static Notes Plain(string text) => new((new ParagraphProperties(), false, text));
+    private static IRichText Plain(string text) => Notes((new ParagraphProperties(), false, text));
 
     private static SlideScript Script(int number, IRichText notes) => new(number, null!, notes);
 
@@ -65,7 +52,7 @@ public class DocumentsTests : IDisposable
     public async Task OpenThroughFactoryReadsTitlesSectionsNotesAndFormatting()
     {
         string path = MakeDeck(
-            Script(1, new Notes((new ParagraphProperties(), true, "Welcome"), (new ParagraphProperties { BulletChar = '•' }, false, "first point"))),
+            Script(1, Notes((new ParagraphProperties(), true, "Welcome"), (new ParagraphProperties { BulletChar = '•' }, false, "first point"))),
             Script(2, Plain("Second slide notes")));
 
         PresentationScript script = await Read(path);
@@ -132,7 +119,7 @@ public class DocumentsTests : IDisposable
     [Fact]
     public async Task BulletsNumberingAndLevelsSurviveTheRoundTrip()
     {
-        var notes = new Notes(
+        var notes = Notes(
             (new ParagraphProperties { BulletChar = '•' }, false, "bullet"),
             (new ParagraphProperties { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.Period }, false, "first"),
             (new ParagraphProperties { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.Period }, false, "second"),

@@ -116,6 +116,26 @@ internal static class TestDeck
 
     public static byte[] Build(params Slide[] slides) => Build(slides, null);
 
+    /// <summary>Rich text that its delegate writes.</summary>
+    public sealed class Rich(Action<IRichTextBuilder> write) : IRichText
+    {
+        public void Write(IRichTextBuilder builder) => write(builder);
+    }
+
+    /// <summary>One paragraph of styled runs.</summary>
+    public static void Para(IRichTextBuilder b, ParagraphProperties p, params (string text, bool bold, bool italic)[] runs)
+    {
+        b.BeginParagraph(p);
+        foreach (var (text, bold, italic) in runs)
+        {
+            RichTextStyle s = new() { Bold = bold, Italic = italic };
+            b.BeginStyle(s);
+            b.WriteText(text);
+            b.EndStyle(s);
+        }
+        b.EndParagraph();
+    }
+
     public static string Plain(IRichText? text)
     {
         if (text == null) return "";
@@ -241,27 +261,15 @@ public class PowerPointTests
         Assert.Equal(reopened.Slides.Select(s => s.IdInPresentation), reopened.Sections.Single().SlideIds);
     }
 
-    class BulletNotes : IRichText
-    {
-        public void Write(IRichTextBuilder b)
-        {
-            foreach (var (text, bold) in new[] { ("a < b", true), ("c", false) })
-            {
-                b.BeginParagraph(new ParagraphProperties { BulletChar = '*' });
-                var style = new RichTextStyle { Bold = bold };
-                b.BeginStyle(style);
-                b.WriteText(text);
-                b.EndStyle(style);
-                b.EndParagraph();
-            }
-        }
-    }
-
     [Fact]
     public void NotesRichTextGoesToHtmlAndPlainText()
     {
         using var pres = Open(new TestDeck.Slide("A", "old"));
-        pres.Slides.First().NotesBody = new BulletNotes();
+        pres.Slides.First().NotesBody = new TestDeck.Rich(b =>
+        {
+            TestDeck.Para(b, new ParagraphProperties { BulletChar = '*' }, ("a < b", true, false));
+            TestDeck.Para(b, new ParagraphProperties { BulletChar = '*' }, ("c", false, false));
+        });
         using var reopened = new PowerPointPresentation(pres.Save());
         var notes = reopened.Slides.First().NotesBody!;
         var html = new RichTextAdapter(new HtmlOutput(false, System.Net.WebUtility.HtmlEncode));

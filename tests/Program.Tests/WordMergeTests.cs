@@ -13,23 +13,8 @@ public class WordMergeTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    sealed class Rich(Action<IRichTextBuilder> write) : IRichText
-    {
-        public void Write(IRichTextBuilder builder) => write(builder);
-    }
-
-    static IRichText Runs(params (string text, bool bold)[] runs) => new Rich(b =>
-    {
-        b.BeginParagraph(new ParagraphProperties());
-        foreach (var (text, bold) in runs)
-        {
-            var style = new RichTextStyle { Bold = bold };
-            b.BeginStyle(style);
-            b.WriteText(text);
-            b.EndStyle(style);
-        }
-        b.EndParagraph();
-    });
+    static IRichText Runs(params (string text, bool bold)[] runs) =>
+        new TestDeck.Rich(b => TestDeck.Para(b, new ParagraphProperties(), runs.Select(r => (r.text, r.bold, false)).ToArray()));
 
     static void EditDocument(string docx, Func<string, string> edit)
     {

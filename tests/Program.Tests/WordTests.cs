@@ -34,32 +34,14 @@ public class WordTests : IDisposable
         AuthorName = "tester@example.com",
     };
 
-    sealed class Rich(Action<IRichTextBuilder> write) : IRichText
-    {
-        public void Write(IRichTextBuilder builder) => write(builder);
-    }
-
-    static void Para(IRichTextBuilder b, ParagraphProperties p, params (string text, bool bold, bool italic)[] runs)
-    {
-        b.BeginParagraph(p);
-        foreach (var (text, bold, italic) in runs)
-        {
-            RichTextStyle s = new() { Bold = bold, Italic = italic };
-            b.BeginStyle(s);
-            b.WriteText(text);
-            b.EndStyle(s);
-        }
-        b.EndParagraph();
-    }
-
     // Notes with bold, italic, a blank line, a numbered list and a sub-bullet.
-    static IRichText Notes(int n) => new Rich(b =>
+    static IRichText Notes(int n) => new TestDeck.Rich(b =>
     {
-        Para(b, new(), ($"Slide {n} opens ", false, false), ("bold", true, false), (" then ", false, false), ("italic", false, true));
-        Para(b, new());
-        Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.Period }, ($"first point {n}", false, false));
-        Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.Period }, ("second point", false, false));
-        Para(b, new() { Level = 1, BulletChar = '•' }, ("sub bullet", false, false));
+        TestDeck.Para(b, new(), ($"Slide {n} opens ", false, false), ("bold", true, false), (" then ", false, false), ("italic", false, true));
+        TestDeck.Para(b, new());
+        TestDeck.Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.Period }, ($"first point {n}", false, false));
+        TestDeck.Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.Period }, ("second point", false, false));
+        TestDeck.Para(b, new() { Level = 1, BulletChar = '•' }, ("sub bullet", false, false));
     });
 
     // Paragraph properties, run styles and text, as a string to compare.
