@@ -55,10 +55,9 @@ namespace ScriptAssistant
 
     private readonly List<PresentationScript> _scripts;
     /// <summary>
-    /// This is static, so every presenter window shares one cache, and closing any window clears
-    /// it.
+    /// Each presenter window keeps its own cache, and closing the window clears it.
     /// </summary>
-    private static Dictionary<int, FlowDocument> _slideDocumentsCache = new();
+    private Dictionary<int, FlowDocument> _slideDocumentsCache = new();
     private int _currentPresentationScriptIndex;
     private int CurrentPresentationScriptIndex
     {
@@ -1082,15 +1081,15 @@ namespace ScriptAssistant
                   documentSentenceEndPages.Add(documentSentenceCountBeforeParagraph + i2, pageId);
                 }
 
-                // Advances one page at a time until the sentence fits. It stops at the last page
-                // so pageId never runs past PageCount - 1.
+                // Advances one page at a time until the sentence fits. On the last page there is no
+                // later page for it, so the walk ends there and pageId never runs past PageCount - 1.
                 do
                 {
-                  GetPageProperties(++pageId, out startTextPointer, out startCharOffset, out endTextPointer, out endCharOffset);
                   if (pageId >= _documentPaginator.PageCount - 1)
                   {
-                    break;
+                    return;
                   }
+                  GetPageProperties(++pageId, out startTextPointer, out startCharOffset, out endTextPointer, out endCharOffset);
                 }
                 while (documentTextSb.Length + sentences[i2].Length > endCharOffset);
               }
@@ -1300,13 +1299,19 @@ namespace ScriptAssistant
       SlideIdTextBlock.Text = currentSlideScript.FriendlyId;
       if (_isShowThumbnails)
       {
-        ThumbnailImage.Source = currentSlideScript.Thumbnail != null ? LoadImage(await currentSlideScript.Thumbnail()) : null;
+        var thumbnail = currentSlideScript.Thumbnail != null ? LoadImage(await currentSlideScript.Thumbnail()) : null;
+        // A later move may have changed the slide (or script) during the load; that move shows its
+        // own slide.
+        if (CurrentPresentationScript.SlideScripts.ElementAtOrDefault(_slideIndex) != currentSlideScript) return false;
+        ThumbnailImage.Source = thumbnail;
       }
 
       // Rehearsal pane: full slide preview (no script text).
       if (_showSlidePane)
       {
-        SlidePaneImage.Source = currentSlideScript.Thumbnail != null ? LoadImage(await currentSlideScript.Thumbnail()) : null;
+        var slideImage = currentSlideScript.Thumbnail != null ? LoadImage(await currentSlideScript.Thumbnail()) : null;
+        if (CurrentPresentationScript.SlideScripts.ElementAtOrDefault(_slideIndex) != currentSlideScript) return false;
+        SlidePaneImage.Source = slideImage;
       }
 
       // Update the flow document in the viewer.
@@ -1565,8 +1570,8 @@ namespace ScriptAssistant
         if (idx < 0) return;
         bool wasTopmost = Topmost;
         if (_overlayMode) Topmost = false;
-        await EditSlideRequested(CurrentPresentationScript, idx);
-        if (_overlayMode) Topmost = wasTopmost;
+        try { await EditSlideRequested(CurrentPresentationScript, idx); }
+        finally { if (_overlayMode) Topmost = wasTopmost; }
         await RefreshSlide(idx);
         Activate();
       }
