@@ -294,7 +294,8 @@ namespace ScriptAssistant
         private void SetPlaying(bool playing)
         {
             _playing = playing;
-            if (_playing) _timer.Start(); else _timer.Stop();
+            // The timer is shared with voice mode, so it keeps running while voice mode is on.
+            if (_playing) _timer.Start(); else if (!_voiceMode) _timer.Stop();
             PlayButton.Content = _playing ? "⏸" : "▶";
         }
 
@@ -638,9 +639,12 @@ namespace ScriptAssistant
                 SetStripHotkeys(false);
                 bool topmost = Topmost;
                 Topmost = false;
-                await EditSlideRequested(_script, idx);
-                Topmost = topmost;
-                SetStripHotkeys(true);
+                try { await EditSlideRequested(_script, idx); }
+                finally
+                {
+                    Topmost = topmost;
+                    SetStripHotkeys(true);
+                }
                 RebuildContent();
                 // The rebuilt content needs layout before it can be measured, so measuring and the
                 // jump run at Background priority.
