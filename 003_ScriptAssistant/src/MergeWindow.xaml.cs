@@ -94,7 +94,7 @@ namespace ScriptAssistant
             }
 
             // Navigation is bounded by the existing project's slide list; the imported script may
-            // be shorter, which is why the import choice is disabled past _maxToImportSlideIndex.
+            // be shorter, and the import choice is disabled for slides it has no match for.
             _maxExistingSlideIndex = _existingPowerPointScript.SlideScripts.Count - 1;
             _maxToImportSlideIndex = _toImportWordScript.SlideScripts.Count - 1;
             SlideCount = _existingPowerPointScript.SlideScripts.Count;
@@ -171,20 +171,29 @@ namespace ScriptAssistant
 
         /// <summary>
         /// This is async void so a slow thumbnail load doesn't block navigation; a load for an
-        /// earlier slide that finishes late can still replace the image of the slide shown now.
+        /// earlier slide that finishes late is dropped, so it never replaces the image of the slide
+        /// shown now. A failed load is reported, not thrown.
         /// </summary>
         async void SetSlideImage(SlideScript slide)
         {
-            byte[] thumb = await slide.Thumbnail();
-            var bitmap = new BitmapImage();
-            bitmap.BeginInit();
-            // The BitmapImage keeps its default cache option and reads the stream when decoding,
-            // so the MemoryStream is not disposed here.
-            bitmap.StreamSource = new MemoryStream(thumb);
-            bitmap.EndInit();
+            try
+            {
+                byte[] thumb = await slide.Thumbnail();
+                if (slide != _existingPowerPointScript.SlideScripts[_index])
+                    return;
+                var bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                // The BitmapImage keeps its default cache option and reads the stream when
+                // decoding, so the MemoryStream is not disposed here.
+                bitmap.StreamSource = new MemoryStream(thumb);
+                bitmap.EndInit();
             
-            SlideImage.Source = bitmap;
-            
+                SlideImage.Source = bitmap;
+            }
+            catch (Exception ex)
+            {
+                Errors.ShowError(ex, "");
+            }
         }
         void SetUpButtons()
         {
@@ -199,9 +208,10 @@ namespace ScriptAssistant
             else
                 keepCurrentScriptRadioButton.IsChecked = true;
 
-            // A slide with no counterpart at the same index in the imported script cannot take the
-            // Word version.
-            importNewScriptRadioButton.IsEnabled = _index <= _maxToImportSlideIndex;
+            // A slide with no matching slide (by id) in the imported script cannot take the Word
+            // version; Import matches slides the same way.
+            importNewScriptRadioButton.IsEnabled =
+                _toImportWordScript.FindMatching(_existingPowerPointScript.SlideScripts[_index].FriendlyId) != null;
 
             // Highlight the slides that differ so the author can find the changes.
             var highlightBrush = (Brush)FindResource("BrandOrangeBrush");
@@ -220,7 +230,7 @@ namespace ScriptAssistant
 
         /// <summary>
         /// Counts slides whose notes are not identical between the two files, using the
-        /// plain-text comparison.
+        /// rich comparison of <see cref="SlideDiffers"/>.
         /// </summary>
         int CountDifferingSlides()
         {
@@ -228,10 +238,10 @@ namespace ScriptAssistant
             foreach (SlideScript existingSlide in _existingPowerPointScript.SlideScripts)
             {
                 SlideScript candidate = _toImportWordScript.FindMatching(existingSlide.FriendlyId);
-                // This uses plain-text comparison, while SlideDiffers compares rich signatures; a
-                // change that only affects formatting therefore counts in SlideDiffers but not in
-                // this summary count.
-                if (candidate != null && PlainNotes(existingSlide) != PlainNotes(candidate))
+                // This compares rich signatures like SlideDiffers, so a change that only affects
+                // formatting counts here too, as Import applies it by default.
+                if (candidate != null && RichSignatureBuilder.Of(existingSlide.ScriptText) !=
+                    RichSignatureBuilder.Of(candidate.ScriptText))
                     count++;
             }
             return count;
@@ -295,7 +305,7 @@ namespace ScriptAssistant
             return text;
         }
 
-        /// <summary>A slide's notes as plain text (same conversion the Summary uses).</summary>
+        /// <summary>A slide's notes as plain text (the conversion the diff views use).</summary>
         static string PlainNotes(SlideScript slide)
         {
             var adapter = new RichTextAdapter(new PlainTextOutput());
