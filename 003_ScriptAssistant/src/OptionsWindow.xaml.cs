@@ -201,15 +201,19 @@ namespace ScriptAssistant
             {
                 string folder = WordLogoFolder();
                 System.IO.Directory.CreateDirectory(folder);
+                // The chosen file may already sit in the folder; it is then kept and not copied.
+                string chosen = System.IO.Path.GetFullPath(dlg.FileName);
                 // one logo at a time: clear out anything copied in earlier
                 foreach (string old in System.IO.Directory.GetFiles(folder))
                 {
                     // A file that can't be deleted is skipped so it doesn't block the copy.
                     // overwrite covers a leftover file with the same name.
+                    if (string.Equals(System.IO.Path.GetFullPath(old), chosen, StringComparison.OrdinalIgnoreCase)) continue;
                     try { System.IO.File.Delete(old); } catch { }
                 }
                 string dest = System.IO.Path.Combine(folder, System.IO.Path.GetFileName(dlg.FileName));
-                System.IO.File.Copy(dlg.FileName, dest, overwrite: true);
+                if (!string.Equals(System.IO.Path.GetFullPath(dest), chosen, StringComparison.OrdinalIgnoreCase))
+                    System.IO.File.Copy(dlg.FileName, dest, overwrite: true);
                 // The path is set only after the copy succeeds. If the copy throws, the old path
                 // stays while the folder may already be empty.
                 vm.ExportToWord_CustomLogoPath = dest;

@@ -1146,7 +1146,7 @@ namespace ScriptAssistant
         }
 
         /// <summary>The engine that will answer.</summary>
-        public string AiEngineDescription => ScriptAssistant.Ai.AiScriptClientFactory.ActiveEngineDescription();
+        public string AiEngineDescription => ScriptAssistant.Ai.AiScriptClientFactory.ActiveEngineDescription(AiUseDirectAzureDemo);
 
         #endregion
 

@@ -52,8 +52,11 @@ namespace ScriptAssistant.Ai
             return false;
         }
 
-        /// <summary>Human-readable description of the active AI engine, for the status indicator.</summary>
-        public static string ActiveEngineDescription()
+        /// <summary>
+        /// Human-readable description of the active AI engine, for the status indicator. The
+        /// options dialog passes its unsaved direct-Azure toggle; otherwise the setting is read.
+        /// </summary>
+        public static string ActiveEngineDescription(bool? useDirectAzureDemo = null)
         {
             // This ordering has to stay in step with Create, or the status text will describe a
             // different engine than the one that runs.
@@ -62,7 +65,7 @@ namespace ScriptAssistant.Ai
                     ? "Your organization's AI endpoint (BYOM) — generation stays within your network; no ScriptAssist-hosted AI is used."
                     : "Your organization's AI endpoint (BYOM) is configured but not usable — AI is disabled (fail-closed). Contact your IT administrator.";
 
-            if (Properties.Settings.Default.Ai_UseDirectAzureDemo)
+            if (useDirectAzureDemo ?? Properties.Settings.Default.Ai_UseDirectAzureDemo)
                 return DirectAzureAiScriptClient.IsConfigured
                     ? "Direct Azure OpenAI (demo) — using your SCRIPTASSIST_AZURE_OPENAI_* environment variables."
                     : "Direct Azure OpenAI (demo) is on, but the SCRIPTASSIST_AZURE_OPENAI_* environment variables aren't set — falling back to the offline sample generator.";
