@@ -34,8 +34,9 @@ namespace ScriptAssistant.Updates
 
                 await PromptAndApplyAsync(mgr, info).ConfigureAwait(true);
             }
-            catch
+            catch (Exception ex)
             {
+                Errors.ShowError(ex, "");
             }
         }
 
