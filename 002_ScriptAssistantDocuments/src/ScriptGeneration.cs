@@ -140,7 +140,7 @@ namespace ScriptAssistant.Documents
                     fontFamily = $"font-family: {fontProperties.Name};";
                 // A zero or negative size leaves the font-size rule out entirely.
                 if (fontProperties.Size > 0)
-                    fontSize = $"font-size: {fontProperties.Size / PointSizeToEmRatio}em;";
+                    fontSize = FormattableString.Invariant($"font-size: {fontProperties.Size / PointSizeToEmRatio}em;");
                 if (!string.IsNullOrEmpty(fontProperties.Color))
                     color = $"color: {fontProperties.Color};";
                 if (!string.IsNullOrEmpty(fontProperties.BackgroundColor))

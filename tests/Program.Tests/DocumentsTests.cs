@@ -158,6 +158,11 @@ public class DocumentsTests : IDisposable
         Assert.Contains("font-family: Georgia;", html);
         Assert.Contains("font-size: 1.5em;", html);
         Assert.EndsWith(fragment, html);
+        // CSS takes a decimal point whatever the machine's culture.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.Contains("font-size: 1.5em;", slide.ToHtml(false, new FontProperties("Georgia", 18))); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
 
         string withImage = await slide.ToHtmlWithImage(false);
         Assert.Contains($"<img src=\"data:image/png;base64, {Convert.ToBase64String(png)}\"/>", withImage);
