@@ -77,6 +77,8 @@ internal class FlowDocumentBuilder : IRichTextBuilder
 
     public void BeginParagraph(ParagraphProperties style)
     {
+        // A run never carries over from the previous paragraph.
+        _currentStyleRun = null;
         // A paragraph joins a list if it has a bullet, or if a list is open and it sits at level 1
         // or deeper, at or below that list's level; this keeps indented continuation paragraphs
         // inside the list.
@@ -157,15 +159,16 @@ internal class FlowDocumentBuilder : IRichTextBuilder
             _currentStyleRun.BaselineAlignment = BaselineAlignment.Superscript;
             _currentStyleRun.FontSize = _defaultFontSize * SubSuperScriptSizeMultiplier;
         }
-        // Underline is applied after strikethrough and replaces it, so a run with both keeps only
-        // the underline.
-        if (style.Underline) _currentStyleRun.TextDecorations = TextDecorations.Underline;
+        // Underline is applied after strikethrough and joins it, so a run with both keeps both.
+        if (style.Underline) _currentStyleRun.TextDecorations = style.Strikethrough
+            ? new TextDecorationCollection(TextDecorations.Strikethrough.Concat(TextDecorations.Underline))
+            : TextDecorations.Underline;
     }
 
     public void WriteText(string text)
     {
         // Text without a surrounding BeginStyle starts an unstyled run, and later text is appended
-        // to it until EndStyle.
+        // to it until EndStyle or the next paragraph.
         if (_currentStyleRun is not null)
             _currentStyleRun.Text += text;
         else
