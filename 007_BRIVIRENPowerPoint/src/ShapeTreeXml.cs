@@ -66,9 +66,10 @@ namespace BRIVIREN.PowerPoint
         private int? _maxId;
         private int MaxId
         {
-            // Computed once from Shapes and then raised by every add. An empty tree starts at 0,
-            // so the first new id is 1.
-            get => _maxId ?? (_maxId = Shapes.Select(s => s.Id).DefaultIfEmpty(0).Max()).Value;
+            // Computed once from every element id in the tree, pictures, frames and groups
+            // included, and then raised by every add. A tree without ids starts at 0, so the
+            // first new id is 1.
+            get => _maxId ?? (_maxId = Element.Descendants(XNames.ResolveOoXName("p:cNvPr")).Select(e => e.AttributeValue("id", 0)).DefaultIfEmpty(0).Max()).Value;
             set => _maxId = value;
         }
 

@@ -395,6 +395,9 @@ public class PowerPointTests
         Assert.Single(TestDeck.Entries(saved), e => e.StartsWith("ppt/media/"));
         using var reopened = new PowerPointPresentation(saved);
         Assert.True(reopened.IsValid(), string.Join("\n", reopened.Validate()));
+        reopened.Slides.ElementAt(0).SetText("Caption", _ => false, new VidStyleOptions(), "cap");
+        var ids = Regex.Matches(TestDeck.Text(reopened.Save(), "ppt/slides/slide1.xml"), "<p:cNvPr id=\"(\\d+)\"").Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(ids.Distinct(), ids);
         reopened.Slides.ElementAt(1).RemovePics(n => n == "logo");
         using var again = new PowerPointPresentation(reopened.Save());
         Assert.Equal(new[] { 1, 1 }, new[] { 1, 2 }.Select(n => Regex.Matches(TestDeck.Text(again.Save(), $"ppt/slides/slide{n}.xml"), "<p:pic>").Count));
