@@ -266,6 +266,9 @@ namespace BRIVIREN.PowerPoint
         {
             _text = null;
             _richText = null;
+            _p = null;
+            _r = null;
+            _rPr = null;
         }
 
         Rich.IRichText _richText;
@@ -336,11 +339,12 @@ namespace BRIVIREN.PowerPoint
                 var v = replacements.Aggregate(t.Value, (current, replacement) => current.Replace(replacement.Key, replacement.Value));
                 if (v != t.Value)
                 {
-                    // Writing a:t leaves _text holding the old value until ForgetCachedText runs.
                     t.Value = v;
                     edited = true;
                 }
             }
+            // The cached Text no longer matches the edited runs.
+            if (edited) ForgetCachedText();
             return edited;
         }
 
@@ -354,6 +358,7 @@ namespace BRIVIREN.PowerPoint
             {
                 rr.Replace(replacement, stringComparison);
             }
+            ForgetCachedText();
             return rr.GetReplacements();
         }
 
@@ -361,6 +366,7 @@ namespace BRIVIREN.PowerPoint
         {
             var texts = TxBody.JumpDownMany("a:p", "a:r", "a:t").ToList();
             var rr = new RichTextReplacer(Id, texts);
+            ForgetCachedText();
             return rr.ApplyReversals(replacements, forceReverseEvenIfEdited);
         }
 

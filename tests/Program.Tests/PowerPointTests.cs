@@ -276,6 +276,18 @@ public class PowerPointTests
         notes.Write(html);
         Assert.Equal("<ul><li class=\"indent-level-0\"><span style=\"font-weight:bold;\">a &lt; b</span></li><li class=\"indent-level-0\">c</li></ul>", html.ToMarkup());
         Assert.Equal("* a < b" + Environment.NewLine + "* c", TestDeck.Plain(notes));
+        pres.Slides.First().NotesBody = new TestDeck.Rich(b => { b.BeginParagraph(new ParagraphProperties()); b.WriteText("unstyled"); b.EndParagraph(); });
+        Assert.Equal("unstyled", TestDeck.Plain(pres.Slides.First().NotesBody));
+        RichTextStyle bold = new() { Bold = true }, italic = new() { Italic = true };
+        var nested = new RichTextAdapter(new HtmlOutput(false, System.Net.WebUtility.HtmlEncode));
+        nested.BeginParagraph(new ParagraphProperties());
+        nested.BeginStyle(bold); nested.BeginStyle(italic); nested.WriteText("x"); nested.EndStyle(italic); nested.EndStyle(bold);
+        nested.EndParagraph();
+        Assert.Equal("<p class=\"indent-level-0\"><span style=\"font-weight:bold;\"><span style=\"font-style:italic;\">x</span></span></p>", nested.ToMarkup());
+        var title = pres.Slides.First().SlideXml.FindShapes(s => s.Name == "Title 1").Single();
+        Assert.Null(title.PointSize);
+        title.RichText = new PlainTextInput("t");
+        Assert.Equal(12, title.PointSize);
     }
 
     [Fact]
@@ -332,7 +344,9 @@ public class PowerPointTests
     public void ReplaceTextChangesSlideText()
     {
         using var pres = Open(new TestDeck.Slide("Hello NAME", Body: "NAME again"));
+        Assert.Equal(new[] { "NAME again" }, pres.Slides.First().ReadShapes(n => n == "TextBox 2"));
         pres.Slides.First().ReplaceText(new Dictionary<string, string> { ["NAME"] = "World" });
+        Assert.Equal(new[] { "World again" }, pres.Slides.First().ReadShapes(n => n == "TextBox 2"));
         using var reopened = new PowerPointPresentation(pres.Save());
         Assert.Equal("Hello World World again", reopened.Slides.First().AllText());
     }
@@ -347,6 +361,12 @@ public class PowerPointTests
         Assert.True(reopened.Slides.First().ReverseTextReplacements(false));
         Assert.Equal("Hello NAME", reopened.Slides.First().AllText());
         Assert.False(reopened.Slides.First().ReverseTextReplacements(false));
+        var runs = new List<System.Xml.Linq.XElement> { new("t", "Hello NAME") };
+        var replacer = new EvvaRex.PowerPoint.RichTextReplacer(1, runs);
+        replacer.Replace("NAME", "World");
+        Assert.True(replacer.ApplyReversals(replacer.GetReplacements()));
+        replacer.Replace("NAME", "Bob");
+        Assert.Equal("Hello Bob", runs[0].Value);
     }
 
     [Fact]

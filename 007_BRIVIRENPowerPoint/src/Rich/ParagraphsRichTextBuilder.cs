@@ -48,7 +48,9 @@ public class ParagraphsRichTextBuilder : IRichTextBuilder
     {
         if (_pendingPara == null) throw new InvalidOperationException("No paragraph to end");
         // The paragraph is only added to the output once it ends, so an unclosed paragraph never
-        // appears in GetParagraphs.
+        // appears in GetParagraphs. A run still open, such as text written with no style, ends
+        // with it.
+        EndRun();
         _ps.Add(_pendingPara);
         _pendingPara = null;
     }

@@ -77,12 +77,11 @@ public class RichTextAdapter : IRichTextBuilder
 
     public void BeginStyle(RichTextStyle style)
     {
-        // A style begun with no text before the next one is flushed as an empty begin/end pair to
-        // keep the calls balanced.
+        // A style begun with no text before a nested one is begun now, after the paragraph's
+        // bullet, and ended by its own EndStyle, so the calls stay balanced.
         if (_waitingStyle != null)
         {
-            _output.BeginStyle(_waitingStyle);
-            _output.EndStyle(_waitingStyle);
+            WriteText("");
         }
 
         _waitingStyle = style;

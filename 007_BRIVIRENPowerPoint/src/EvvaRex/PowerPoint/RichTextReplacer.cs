@@ -96,6 +96,7 @@ namespace EvvaRex.PowerPoint
                 run.Value = reverse.OldText;
                 didAnything = true;
             }
+            _combinedText = CalculateText();
             return didAnything;
         }
 
