@@ -53,9 +53,9 @@ internal static class ZipPath
 
     public static CIString MakeRelativePath(CIString currentPath, CIString absolutePath)
     {
-        // This prefix shortcut is textual, so "ppt/slide" also matches "ppt/slides/x" and yields
-        // "s/x".
-        if (absolutePath.StartsWith(currentPath))
+        // This prefix shortcut holds only for whole segments, so "ppt/slide" does not match
+        // "ppt/slides/x".
+        if (absolutePath.StartsWith(currentPath) && (currentPath == "" || absolutePath.Length == currentPath.Length || absolutePath[currentPath.Length] == '/'))
         {
             if (absolutePath.Length != currentPath.Length) return absolutePath.Substring(currentPath.Length).TrimStart('/');
             return ".";

@@ -612,6 +612,7 @@ public class PowerPointTests
         Assert.Equal("_rels/.rels", (string)Document.RelsContentPath(""));
         Assert.Equal("ppt/slides/slide1.xml", (string)Document.UnrelsContentPath("ppt/slides/_rels/slide1.xml.rels"));
         Assert.Equal("", (string)Document.UnrelsContentPath("_rels/.rels"));
+        Assert.Equal("../slides/slide1.xml", (string)ZipPath.MakeRelativePath("ppt/slide", "ppt/slides/slide1.xml"));
         using var pres = Open(new TestDeck.Slide("A"), new TestDeck.Slide("B"));
         var doc = pres.Doc;
         Assert.Equal("ppt/slides/slide3.xml", (string)doc.GetUnusedContentPath(new ContentPathPattern("ppt/slides/slide", ".xml")));
