@@ -38,7 +38,7 @@ namespace BRIVIREN.PowerPoint
         private ShapeXml? NotesPlaceholder()
         {
             // The notes text lives in the placeholder of type "body"; the first such shape wins.
-            return ShapeTree.Shapes.FirstOrDefault(s => s.PlaceholderType == "body");
+            return ShapeTree?.Shapes.FirstOrDefault(s => s.PlaceholderType == "body");
         }
 
         public IRichText? NotesBody

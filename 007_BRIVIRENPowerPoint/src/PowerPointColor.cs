@@ -45,7 +45,7 @@ namespace BRIVIREN.PowerPoint
                 return null;
             }
             return XNames.Element("a:alpha"
-                , XNames.Attribute("val", (alpha * 100000).ToString("#"))
+                , XNames.Attribute("val", (alpha * 100000).ToString("0"))
                 );
         }
 

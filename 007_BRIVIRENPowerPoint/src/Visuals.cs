@@ -62,9 +62,9 @@ namespace BRIVIREN.PowerPoint
             if (alpha >= 1 || alpha  < 0)
                 return null;
 
-            // With the "#" format, 0 prints as an empty string.
+            // With the "0" format, 0 prints as "0", not as an empty string.
             return XNames.Element("a:alpha",
-                        new XAttribute("val", (alpha * 100000).ToString("#")));
+                        new XAttribute("val", (alpha * 100000).ToString("0")));
         }
 
         static string GetVerticalJustificationAttribute(VerticalJustification justification)

@@ -447,6 +447,9 @@ public class PowerPointTests
         pres.Slides.First().SetText("Link", _ => false, new VidStyleOptions { LinkUrl = "https://example.com/", OutlineColor = 0xFF0000 }, "go");
         var rPr = System.Xml.Linq.XDocument.Parse(TestDeck.Text(pres.Save(), "ppt/slides/slide1.xml")).Descendants().Last(e => e.Name.LocalName == "rPr");
         Assert.Equal(new[] { "ln", "solidFill", "latin", "hlinkClick" }, rPr.Elements().Select(e => e.Name.LocalName));
+        pres.Slides.First().SetText("Clear", _ => false, new VidStyleOptions { TextColor = PowerPointColor.Transparent }, "c");
+        var alpha = System.Xml.Linq.XDocument.Parse(TestDeck.Text(pres.Save(), "ppt/slides/slide1.xml")).Descendants().Last(e => e.Name.LocalName == "alpha");
+        Assert.Equal("0", alpha.Attribute("val")!.Value);
     }
 
     static byte[] Tweaked(Action<Dictionary<string, string>> tweak, params TestDeck.Slide[] slides) => TestDeck.Build(slides, tweak: tweak);
