@@ -276,6 +276,18 @@ public class PowerPointTests
         notes.Write(html);
         Assert.Equal("<ul><li class=\"indent-level-0\"><span style=\"font-weight:bold;\">a &lt; b</span></li><li class=\"indent-level-0\">c</li></ul>", html.ToMarkup());
         Assert.Equal("* a < b" + Environment.NewLine + "* c", TestDeck.Plain(notes));
+        pres.Slides.First().NotesBody = new TestDeck.Rich(b => { b.BeginParagraph(new ParagraphProperties()); b.WriteText("unstyled"); b.EndParagraph(); });
+        Assert.Equal("unstyled", TestDeck.Plain(pres.Slides.First().NotesBody));
+        RichTextStyle bold = new() { Bold = true }, italic = new() { Italic = true };
+        var nested = new RichTextAdapter(new HtmlOutput(false, System.Net.WebUtility.HtmlEncode));
+        nested.BeginParagraph(new ParagraphProperties());
+        nested.BeginStyle(bold); nested.BeginStyle(italic); nested.WriteText("x"); nested.EndStyle(italic); nested.EndStyle(bold);
+        nested.EndParagraph();
+        Assert.Equal("<p class=\"indent-level-0\"><span style=\"font-weight:bold;\"><span style=\"font-style:italic;\">x</span></span></p>", nested.ToMarkup());
+        var title = pres.Slides.First().SlideXml.FindShapes(s => s.Name == "Title 1").Single();
+        Assert.Null(title.PointSize);
+        title.RichText = new PlainTextInput("t");
+        Assert.Equal(12, title.PointSize);
     }
 
     [Fact]
@@ -332,7 +344,9 @@ public class PowerPointTests
     public void ReplaceTextChangesSlideText()
     {
         using var pres = Open(new TestDeck.Slide("Hello NAME", Body: "NAME again"));
+        Assert.Equal(new[] { "NAME again" }, pres.Slides.First().ReadShapes(n => n == "TextBox 2"));
         pres.Slides.First().ReplaceText(new Dictionary<string, string> { ["NAME"] = "World" });
+        Assert.Equal(new[] { "World again" }, pres.Slides.First().ReadShapes(n => n == "TextBox 2"));
         using var reopened = new PowerPointPresentation(pres.Save());
         Assert.Equal("Hello World World again", reopened.Slides.First().AllText());
     }
@@ -347,6 +361,12 @@ public class PowerPointTests
         Assert.True(reopened.Slides.First().ReverseTextReplacements(false));
         Assert.Equal("Hello NAME", reopened.Slides.First().AllText());
         Assert.False(reopened.Slides.First().ReverseTextReplacements(false));
+        var runs = new List<System.Xml.Linq.XElement> { new("t", "Hello NAME") };
+        var replacer = new EvvaRex.PowerPoint.RichTextReplacer(1, runs);
+        replacer.Replace("NAME", "World");
+        Assert.True(replacer.ApplyReversals(replacer.GetReplacements()));
+        replacer.Replace("NAME", "Bob");
+        Assert.Equal("Hello Bob", runs[0].Value);
     }
 
     [Fact]
@@ -395,6 +415,9 @@ public class PowerPointTests
         Assert.Single(TestDeck.Entries(saved), e => e.StartsWith("ppt/media/"));
         using var reopened = new PowerPointPresentation(saved);
         Assert.True(reopened.IsValid(), string.Join("\n", reopened.Validate()));
+        reopened.Slides.ElementAt(0).SetText("Caption", _ => false, new VidStyleOptions(), "cap");
+        var ids = Regex.Matches(TestDeck.Text(reopened.Save(), "ppt/slides/slide1.xml"), "<p:cNvPr id=\"(\\d+)\"").Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(ids.Distinct(), ids);
         reopened.Slides.ElementAt(1).RemovePics(n => n == "logo");
         using var again = new PowerPointPresentation(reopened.Save());
         Assert.Equal(new[] { 1, 1 }, new[] { 1, 2 }.Select(n => Regex.Matches(TestDeck.Text(again.Save(), $"ppt/slides/slide{n}.xml"), "<p:pic>").Count));
@@ -424,6 +447,9 @@ public class PowerPointTests
         pres.Slides.First().SetText("Link", _ => false, new VidStyleOptions { LinkUrl = "https://example.com/", OutlineColor = 0xFF0000 }, "go");
         var rPr = System.Xml.Linq.XDocument.Parse(TestDeck.Text(pres.Save(), "ppt/slides/slide1.xml")).Descendants().Last(e => e.Name.LocalName == "rPr");
         Assert.Equal(new[] { "ln", "solidFill", "latin", "hlinkClick" }, rPr.Elements().Select(e => e.Name.LocalName));
+        pres.Slides.First().SetText("Clear", _ => false, new VidStyleOptions { TextColor = PowerPointColor.Transparent }, "c");
+        var alpha = System.Xml.Linq.XDocument.Parse(TestDeck.Text(pres.Save(), "ppt/slides/slide1.xml")).Descendants().Last(e => e.Name.LocalName == "alpha");
+        Assert.Equal("0", alpha.Attribute("val")!.Value);
     }
 
     static byte[] Tweaked(Action<Dictionary<string, string>> tweak, params TestDeck.Slide[] slides) => TestDeck.Build(slides, tweak: tweak);
@@ -589,6 +615,7 @@ public class PowerPointTests
         Assert.Equal("_rels/.rels", (string)Document.RelsContentPath(""));
         Assert.Equal("ppt/slides/slide1.xml", (string)Document.UnrelsContentPath("ppt/slides/_rels/slide1.xml.rels"));
         Assert.Equal("", (string)Document.UnrelsContentPath("_rels/.rels"));
+        Assert.Equal("../slides/slide1.xml", (string)ZipPath.MakeRelativePath("ppt/slide", "ppt/slides/slide1.xml"));
         using var pres = Open(new TestDeck.Slide("A"), new TestDeck.Slide("B"));
         var doc = pres.Doc;
         Assert.Equal("ppt/slides/slide3.xml", (string)doc.GetUnusedContentPath(new ContentPathPattern("ppt/slides/slide", ".xml")));
