@@ -190,14 +190,14 @@ namespace BRIVIREN.StdIOControl
             // Get the result.
             var res = await tcs.Task;
 
-            // Reset the pending response. At this point, pendingResponse may not be the same tcs, since it may have timed out.
+            // The reply handler has already cleared the pending response; a caller that waited for the channel may
+            // have begun the next request since.
             lock( _sync )
             {
-                // If the wait threw, this reset is skipped, but the timeout and exit handlers have
+                // If the wait threw, this is skipped, but the timeout and exit handlers have
                 // already cleared _pendingResponse.
-                _pendingResponse = null;
-                // Stops the timer so it cannot fault the next request after this one succeeded.
-                _timeout.Change( Timeout.Infinite, Timeout.Infinite );
+                // Stops the timer, unless the next request has already begun and set it for itself.
+                if( _pendingResponse == null ) _timeout.Change( Timeout.Infinite, Timeout.Infinite );
             }
             return res;
         }
@@ -209,6 +209,9 @@ namespace BRIVIREN.StdIOControl
             {
                 // Never assume that a marshaled event handler will find tcs the same as it was prior to the event firing.
                 tcs = args.Data == null ? null : _pendingResponse;
+                // Cleared as it is taken, as the timeout and exit handlers do, so a timer that fires or a second line
+                // that comes before the caller resumes finds no request left to complete.
+                if( tcs != null ) _pendingResponse = null;
             }
             // A null Data marks end of stream and completes nothing; the exit handler reports that
             // case instead.

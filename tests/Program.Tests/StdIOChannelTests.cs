@@ -4,8 +4,9 @@ namespace Program.Tests;
 
 public class StdIOChannelTests : IDisposable
 {
-    // The child: echoes each line, answers nothing to "silent", and dies with an error line on "die".
-    const string Script = "#!/bin/sh\nwhile read -r line; do\n  case \"$line\" in\n    silent) ;;\n    die) echo \"cannot go on\" >&2; exit 3 ;;\n    *) echo \"$line\" ;;\n  esac\ndone\n";
+    // The child: echoes each line, answers nothing to "silent", answers "twice" twice in one write, and dies with an error
+    // line on "die".
+    const string Script = "#!/bin/sh\nwhile read -r line; do\n  case \"$line\" in\n    silent) ;;\n    twice) printf '%s\\n%s\\n' \"$line\" \"$line\" ;;\n    die) echo \"cannot go on\" >&2; exit 3 ;;\n    *) echo \"$line\" ;;\n  esac\ndone\n";
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     readonly string _child = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("n") + ".sh");
 
@@ -23,6 +24,14 @@ public class StdIOChannelTests : IDisposable
         using var channel = new StdIOChannel(_child);
         Assert.Equal("one", await channel.SendLine("one", Wait));
         Assert.Equal("two", await channel.SendLine("two", Wait));
+        // A caller that resumes late, as a busy UI thread does, is still waiting when the second line of a double answer
+        // comes; that line finds no request left to complete.
+        var outer = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new LateContext());
+        Task<string> twice = channel.SendLine("twice", Wait);
+        SynchronizationContext.SetSynchronizationContext(outer);
+        Assert.Equal("twice", await twice);
+        Assert.Equal("three", await channel.SendLine("three", Wait));
         await Assert.ThrowsAsync<ArgumentException>(() => channel.SendLine("a\nb", Wait));
     }
 
@@ -41,6 +50,14 @@ public class StdIOChannelTests : IDisposable
         var died = await Assert.ThrowsAsync<SubProcessDiedException>(() => channel.SendLine("die", Wait));
         Assert.Contains("cannot go on", died.StdError);
         Assert.Equal("again", await channel.SendLine("again", Wait));
+    }
+
+    /// <summary>
+    /// Runs what is posted to it half a second late.
+    /// </summary>
+    sealed class LateContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) => Task.Delay(500).ContinueWith(_ => d(state));
     }
 }
 
