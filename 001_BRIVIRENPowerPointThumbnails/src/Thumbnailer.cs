@@ -195,7 +195,7 @@ namespace BRIVIREN.PowerPointThumbnails
                         File.Delete(job.OutputFileName);
                     }
                     //We create a folder for every presentation so this will always be the first file
-                    File.Move(SortedFiles(tempFolder).First(), job.OutputFileName);
+                    File.Move(SortedFiles(tempFolder).First(f => f.EndsWith(".png", StringComparison.OrdinalIgnoreCase)), job.OutputFileName);
                     jobResults.Add(new ThumbnailerJobResult { Job = job });
                 }
                 catch (Exception ex)
@@ -301,7 +301,7 @@ namespace BRIVIREN.PowerPointThumbnails
                 await ExportPresentation(temp, tempFolder, totalSlides, true, height);
                 // Images are consumed in the same order the slides were merged, using each job's
                 // slide count.
-                Queue<string> paths = new Queue<string>(SortedFiles(tempFolder));
+                Queue<string> paths = new Queue<string>(SortedFiles(tempFolder).Where(f => f.EndsWith(".png", StringComparison.OrdinalIgnoreCase)));
 
                 while (jobSlideCounts.Count > 0)
                 {
@@ -349,13 +349,36 @@ namespace BRIVIREN.PowerPointThumbnails
                 }
                 //Group by dimensions, to guarantee chunks are uniform
                 var groups = chunk.Select(
-                        j => new KeyValuePair<ThumbnailerJob, PowerPointPresentation>(j, new PowerPointPresentation(j.InputFileName))
+                        j =>
+                        {
+                            // A file that does not open, or whose slide size can't be read, is kept without a
+                            // presentation, so it fails on its own below.
+                            PowerPointPresentation? opened = null;
+                            try
+                            {
+                                opened = new PowerPointPresentation(j.InputFileName);
+                                _ = opened.Properties.WidthEmu;
+                            }
+                            catch
+                            {
+                                opened?.Dispose();
+                                opened = null;
+                            }
+                            return new KeyValuePair<ThumbnailerJob, PowerPointPresentation>(j, opened!);
+                        }
                     ).GroupBy(
-                        p => (p.Value.Properties.WidthEmu, p.Value.Properties.HeightEmu, p.Key.Height)
+                        p => (p.Value?.Properties.WidthEmu, p.Value?.Properties.HeightEmu, p.Key.Height)
                     );
                 foreach (var group in groups)
                 {
                     List<KeyValuePair<ThumbnailerJob, PowerPointPresentation>> glist = group.ToList();
+                    // Files that did not open have no size; the one-by-one path tries each and reports its error.
+                    if (group.Key.WidthEmu is null)
+                    {
+                        await ExportSlow(jobResults, progressCounter, progress, glist.Select(g => g.Key).ToList());
+                        progressCounter += glist.Count;
+                        continue;
+                    }
                     try
                     {
                         await ExportFast(progressCounter, progress, glist, group.Key.Height);
@@ -365,6 +388,8 @@ namespace BRIVIREN.PowerPointThumbnails
                     {
                         _settings.Log("Fast export didn't work for a group, falling back to slow mode");
                         _settings.Log("Fast export failed due to: " + ex);
+                        // What the group opened is released, so its files are not held open.
+                        foreach (var member in glist) member.Value.Dispose();
                         await ExportSlow(jobResults, progressCounter, progress, glist.Select(g => g.Key).ToList());
                     }
                     progressCounter += glist.Count;

@@ -55,20 +55,21 @@ public class ThumbnailsTests : IDisposable
     [Fact]
     public async Task ExportSlidesRendersTheFirstSlideOfEachDeck()
     {
-        // A batch of three: two wide decks merged into one render, a 4:3 deck on its own; then an unreadable one alone.
+        // A batch of four: two wide decks merged into one render, an unreadable one that fails on its own, a 4:3 deck on
+        // its own; then the unreadable one alone.
         File.WriteAllText(Path.Combine(_dir, "broken.pptx"), "not a presentation");
-        var jobs = new[] { Deck("two.pptx", 2), Deck("one.pptx", 1), Deck("square.pptx", 3, 9144000, 6858000), Path.Combine(_dir, "broken.pptx") }
+        var jobs = new[] { Deck("two.pptx", 2), Deck("one.pptx", 1), Path.Combine(_dir, "broken.pptx"), Deck("square.pptx", 3, 9144000, 6858000), Path.Combine(_dir, "broken.pptx") }
             .Select(d => new ThumbnailerJob { InputFileName = d, OutputFileName = d + ".png" }).ToList();
         var progress = new Steps();
-        using var thumbnailer = new Thumbnailer(new ThumbnailerSettings { RenderBatchSize = 3 });
+        using var thumbnailer = new Thumbnailer(new ThumbnailerSettings { RenderBatchSize = 4 });
 
         var results = await thumbnailer.ExportSlides(progress, jobs);
 
-        Assert.Equal([0, 1, 2, 3], progress.Values);
+        Assert.Equal([0, 1, 2, 3, 4], progress.Values);
         Assert.Equal(jobs, results.Select(r => r.Job));
-        Assert.Equal([true, true, true, false], results.Select(r => r.IsSuccess));
-        Assert.Equal([(1280, 720), (1280, 720), (960, 720)], jobs.Take(3).Select(j => PngSize(j.OutputFileName)));
-        Assert.False(File.Exists(jobs[3].OutputFileName));
+        Assert.Equal([true, true, false, true, false], results.Select(r => r.IsSuccess));
+        Assert.Equal([(1280, 720), (1280, 720), (960, 720)], new[] { jobs[0], jobs[1], jobs[3] }.Select(j => PngSize(j.OutputFileName)));
+        Assert.False(File.Exists(jobs[2].OutputFileName));
     }
 
     [Fact]
