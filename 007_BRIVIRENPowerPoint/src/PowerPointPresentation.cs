@@ -53,13 +53,28 @@ namespace BRIVIREN.PowerPoint
             this.Doc = doc;
         }
 
-        private PowerPointPresentation(Stream stream, ZipArchive zipFile) : this(new Document(zipFile.Entries))
+        private PowerPointPresentation(Stream stream, ZipArchive zipFile) : this(DisposeOnFailure(zipFile, () => new Document(zipFile.Entries)))
         {
             _stream = stream;
             _zipFile = zipFile;
         }
 
-        public PowerPointPresentation(Stream stream) : this(stream, new ZipArchive(stream)) { }
+        public PowerPointPresentation(Stream stream) : this(stream, DisposeOnFailure(stream, () => new ZipArchive(stream))) { }
+
+        // When a constructor throws, its caller has nothing to dispose, so the stream or zip opened
+        // for it is closed here (disposing the zip closes its stream).
+        private static T DisposeOnFailure<T>(IDisposable opened, Func<T> make)
+        {
+            try
+            {
+                return make();
+            }
+            catch
+            {
+                opened.Dispose();
+                throw;
+            }
+        }
 
         public PowerPointPresentation(byte[] bytes) : this(new MemoryStream(bytes)) { }
 
@@ -644,7 +659,7 @@ namespace BRIVIREN.PowerPoint
         public IEnumerable<string> Typefaces()
         {
             return (from part in Doc.AllEntries().Where(e => e.ContentPath.EndsWith(".xml"))
-                    let xmlRoot = part.XDocument!.Root
+                    let xmlRoot = part.XDocument?.Root
                     where xmlRoot is not null
                     from descendant in xmlRoot.DescendantsAndSelf()
                     where descendant.Name.Namespace == XNames.A && descendant.Name.LocalName == "latin"

@@ -167,7 +167,10 @@ internal class PresentationEntryXml : EntryXml, IMergeEntry, IRepairable
         if( CustDataLst is not null ) return _custDataLst;
 
         var h = XNames.Element( "p:custDataLst" );
-        ( HandoutMasterIdLst ?? NotesMasterIdLst ?? SldMasterIdLst ).AddAfterSelf( h );
+        // custDataLst comes after the slide sizes and before kinsoku, defaultTextStyle,
+        // modifyVerifier and extLst.
+        var next = Doc.Root!.Elements().FirstOrDefault( e => e.Name.LocalName is "kinsoku" or "defaultTextStyle" or "modifyVerifier" or "extLst" );
+        if( next is null ) Doc.Root.Add( h ); else next.AddBeforeSelf( h );
 
         _custDataLst = h;
         return h;
@@ -232,6 +235,8 @@ internal class PresentationEntryXml : EntryXml, IMergeEntry, IRepairable
                         new XAttribute( "id", tracker.GetDestinationLowId( relRef.LocalId ) ),
                         ridAttr
                         );
+                // A deck without slides may have no slide id list; it is created in schema order.
+                if( SldIdLst is null ) ( HandoutMasterIdLst ?? NotesMasterIdLst ?? SldMasterIdLst )!.AddAfterSelf( XNames.Element( "p:sldIdLst" ) );
                 SldIdLst!.Add( x );
                 break;
             case RelType.SlideMaster:
@@ -401,7 +406,8 @@ internal class PresentationEntryXml : EntryXml, IMergeEntry, IRepairable
                     }
 
                     document.RemoveEntry( rel.TargetContentPath );
-                    rel.Remove();
+                    // Removes the relationship together with any custData element that refers to it.
+                    RemoveRels( r => r.Id == rel.Id );
                 }
             }
             else
@@ -424,7 +430,7 @@ internal class PresentationEntryXml : EntryXml, IMergeEntry, IRepairable
         {
             // Destination slides that had no section are put in front of the first source section
             // so no slide is left outside a section.
-            composedSections[0] = composedSections[0].WithSlideIds( originalTargetSlideListToInsertIntoFirstSection!.Concat( composedSections[0].SlideIds ) );
+            composedSections[0] = composedSections[0].WithSlideIds( ( originalTargetSlideListToInsertIntoFirstSection ?? Enumerable.Empty<uint>() ).Concat( composedSections[0].SlideIds ) );
         }
         else if( destSections.Any() && !sourceSections.Any() && sourcePresXml.SldIdLst != null )
         {
@@ -459,12 +465,15 @@ internal class PresentationEntryXml : EntryXml, IMergeEntry, IRepairable
         foreach( var rel in destRels.Rels.Where( r => r.Type == RelType.CustomXml ) )
         {
             var entry = tracker.Destination.Doc.FindEntry( rel.TargetContentPath );
+            // A part that this merge linked through the custData list may not be copied yet.
+            if( entry is null ) continue;
             byte[] hash = entry.ContentFingerprint;
             seenContent.Add( hash );
         }
 
-        // 2. Process source relationships
-        foreach( var rel in sourceRels.Rels.Where( r => r.Type == RelType.CustomXml ) )
+        // 2. Process source relationships; those listed as custData were merged with the slide and
+        // master references.
+        foreach( var rel in sourceRels.Rels.Where( r => r.Type == RelType.CustomXml && !RelRefs.Any( rr => rr.RelId == r.Id ) ) )
         {
             var entry = tracker.Source.Doc.FindEntry( rel.TargetContentPath );
             byte[] hash = entry.ContentFingerprint;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -172,6 +173,9 @@ public class PowerPointTests
         var file = Path.Combine(Path.GetTempPath(), $"pp-{Guid.NewGuid()}.pptx");
         try
         {
+            File.WriteAllText(file, "not a zip");
+            Assert.ThrowsAny<InvalidDataException>(() => new PowerPointPresentation(file));
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             using (var fromBytes = new PowerPointPresentation(bytes)) fromBytes.Save(file);
             using var fromPath = new PowerPointPresentation(file);
             using var mem = new MemoryStream();
@@ -259,6 +263,34 @@ public class PowerPointTests
         dest.Merge(src);
         using var reopened = new PowerPointPresentation(dest.Save());
         Assert.Equal(reopened.Slides.Select(s => s.IdInPresentation), reopened.Sections.Single().SlideIds);
+        using var empty = new PowerPointPresentation(Tweaked(f => f["ppt/presentation.xml"] = f["ppt/presentation.xml"].Replace("<p:sldIdLst></p:sldIdLst>", "")));
+        empty.Merge(src);
+        using var filled = new PowerPointPresentation(empty.Save());
+        Assert.Equal(new[] { "C", "D" }, filled.Slides.Select(s => s.AllText()));
+        Assert.Equal(filled.Slides.Select(s => s.IdInPresentation), filled.Sections.Single().SlideIds);
+    }
+
+    [Fact]
+    public void AppVersionIsReadAndWrittenInvariantlyAndMergeKeepsTheHigher()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            byte[] Versioned(string version, string title) => Tweaked(f => f["docProps/app.xml"] = f["docProps/app.xml"].Replace("16.0000", version), new TestDeck.Slide(title));
+            using var dest = Open(new TestDeck.Slide("A"));
+            Assert.Equal(16m, dest.Properties.AppVersion);
+            using var older = new PowerPointPresentation(Versioned("15.0000", "B"));
+            using var newer = new PowerPointPresentation(Versioned("16.5000", "C"));
+            dest.Merge(older);
+            Assert.Equal(16m, dest.Properties.AppVersion);
+            dest.Merge(newer);
+            Assert.Contains("<AppVersion>16.5000</AppVersion>", TestDeck.Text(dest.Save(), "docProps/app.xml"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
@@ -519,6 +551,12 @@ public class PowerPointTests
         var mergedBytes = merged.Save();
         Assert.Equal(2, TestDeck.Entries(mergedBytes).Count(e => Regex.IsMatch(e, "^customXml/item\\d")));
         Assert.True(new PowerPointPresentation(mergedBytes).IsValid(), string.Join("\n", new PowerPointPresentation(mergedBytes).Validate()));
+        var withCustData = Tweaked(f => { AddCustomXml(f, 1, "<a>same</a>"); AddCustomXml(f, 2, "<a>same</a>"); f["ppt/presentation.xml"] = f["ppt/presentation.xml"].Replace("</p:presentation>", "<p:custDataLst><p:custData r:id=\"rId81\"/><p:custData r:id=\"rId82\"/></p:custDataLst></p:presentation>"); }, new TestDeck.Slide("A"));
+        using var custData = new PowerPointPresentation(withCustData);
+        custData.RemoveDuplicateCustomXml();
+        Assert.DoesNotContain("rId82", TestDeck.Text(custData.Save(), "ppt/presentation.xml"));
+        using var mergedCustData = PowerPointPresentation.Compile(new[] { TestDeck.Build(new TestDeck.Slide("B")), withCustData });
+        Assert.Contains("<p:notesSz cx=\"6858000\" cy=\"9144000\" /><p:custDataLst>", TestDeck.Text(mergedCustData.Save(), "ppt/presentation.xml"));
     }
 
     [Fact]
@@ -555,6 +593,13 @@ public class PowerPointTests
         Assert.Equal(0, font[32]);
         Assert.Equal(0, font[36 + 28 + 8 + 1]);
         Assert.True(reopened.IsValid(), string.Join("\n", reopened.Validate()));
+    }
+
+    [Fact]
+    public void TypefacesSkipPartsThatAreNotXml()
+    {
+        using var pres = new PowerPointPresentation(Tweaked(f => f["ppt/broken.xml"] = "not xml", new TestDeck.Slide("A")));
+        Assert.Equal(new[] { "Arial" }, pres.Typefaces());
     }
 
     [Fact]
