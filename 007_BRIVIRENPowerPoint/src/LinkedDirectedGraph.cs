@@ -144,9 +144,8 @@ namespace BRIVIREN.PowerPoint
             s.AppendLine("digraph \"" + graphName + "\" {");
             foreach (var node in _nodeLookup.Values.OrderBy(n => _keyOf(n.Cargo)))
             {
-                // Node lines print the value's ToString while edge lines print keys, so the two
-                // can name a node differently.
-                s.AppendLine("\"" + node.Cargo + "\";");
+                // Node and edge lines both name a node by its key.
+                s.AppendLine("\"" + _keyOf(node.Cargo) + "\";");
                 foreach (var other in node.ToNodes.OrderBy(n => _keyOf(n.Cargo)))
                 {
                     s.AppendLine("\"" + _keyOf(node.Cargo) + "\" -> \"" + _keyOf(other.Cargo) + "\";");

@@ -260,11 +260,11 @@ namespace BRIVIREN.PowerPoint
 
         public void Clear()
         {
-            // The cache and the XML are cleared together; Clear does not call Save, unlike the
-            // other mutators.
+            // The cache and the XML are cleared together and saved, like the other mutators.
             TagsCache.Clear();
 
             _tagLst.RemoveAll();
+            Save();
         }
 
         public bool Contains(KeyValuePair<CIString, string> item)
