@@ -200,9 +200,9 @@ namespace ScriptAssistant.Word
                     if (currentSlideNumber.HasValue)
                     {
                         yield return new SlideScript(currentSlideNumber.Value, currentSlideThumbnail, BlankLinePreservingRichText.Wrap(new WordRichText(currentSlideParagraphs)), null) { FriendlyId = currentFriendlyId };
-                        currentSlideThumbnail = null;
-                        currentSlideParagraphs = new List<XWPFParagraph>();
                     }
+                    currentSlideThumbnail = null;
+                    currentSlideParagraphs = new List<XWPFParagraph>();
                     // The slide number is taken from the header's digits only, so "Slide 12"
                     // parses as 12. A header with no digits fails TryParse and leaves
                     // currentSlideNumber as it was.
@@ -345,14 +345,14 @@ namespace ScriptAssistant.Word
                     if (currentSlideNumber.HasValue)
                     {
                         yield return new WordSlideChange(currentSlideNumber.Value, stableId, accepted.ToString(), original.ToString());
-                        accepted.Clear();
-                        original.Clear();
                     }
+                    accepted.Clear();
+                    original.Clear();
                     // The raw header text is kept as the stable id even when it contains no
                     // digits.
                     stableId = string.Concat(paragraph.Runs.Select(r => r.Text)).Trim();
                     // Unlike ReadSlideScripts, a header without digits sets the number to null, so
-                    // that section is not yielded on its own.
+                    // that section and its text are not yielded.
                     currentSlideNumber = int.TryParse(Regex.Replace(stableId, @"[^\d]", ""), out int slideNumber) ? (int?)slideNumber : null;
                 }
                 else if (paragraph.Style == DefaultParagraphStyleId)
