@@ -250,6 +250,9 @@ internal class NumberingManager : IDisposable
         return numId;
     }
 
+    // Forgets the previous list paragraph, so the next list paragraph starts a new num.
+    public void EndList() => _levels.Clear();
+
     /// <summary>
     /// Abstract nums are written only here. Call this after all paragraphs, because num ids added
     /// earlier point at abstract num ids that do not exist until now.
@@ -325,6 +328,9 @@ public class WordRichTextBuilder : IRichTextBuilder, IDisposable
 
     public XWPFParagraph BeginParagraph()
     {
+        // A list is consecutive paragraphs with a num id; any other paragraph before this one ends it.
+        if (_lastPara?.GetNumID() == null)
+            _numberingManager.EndList();
         if (_tableCell != null)
             _lastPara = _tableCell.AddParagraph();
         else
