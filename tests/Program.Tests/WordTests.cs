@@ -34,7 +34,7 @@ public class WordTests : IDisposable
         AuthorName = "tester@example.com",
     };
 
-    // Notes with bold, italic, a blank line, a numbered list and a sub-bullet.
+    // Notes with bold, italic, a blank line, a numbered list, a sub-bullet and a list numbered "1)".
     static IRichText Notes(int n) => new TestDeck.Rich(b =>
     {
         TestDeck.Para(b, new(), ($"Slide {n} opens ", false, false), ("bold", true, false), (" then ", false, false), ("italic", false, true));
@@ -42,6 +42,7 @@ public class WordTests : IDisposable
         TestDeck.Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.Period }, ($"first point {n}", false, false));
         TestDeck.Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.Period }, ("second point", false, false));
         TestDeck.Para(b, new() { Level = 1, BulletChar = '•' }, ("sub bullet", false, false));
+        TestDeck.Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.RightParen }, ("step", false, false));
     });
 
     // Paragraph properties, run styles and text, as a string to compare.
