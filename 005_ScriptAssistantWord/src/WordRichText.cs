@@ -29,6 +29,14 @@ public class WordRichText : IRichText
         var ilvl = para.GetNumIlvl();
         var levelText = para.NumLevelText;
         var numStart = para.GetNumStartOverride();
+        // Without an override, the start is the list level's own, where WordRichTextBuilder
+        // writes it. That start is 1 when none was given, so 1 there reads as no start.
+        if (numStart == null && fmt != null)
+        {
+            var numbering = para.Document.GetNumbering();
+            var levelStart = numbering.GetAbstractNum(numbering.GetAbstractNumID(para.GetNumID())).GetAbstractNum().lvl.FirstOrDefault(l => l.ilvl == ilvl)?.start?.val;
+            numStart = levelStart == "1" ? null : levelStart;
+        }
 
         int? bulletStart = null;
         char? bulletChar = null;
@@ -38,8 +46,8 @@ public class WordRichText : IRichText
         if ((fmt == "bullet") && (levelText.Length == 1))
             bulletChar = WingdingsMap.WingdingToUnicode(levelText[0]);
 
-        // A missing or non-numeric start override leaves the start unset, and the writer then
-        // falls back to 1.
+        // A missing or non-numeric start leaves the start unset, and the writer then falls back
+        // to 1.
         if (!string.IsNullOrEmpty(numStart) && int.TryParse(numStart, out int b))
             bulletStart = b;
 

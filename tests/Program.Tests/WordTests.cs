@@ -34,7 +34,7 @@ public class WordTests : IDisposable
         AuthorName = "tester@example.com",
     };
 
-    // Notes with bold, italic, a blank line, a numbered list, a sub-bullet and a list numbered "1)".
+    // Notes with bold, italic, a blank line, a numbered list, a sub-bullet and a list numbered "3)".
     static IRichText Notes(int n) => new TestDeck.Rich(b =>
     {
         TestDeck.Para(b, new(), ($"Slide {n} opens ", false, false), ("bold", true, false), (" then ", false, false), ("italic", false, true));
@@ -42,7 +42,7 @@ public class WordTests : IDisposable
         TestDeck.Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.Period }, ($"first point {n}", false, false));
         TestDeck.Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.Period }, ("second point", false, false));
         TestDeck.Para(b, new() { Level = 1, BulletChar = '•' }, ("sub bullet", false, false));
-        TestDeck.Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.RightParen }, ("step", false, false));
+        TestDeck.Para(b, new() { BulletNumberStyle = AutoNumberStyle.Arabic | AutoNumberStyle.RightParen, BulletNumberStart = 3 }, ("step", false, false));
     });
 
     // Paragraph properties, run styles and text, as a string to compare.
@@ -121,6 +121,7 @@ public class WordTests : IDisposable
             for (int i = 0; i < 3; i++)
             {
                 Assert.Equal(Dump.Of(script.SlideScripts[i].ScriptText), Dump.Of(back.SlideScripts[i].ScriptText));
+                Assert.Equal(RichSignatureBuilder.Of(script.SlideScripts[i].ScriptText), RichSignatureBuilder.Of(back.SlideScripts[i].ScriptText));
                 Assert.Equal(await script.SlideScripts[i].Thumbnail(), await back.SlideScripts[i].Thumbnail());
             }
             string first = Dump.Of(back.SlideScripts[0].ScriptText);
