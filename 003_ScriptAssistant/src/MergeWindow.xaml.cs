@@ -619,10 +619,12 @@ namespace ScriptAssistant
                             var importSlide = _toImportWordScript.FindMatching(existingSlide.FriendlyId);
                             if (importSlide != null)
                             {
-                                // The imported slide object takes over the project's thumbnail and
-                                // section name; it is changed in place, not copied.
+                                // The imported slide takes over the project's thumbnail and section
+                                // name, and its slide number, which a Word header need not give.
                                 importSlide.Thumbnail = existingSlide.Thumbnail;
                                 importSlide.SectionName = existingSlide.SectionName;
+                                importSlide = new SlideScript(existingSlide.SlideNumber, importSlide.Thumbnail,
+                                    importSlide.ScriptText, importSlide.SectionName) { FriendlyId = importSlide.FriendlyId };
                             }
                             else
                             {
