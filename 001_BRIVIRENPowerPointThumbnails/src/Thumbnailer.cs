@@ -73,9 +73,10 @@ namespace BRIVIREN.PowerPointThumbnails
             }
         }
 
+        // The worker's images in a folder (".png" in any case), in name order, which is slide order.
         static string[] SortedFiles(string folder)
         {
-            string[] paths = Directory.GetFiles(folder);
+            string[] paths = Directory.GetFiles(folder).Where(f => f.EndsWith(".png", StringComparison.OrdinalIgnoreCase)).ToArray();
             Array.Sort(paths);
             return paths;
         }
@@ -195,7 +196,7 @@ namespace BRIVIREN.PowerPointThumbnails
                         File.Delete(job.OutputFileName);
                     }
                     //We create a folder for every presentation so this will always be the first file
-                    File.Move(SortedFiles(tempFolder).First(f => f.EndsWith(".png", StringComparison.OrdinalIgnoreCase)), job.OutputFileName);
+                    File.Move(SortedFiles(tempFolder).First(), job.OutputFileName);
                     jobResults.Add(new ThumbnailerJobResult { Job = job });
                 }
                 catch (Exception ex)
@@ -231,7 +232,7 @@ namespace BRIVIREN.PowerPointThumbnails
                 // Slide count is taken from the expected output count, so timeout scales with it.
                 await ExportPresentation(presentation.Path, tempFolder, presentation.OutputPaths.Length, false, presentation.Height);
 
-                string[] results = SortedFiles(tempFolder).Where(f => f.EndsWith(".png", StringComparison.OrdinalIgnoreCase)).ToArray();
+                string[] results = SortedFiles(tempFolder);
                 // Output files are paired with target paths by sorted name order, so counts must
                 // match exactly.
                 if (results.Length != presentation.OutputPaths.Length)
@@ -301,7 +302,7 @@ namespace BRIVIREN.PowerPointThumbnails
                 await ExportPresentation(temp, tempFolder, totalSlides, true, height);
                 // Images are consumed in the same order the slides were merged, using each job's
                 // slide count.
-                Queue<string> paths = new Queue<string>(SortedFiles(tempFolder).Where(f => f.EndsWith(".png", StringComparison.OrdinalIgnoreCase)));
+                Queue<string> paths = new Queue<string>(SortedFiles(tempFolder));
 
                 while (jobSlideCounts.Count > 0)
                 {

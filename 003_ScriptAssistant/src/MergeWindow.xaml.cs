@@ -96,7 +96,6 @@ namespace ScriptAssistant
             // Navigation is bounded by the existing project's slide list; the imported script may
             // be shorter, and the import choice is disabled for slides it has no match for.
             _maxExistingSlideIndex = _existingPowerPointScript.SlideScripts.Count - 1;
-            _maxToImportSlideIndex = _toImportWordScript.SlideScripts.Count - 1;
             SlideCount = _existingPowerPointScript.SlideScripts.Count;
             // The first imported slide's number becomes the offset between slide numbers and list
             // indices. This assumes the Word script has at least one slide and numbers its slides
@@ -123,11 +122,6 @@ namespace ScriptAssistant
         /// </summary>
         readonly int _maxExistingSlideIndex;
        
-        /// <summary>
-        /// Highest index that _index can be set to for _toImportWordScript.
-        /// </summary>
-        readonly int _maxToImportSlideIndex;
-        
         public int CurrentSlideNumber
         {
             get { return _currentSlideNumber; }
@@ -235,15 +229,9 @@ namespace ScriptAssistant
         int CountDifferingSlides()
         {
             int count = 0;
-            foreach (SlideScript existingSlide in _existingPowerPointScript.SlideScripts)
-            {
-                SlideScript candidate = _toImportWordScript.FindMatching(existingSlide.FriendlyId);
-                // This compares rich signatures like SlideDiffers, so a change that only affects
-                // formatting counts here too, as Import applies it by default.
-                if (candidate != null && RichSignatureBuilder.Of(existingSlide.ScriptText) !=
-                    RichSignatureBuilder.Of(candidate.ScriptText))
-                    count++;
-            }
+            // A change that only affects formatting counts here too, as Import applies it by default.
+            for (int i = 0; i < _existingPowerPointScript.SlideScripts.Count; i++)
+                if (SlideDiffers(i)) count++;
             return count;
         }
 
