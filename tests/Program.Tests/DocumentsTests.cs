@@ -5,7 +5,7 @@ using ScriptAssistant.Documents.Ai;
 
 namespace Program.Tests;
 
-// Part 002: scripts read from and written to a .pptx through the factory and container, new decks,
+// ScriptAssistant.Documents: scripts read from and written to a .pptx through the factory and container, new decks,
 // HTML and text of slide scripts, thumbnails and the AI prompt builder and sample client.
 [Collection("Thumbnail worker")]
 public class DocumentsTests : IDisposable
@@ -22,7 +22,7 @@ public class DocumentsTests : IDisposable
 
     private static SlideScript Script(int number, IRichText notes) => new(number, null!, notes);
 
-    // A deck made by GeneratePowerPoint, then given titles, body text and sections with 007.
+    // A deck made by GeneratePowerPoint, then given titles, body text and sections with BRIVIREN.PowerPoint.
     private string MakeDeck(params SlideScript[] scripts)
     {
         string path = Path.Combine(_dir, "deck.pptx");

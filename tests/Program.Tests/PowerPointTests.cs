@@ -9,7 +9,7 @@ using BRIVIREN.PowerPoint.Rich;
 namespace Program.Tests;
 
 /// <summary>
-/// Builds small, valid .pptx packages for the 007 tests.
+/// Builds small, valid .pptx packages for the BRIVIREN.PowerPoint tests.
 /// </summary>
 internal static class TestDeck
 {
