@@ -31,10 +31,10 @@ namespace BRIVIREN.PowerPointThumbnails
             // afterwards.
             if (!File.Exists("EvvaRex.PowerPointThumbnails.Worker.exe"))
             {
-                using (Stream fromR = Assembly.GetExecutingAssembly().GetManifestResourceStream("EvvaRex.PowerPointThumbnails.EvvaRex.PowerPointThumbnails.Worker.exe"))
-                using (FileStream toD = File.Create("EvvaRex.PowerPointThumbnails.Worker.exe"))
+                using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("EvvaRex.PowerPointThumbnails.EvvaRex.PowerPointThumbnails.Worker.exe"))
+                using (FileStream file = File.Create("EvvaRex.PowerPointThumbnails.Worker.exe"))
                 {
-                    fromR.CopyTo(toD);
+                    resource.CopyTo(file);
                 }
                 if (!OperatingSystem.IsWindows()) File.SetUnixFileMode("EvvaRex.PowerPointThumbnails.Worker.exe", File.GetUnixFileMode("EvvaRex.PowerPointThumbnails.Worker.exe") | UnixFileMode.UserExecute);
             }
@@ -114,10 +114,10 @@ namespace BRIVIREN.PowerPointThumbnails
             if (!knownSafe)
             {
                 tempPptx = Path.Combine(Path.GetTempPath(), guid + ".pptx");
-                using (PowerPointPresentation toBeKillSoon = new PowerPointPresentation(inputFileName))
+                using (PowerPointPresentation presentation = new PowerPointPresentation(inputFileName))
                 {
-                    MakeSafe(toBeKillSoon);
-                    toBeKillSoon.Save(tempPptx);
+                    MakeSafe(presentation);
+                    presentation.Save(tempPptx);
                 }
             }
             try
@@ -270,7 +270,7 @@ namespace BRIVIREN.PowerPointThumbnails
             Queue<KeyValuePair<string, int>> jobSlideCounts = new Queue<KeyValuePair<string, int>>();
 
             double totalSlides = 0;
-            void MakeGlist(KeyValuePair<ThumbnailerJob, PowerPointPresentation> pres)
+            void CountSlides(KeyValuePair<ThumbnailerJob, PowerPointPresentation> pres)
             {
                 int slideCount = pres.Value.Slides.Count();
                 jobSlideCounts.Enqueue(new KeyValuePair<string, int>(pres.Key.OutputFileName, slideCount));
@@ -279,21 +279,21 @@ namespace BRIVIREN.PowerPointThumbnails
 
             // The first presentation becomes the merge target; the others are disposed once merged
             // into it.
-            var res = group.First();
+            var target = group.First();
             totalSlides = 0;
-            MakeGlist(res);
+            CountSlides(target);
 
             foreach (var g in group.Skip(1))
             {
-                MakeGlist(g);
-                res.Value.Merge(g.Value);
+                CountSlides(g);
+                target.Value.Merge(g.Value);
                 g.Value.Dispose();
             }
 
             string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("n") + ".pptx");
-            MakeSafe(res.Value);
-            res.Value.Save(temp);
-            res.Value.Dispose();
+            MakeSafe(target.Value);
+            target.Value.Save(temp);
+            target.Value.Dispose();
 
             string tempFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("n"));
 
