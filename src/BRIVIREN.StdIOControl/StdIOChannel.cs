@@ -11,10 +11,6 @@ namespace BRIVIREN.StdIOControl
     /// </summary>
     public class StdIOChannel : IDisposable
     {
-        /// <summary>
-        /// Both files make up the channel; the exception carries the helper's error output gathered
-        /// for the failed request.
-        /// </summary>
         readonly string _processPath;
         readonly Timer _timeout;
         Process _proc;
