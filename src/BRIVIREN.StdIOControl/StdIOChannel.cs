@@ -156,7 +156,7 @@ namespace BRIVIREN.StdIOControl
                         _errors.Clear();
                         _pendingResponse = new TaskCompletionSource<string>();
                         // Start a timer to fail the wait with a timeout exception (unless we finish first).
-                        _timeout.Change( timeout, TimeSpan.FromMilliseconds( -1 ) );
+                        _timeout.Change( timeout, Timeout.InfiniteTimeSpan );
                         tcs = _pendingResponse;
                         break;
                     }
