@@ -230,25 +230,25 @@ namespace BRIVIREN.StdIOControl
         public void Dispose()
         {
             // Not taken under _sync, so Dispose should not run while a request is in progress.
-            var c = _proc;
-            if( c != null )
+            var process = _proc;
+            if( process != null )
             {
-                c.EnableRaisingEvents = false;
-                c.Exited -= ProcOnExited;
-                c.ErrorDataReceived -= ProcOnErrorDataReceived;
-                c.OutputDataReceived -= ProcOnOutputDataReceived;
-                if( !c.HasExited )
+                process.EnableRaisingEvents = false;
+                process.Exited -= ProcOnExited;
+                process.ErrorDataReceived -= ProcOnErrorDataReceived;
+                process.OutputDataReceived -= ProcOnOutputDataReceived;
+                if( !process.HasExited )
                 {
                     try
                     {
-                        c.Kill();
+                        process.Kill();
                     }
                     catch
                     {
                         // ignored
                     }
                 }
-                c.Dispose();
+                process.Dispose();
                 _proc = null;
             }
             _timeout?.Dispose();
