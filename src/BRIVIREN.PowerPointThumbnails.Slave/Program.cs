@@ -148,20 +148,20 @@ namespace BRIVIREN.PowerPointThumbnails.Slave
                         var foundFiles = Directory.GetFiles(exportPath, "*.PNG")
                             .OrderBy(s =>
                             {
-                                var p = Regex.Matches(s, "[0-9]+");
-                                if (p.Count < 1) throw new Exception("Exported files not numbered");
-                                return Int32.Parse(p[p.Count - 1].Value);
+                                var numbers = Regex.Matches(s, "[0-9]+");
+                                if (numbers.Count < 1) throw new Exception("Exported files not numbered");
+                                return Int32.Parse(numbers[numbers.Count - 1].Value);
                             });
 
                         Directory.CreateDirectory(job.OutputFolderPath);
 
                         // Outputs are renamed to a zero-based, four-digit index such as 0000.png
                         // and 0001.png, which overwrites existing files.
-                        foreach (var flip in foundFiles.Select((s, i) => new { s, i }))
+                        foreach (var found in foundFiles.Select((file, index) => new { file, index }))
                         {
-                            var path = Path.Combine(job.OutputFolderPath, $"{flip.i:D4}.png");
+                            var path = Path.Combine(job.OutputFolderPath, $"{found.index:D4}.png");
                             if (File.Exists(path)) File.Delete(path);
-                            File.Move(flip.s, path);
+                            File.Move(found.file, path);
                         }
 
                         Console.WriteLine(job);
