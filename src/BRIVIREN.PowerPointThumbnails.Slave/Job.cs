@@ -13,14 +13,14 @@ namespace BRIVIREN.PowerPointThumbnails.Slave
         {
             // Fields are split on '|' with no escaping, so a path containing '|' shifts the later
             // fields.
-            var p = line.Split('|');
-            if (p.Length < 3) return null;
+            var parts = line.Split('|');
+            if (parts.Length < 3) return null;
             return new Job()
             {
-                Id = p[0],
-                InputPath = p[1],
-                OutputFolderPath = p[2],
-                Height = p.Length > 3 ? (int?)Int32.Parse(p[3]) : null,
+                Id = parts[0],
+                InputPath = parts[1],
+                OutputFolderPath = parts[2],
+                Height = parts.Length > 3 ? Int32.Parse(parts[3]) : null,
             };
         }
 
