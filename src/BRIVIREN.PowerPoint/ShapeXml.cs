@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using BRIVIREN.PowerPoint.Rich;
-using ZalrebexSourceTools;
 using EvvaRex.PowerPoint;
 
 namespace BRIVIREN.PowerPoint

@@ -1,4 +1,0 @@
-// ShapeXml.cs imports this namespace; nothing in it is called.
-namespace ZalrebexSourceTools
-{
-}
