@@ -295,7 +295,7 @@ internal class PresentationEntryXml : EntryXml, IMergeEntry, IRepairable
 
     private Dictionary<uint, uint> MergeRelRefsInto( IMergeStager tracker )
     {
-        var destPresXml = (PresentationEntryXml)tracker.Destination.PresentationXml;
+        var destPresXml = tracker.Destination.PresentationXml;
         var slideRelRefs = new Dictionary<uint, uint>();
 
         // Merge slides, slidemasters and other stuff.

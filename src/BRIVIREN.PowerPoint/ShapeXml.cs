@@ -207,7 +207,7 @@ namespace BRIVIREN.PowerPoint
             {
                 // Alpha is stored in thousandths of a percent, so 50000 becomes 0.5; values
                 // outside 0..100000 are clamped and missing or unparsable values mean opaque.
-                return Math.Max(0d, Math.Min(1d, ((double)alphaInt) / 100000d));
+                return Math.Max(0d, Math.Min(1d, alphaInt / 100000d));
             }
             return 1.0;
         }

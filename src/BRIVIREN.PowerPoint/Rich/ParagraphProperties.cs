@@ -18,7 +18,7 @@ public class ParagraphProperties : IEquatable<ParagraphProperties>
     public bool SameBulletStyle(ParagraphProperties other)
     {
         if (other.HasBullet != HasBullet) return false;
-        if ((int?)BulletChar != (int?)other.BulletChar) return false;
+        if (BulletChar != other.BulletChar) return false;
         return BulletNumberStyle == other.BulletNumberStyle;
     }
 
@@ -33,7 +33,7 @@ public class ParagraphProperties : IEquatable<ParagraphProperties>
         return Level == other.Level 
                && BulletNumberStyle == other.BulletNumberStyle 
                && BulletNumberStart == other.BulletNumberStart 
-               && (int?)BulletChar == (int?)other.BulletChar;
+               && BulletChar == other.BulletChar;
     }
 
     public override bool Equals(object obj)
