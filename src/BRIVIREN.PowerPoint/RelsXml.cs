@@ -204,9 +204,7 @@ namespace BRIVIREN.PowerPoint
                         return _targetContentPath;
                     if (_target == null)
                         return null;
-                    var resolved = _parent.AbsoluteContentPath(_target);
-
-                    _targetContentPath = resolved;
+                    _targetContentPath = _parent.AbsoluteContentPath(_target);
                     return _targetContentPath;
                 }
                 set

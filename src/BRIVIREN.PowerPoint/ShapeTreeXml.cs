@@ -152,7 +152,7 @@ namespace BRIVIREN.PowerPoint
         /// </summary>
         static XElement CreateWebExtensionGraphicFrame(int id, string rid, int offsetX, int offsetY, int sizeX, int sizeY)
         {
-            var element = X("p:graphicFrame",
+            return X("p:graphicFrame",
                 X("p:nvGraphicFramePr",
                     X("p:cNvPr",
                         new XAttribute("id", id),
@@ -193,7 +193,6 @@ namespace BRIVIREN.PowerPoint
                     )
                 )
             );
-            return element;
         }
 
         public void AddGraphicFrameForWebExtension(string rid, int offsetX, int offsetY, int sizeX, int sizeY)
@@ -220,7 +219,7 @@ namespace BRIVIREN.PowerPoint
         /// </summary>
         static XElement CreatePic(string blipRid, string clickRid, string name, int id, int offsetX, int offsetY, int sizeX, int sizeY, int locked, bool embedded)
         {
-            var element = X("p:pic",
+            return X("p:pic",
                 X("p:nvPicPr",
                     X("p:cNvPr",
                         new XAttribute("id", id),
@@ -266,7 +265,6 @@ namespace BRIVIREN.PowerPoint
                     )
                 )
             );
-            return element;
         }
 
         public void Repair()
