@@ -19,9 +19,9 @@ public class EmbeddedContentMatchingFactor : IMatchingFactor
     {
         // For example 4 files in 3 path patterns give 0.2 + 0.3 = 0.5; the result is capped at
         // 1.0.
-        var a = numberOfFiles * 0.05;
-        var b = numberOfDistinctPatterns * 0.1;
-        return Math.Min(1.0, a + b);
+        var fileScore = numberOfFiles * 0.05;
+        var patternScore = numberOfDistinctPatterns * 0.1;
+        return Math.Min(1.0, fileScore + patternScore);
     }
 
     public MatchingFactorResult? GetFactorValue(PowerPointPresentation presentation)
@@ -30,27 +30,27 @@ public class EmbeddedContentMatchingFactor : IMatchingFactor
         // entries are listed.
         var hashList = new SortedList<byte[], byte[]>(new HashComparer());
         var patterns = new HashSet<ContentPathPattern>();
-        foreach (var doc in presentation.Doc.AllEntries().Where(e => !PowerPointFormatPartRegex.IsMatch(e.ContentPath)))
+        foreach (var entry in presentation.Doc.AllEntries().Where(e => !PowerPointFormatPartRegex.IsMatch(e.ContentPath)))
         {
             using var sha1 = SHA1.Create();
-            var hash = sha1.ComputeHash(doc.Content);
+            var hash = sha1.ComputeHash(entry.Content);
             hashList.Add(hash, hash);
-            patterns.Add(ContentPathPattern.MakePattern(doc.ContentPath));
+            patterns.Add(ContentPathPattern.MakePattern(entry.ContentPath));
         }
 
         if (hashList.Count == 0) return null;
 
-        using var sha11 = SHA1.Create();
+        using var combinedSha1 = SHA1.Create();
         foreach (var key in hashList.Keys)
         {
             var index = 0;
-            while (key.Length - index > 0) index += sha11.TransformBlock(key, index, key.Length - index, key, index);
+            while (key.Length - index > 0) index += combinedSha1.TransformBlock(key, index, key.Length - index, key, index);
         }
 
-        sha11.TransformFinalBlock(new byte[0], 0, 0);
+        combinedSha1.TransformFinalBlock(new byte[0], 0, 0);
         return new MatchingFactorResult
         {
-            Value = sha11.Hash,
+            Value = combinedSha1.Hash,
             Confidence = Confidence(patterns.Count, hashList.Count)
         };
     }

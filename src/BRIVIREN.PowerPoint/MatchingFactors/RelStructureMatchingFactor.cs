@@ -26,10 +26,10 @@ public class RelStructureMatchingFactor : IMatchingFactor
 
     public MatchingFactorResult? GetFactorValue(PowerPointPresentation presentation)
     {
-        var slideXml = presentation.Slides.FirstOrDefault();
-        if (slideXml == null) return null;
-        var slidePath = slideXml.SlideXml.Entry;
-        var tree = presentation.Doc.TreeStructure(slidePath).Map(ContentPathPattern.MakePattern);
+        var slide = presentation.Slides.FirstOrDefault();
+        if (slide == null) return null;
+        var slideEntry = slide.SlideXml.Entry;
+        var tree = presentation.Doc.TreeStructure(slideEntry).Map(ContentPathPattern.MakePattern);
         // Trees of one or two nodes say too little about the slide to be used.
         if (tree.TotalCount <= 2) return null;
         byte[] hash;
