@@ -26,12 +26,12 @@ namespace BRIVIREN.PowerPoint
                     return _shapeTree;
                 }
                 // Yields null when the notes slide has no p:cSld/p:spTree.
-                var dSpTree = _entry.XDocument.Root.JumpDown("p:cSld", "p:spTree");
-                if (dSpTree == null)
+                var spTree = _entry.XDocument.Root.JumpDown("p:cSld", "p:spTree");
+                if (spTree == null)
                 {
                     return null;
                 }
-                return (_shapeTree = new ShapeTreeXml(dSpTree));
+                return (_shapeTree = new ShapeTreeXml(spTree));
             }
         }
 

@@ -85,16 +85,16 @@ namespace BRIVIREN.PowerPoint
 
         public override int GetHashCode()
         {
-            // Combines the sRGB value with the alpha hash, and then with the scheme hash when a
-            // scheme name is set.
-            var num = (SrgbColor ?? 0) ^ Alpha.GetHashCode();
-            var other = SchemeColor?.GetHashCode();
-            if (!other.HasValue)
+            // Combines the sRGB value with the alpha hash, and then with the scheme hash; with no
+            // scheme name the hash is 0.
+            var hash = (SrgbColor ?? 0) ^ Alpha.GetHashCode();
+            var schemeHash = SchemeColor?.GetHashCode();
+            if (!schemeHash.HasValue)
             {
                 return 0;
             }
 
-            return num ^ other.GetValueOrDefault();
+            return hash ^ schemeHash.GetValueOrDefault();
         }
 
         public static bool operator ==(PowerPointColor c1, PowerPointColor c2)

@@ -39,10 +39,10 @@ namespace BRIVIREN.PowerPoint
             XElement off = xfrm.JumpDown("a:off");
             X = off.AttributeValue("x", 0);
             Y = off.AttributeValue("y", 0);
-            XElement iPh = nvSpPr.JumpDown("p:nvPr", "p:ph");
+            XElement ph = nvSpPr.JumpDown("p:nvPr", "p:ph");
             // Null when the shape is not a placeholder, which then matches none of the placeholder
             // checks in Titleness.
-            PlaceholderType = (CIString)iPh.AttributeValue("type");
+            PlaceholderType = (CIString)ph.AttributeValue("type");
         }
 
 
@@ -175,8 +175,8 @@ namespace BRIVIREN.PowerPoint
         static PowerPointColor? SolidFill(XElement container)
         {
             int rgbColor;
-            var fillTypeName = container.JumpDown("a:solidFill", "a:srgbClr").AttributeValue("val");
-            if (fillTypeName != null && int.TryParse(fillTypeName, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out rgbColor))
+            var srgbHex = container.JumpDown("a:solidFill", "a:srgbClr").AttributeValue("val");
+            if (srgbHex != null && int.TryParse(srgbHex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out rgbColor))
             {
                 return new PowerPointColor { SrgbColor = rgbColor, Alpha = GetAlphaFromFillBelow(container) };
             }

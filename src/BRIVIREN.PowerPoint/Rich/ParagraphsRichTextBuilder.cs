@@ -51,7 +51,7 @@ public class ParagraphsRichTextBuilder : IRichTextBuilder
         // appears in GetParagraphs. A run still open, such as text written with no style, ends
         // with it.
         EndRun();
-        _ps.Add(_pendingPara);
+        _paragraphs.Add(_pendingPara);
         _pendingPara = null;
     }
 
@@ -99,9 +99,9 @@ public class ParagraphsRichTextBuilder : IRichTextBuilder
     /// <summary>
     /// Returns a snapshot, so later paragraphs do not change an array already handed out.
     /// </summary>
-    public IEnumerable<XElement> GetParagraphs() => _ps.ToArray();
+    public IEnumerable<XElement> GetParagraphs() => _paragraphs.ToArray();
 
-    private readonly List<XElement> _ps = new();
+    private readonly List<XElement> _paragraphs = new();
     private XElement? _pendingPara;
     private XElement? _pendingRun;
 }
