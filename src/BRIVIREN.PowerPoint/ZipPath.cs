@@ -28,7 +28,7 @@ internal static class ZipPath
     public static CIString GetDirectoryName(CIString path, int up = 1)
     {
         var i = path.Length;
-        while (up > 0 && (i = i - 1) >= 0) if (path[i] == '/') up--;
+        while (up > 0 && --i >= 0) if (path[i] == '/') up--;
         // Both a path with no slash and one whose only slash is at index 0 return the empty
         // string.
         if (i <= 0) return "";
@@ -67,7 +67,7 @@ internal static class ZipPath
         var builder = new StringBuilder();
 
         var equalPart = 0;
-        for (; equalPart < current.Length && equalPart < absolute.Length; equalPart = equalPart + 1)
+        for (; equalPart < current.Length && equalPart < absolute.Length; equalPart++)
         {
             if (current[equalPart] != absolute[equalPart]) break;
         }
@@ -75,9 +75,9 @@ internal static class ZipPath
         // One "../" per remaining segment of the current path, e.g. "a/b" to "a/c/d" gives
         // "../c/d".
         var ups = current.Length - equalPart;
-        for (var i = 0; i < ups; i = i + 1) builder.Append("../");
+        for (var i = 0; i < ups; i++) builder.Append("../");
 
-        for (var i = equalPart; i < absolute.Length; i = i + 1)
+        for (var i = equalPart; i < absolute.Length; i++)
         {
             if (i > equalPart) builder.Append('/');
             builder.Append((string)absolute[i]);
