@@ -316,7 +316,7 @@ namespace BRIVIREN.PowerPoint
         public bool SetVid(VidStyleOptions options, string text)
         {
             // Also picks up shapes left under the name "VisualId" so they are replaced too.
-            return SetText("EvvaRex_VID", n => n == "VisualId", options, text);
+            return SetText(VidStyleOptions.Ss2VidShapeName, n => n == VidStyleOptions.Ss1VidShapeName, options, text);
         }
 
         Document CopyRequiredEntries(SlideExportOptions options)
