@@ -563,7 +563,6 @@ namespace BRIVIREN.PowerPoint
                        (from rr in PresentationXml.RelRefs
                         select rr.LocalId into id
                         where id != 0
-                        select id into id
                         group id by id into grp
                         where grp.Count() > 1
                         select grp)
