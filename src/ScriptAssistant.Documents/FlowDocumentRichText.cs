@@ -28,7 +28,7 @@ public sealed class FlowDocumentRichText : IRichText
 
     private void CaptureBlocks(BlockCollection blocks, int depth, ListCtx? listCtx)
     {
-        foreach (Block block in blocks.OfType<Block>())
+        foreach (Block block in blocks)
             switch (block)
             {
                 case Paragraph p:

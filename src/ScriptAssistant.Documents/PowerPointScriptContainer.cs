@@ -159,7 +159,7 @@ public class PowerPointScriptContainer : IScriptContainer, IDisposable
         PowerPointPresentationProperties properties = Presentation.Properties;
         // The ratio comes from the slide size in EMUs, for example 12192000 / 6858000 ≈ 1.78 for a
         // 16:9 deck.
-        aspectRatio = (double)properties.WidthEmu / (double)properties.HeightEmu;
+        aspectRatio = (double)properties.WidthEmu / properties.HeightEmu;
 
         return Task.FromResult(new PresentationScript(slideScripts, aspectRatio) { PptxFilePath = _powerPointPath });
     }
