@@ -48,8 +48,8 @@ public class WordRichText : IRichText
 
         // A missing or non-numeric start leaves the start unset, and the writer then falls back
         // to 1.
-        if (!string.IsNullOrEmpty(numStart) && int.TryParse(numStart, out int b))
-            bulletStart = b;
+        if (!string.IsNullOrEmpty(numStart) && int.TryParse(numStart, out int start))
+            bulletStart = start;
 
 
         var autoNumberStyle = AutoNumberStyle.None;
@@ -80,14 +80,13 @@ public class WordRichText : IRichText
             if (levelText.Contains(".")) autoNumberStyle |= AutoNumberStyle.Period;
         }
 
-        var paraProps = new ParagraphProperties()
+        return new ParagraphProperties()
         {
             BulletChar = bulletChar,
             BulletNumberStart = bulletStart,
-            Level = int.TryParse(ilvl, out int i) ? i : 0,
+            Level = int.TryParse(ilvl, out int level) ? level : 0,
             BulletNumberStyle = autoNumberStyle
         };
-        return paraProps;
     }
     public void Write(IRichTextBuilder builder)
     {
