@@ -425,8 +425,8 @@ namespace ScriptAssistant.Word
             }
 
             // Section and slide labels use navy text on a light band.
-            _sectionHeaderFontProperties = new FontProperties(_sectionHeaderFontProperties.Name, _sectionHeaderFontProperties.Size, System.Drawing.ColorTranslator.FromHtml("#143C5C"), System.Drawing.ColorTranslator.FromHtml("#EAF0F6"), false);
-            _slideHeaderFontProperties = new FontProperties(_slideHeaderFontProperties.Name, _slideHeaderFontProperties.Size, System.Drawing.ColorTranslator.FromHtml("#143C5C"), System.Drawing.ColorTranslator.FromHtml("#EAF0F6"), false);
+            _sectionHeaderFontProperties = new FontProperties(_sectionHeaderFontProperties.Name, _sectionHeaderFontProperties.Size, System.Drawing.ColorTranslator.FromHtml("#" + BrandNavy), System.Drawing.ColorTranslator.FromHtml("#EAF0F6"), false);
+            _slideHeaderFontProperties = new FontProperties(_slideHeaderFontProperties.Name, _slideHeaderFontProperties.Size, System.Drawing.ColorTranslator.FromHtml("#" + BrandNavy), System.Drawing.ColorTranslator.FromHtml("#EAF0F6"), false);
 
             AddStyleToDocument(TitleStyleId, fontProperties: new FontProperties("Calibri Light", 14, BrandNavy, null), lineSpacingMultiplier: 1, paragraphSpacingPoints: 6);
             AddStyleToDocument(FileHeaderStyleId, fontProperties: _notesFontProperties, paragraphSpacingPoints: _notesFontProperties.Size / 2);
@@ -586,7 +586,7 @@ namespace ScriptAssistant.Word
                         return;
                     }
                     // Files over 10 MB are skipped.
-                    if (new FileInfo(_customLogoPath!).Length > 10 * 1024 * 1024)
+                    if (new FileInfo(_customLogoPath!).Length > LogoImage.MaxBytes)
                     {
                         return;
                     }
