@@ -353,7 +353,7 @@ namespace ScriptAssistant.Word
                     stableId = string.Concat(paragraph.Runs.Select(r => r.Text)).Trim();
                     // Unlike ReadSlideScripts, a header without digits sets the number to null, so
                     // that section and its text are not yielded.
-                    currentSlideNumber = int.TryParse(Regex.Replace(stableId, @"[^\d]", ""), out int slideNumber) ? (int?)slideNumber : null;
+                    currentSlideNumber = int.TryParse(Regex.Replace(stableId, @"[^\d]", ""), out int slideNumber) ? slideNumber : null;
                 }
                 else if (paragraph.Style == DefaultParagraphStyleId)
                 {
@@ -509,13 +509,13 @@ namespace ScriptAssistant.Word
                 XWPFParagraph exportedTimestampParagraph = builder.BeginParagraph();
                 exportedTimestampParagraph.Style = FileHeaderStyleId;
                 XWPFRun exportedTimestampRun = exportedTimestampParagraph.CreateRun();
-                string _timestampLine = $"Created {script.ExportedTimestamp:MMM d, yyyy · h:mm tt}";
+                string timestampLine = $"Created {script.ExportedTimestamp:MMM d, yyyy · h:mm tt}";
                 // Optional attribution on the created-by line; omitted when unset.
                 if (!string.IsNullOrWhiteSpace(_authorName))
                 {
-                    _timestampLine += " by " + _authorName.Trim();
+                    timestampLine += " by " + _authorName.Trim();
                 }
-                exportedTimestampRun.AppendText(_timestampLine);
+                exportedTimestampRun.AppendText(timestampLine);
                 exportedTimestampRun.FontSize = 9;
                 exportedTimestampRun.SetColor(BrandGrey);
             }
@@ -726,9 +726,9 @@ namespace ScriptAssistant.Word
             // Cell width in twips scales with the label font. At 12pt, round(12 × 1.7 × 20) = 408,
             // plus 240 + 60, gives 708 twips.
             int labelFittedWidth = (int)System.Math.Round(_slideHeaderFontProperties.Size * 1.7 * 20);
-            CT_TblWidth labelWTW = tcPr.AddNewTcW();
-            labelWTW.type = ST_TblWidth.dxa;
-            labelWTW.w = (labelFittedWidth + 12 * 20 + 60).ToString();
+            CT_TblWidth labelCellWidth = tcPr.AddNewTcW();
+            labelCellWidth.type = ST_TblWidth.dxa;
+            labelCellWidth.w = (labelFittedWidth + 12 * 20 + 60).ToString();
         }
 
         // Font-size-scaled inset around the rotated slide label, in twips.
