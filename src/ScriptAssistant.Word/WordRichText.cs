@@ -44,7 +44,7 @@ public class WordRichText : IRichText
         // A bullet character is taken only when the level text is exactly one character.
         // Symbol-font private-use codepoints become Unicode here, for example U+F0B7 becomes '•'.
         if ((fmt == "bullet") && (levelText.Length == 1))
-            bulletChar = WingdingsMap.WingdingToUnicode(levelText[0]);
+            bulletChar = SymbolFontMap.SymbolToUnicode(levelText[0]);
 
         // A missing or non-numeric start leaves the start unset, and the writer then falls back
         // to 1.

@@ -98,7 +98,7 @@ internal class AbstractNumberingBuilder
     private static string LevelText(ParagraphProperties style, int ilvl)
     {
         if (style.BulletChar.HasValue)
-            return WingdingsMap.UnicodeToWingding(style.BulletChar.Value).ToString();
+            return SymbolFontMap.UnicodeToSymbol(style.BulletChar.Value).ToString();
 
         // The placeholder number is 1-based, so level 0 with Period and RightParen gives "%1.)",
         // and LeftParen on level 1 gives "(%2".
@@ -120,7 +120,7 @@ internal class AbstractNumberingBuilder
             var font = "Courier New";
             // A bullet that has a symbol-font codepoint gets the Symbol font. Any other bullet
             // keeps Courier New, including for complex scripts.
-            if (WingdingsMap.UnicodeToWingding(style.BulletChar.Value) != style.BulletChar.Value)
+            if (SymbolFontMap.UnicodeToSymbol(style.BulletChar.Value) != style.BulletChar.Value)
                 font = "Symbol";
             else
                 fonts.cs = font;

@@ -1,40 +1,40 @@
 namespace ScriptAssistant.Word;
 
-/* WingdingsMap.cs
+/* SymbolFontMap.cs
  *
- * This file contains the Unicode-Wingdings lookup table and methods to
- * convert between Wingdings codepoints and their standard unicode equivalents.
+ * This file contains the Unicode-Symbol font lookup table and methods to
+ * convert between Symbol font codepoints and their standard unicode equivalents.
  */
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-/* Wingdings map functions
+/* Symbol font map functions
  */
-public static class WingdingsMap
+public static class SymbolFontMap
 {
-    /* Convert a unicode codepoint to it's Wingdings equivalent. If
-     * no equivalent in Wingdings is available, just pass through the
+    /* Convert a unicode codepoint to it's Symbol font equivalent. If
+     * no equivalent in the Symbol font is available, just pass through the
      * unicode character.
      */
-    public static char UnicodeToWingding(char c) =>
-        UnicodeToWingdings.TryGetValue(c, out char w) ? w : c;
+    public static char UnicodeToSymbol(char c) =>
+        UnicodeToSymbolTable.TryGetValue(c, out char w) ? w : c;
 
-    /* Convert a Wingdings codepoint to its unicode equivalent. If no unicode
-     * equivalent is available, just pass through the Wingdings codepoint.
+    /* Convert a Symbol font codepoint to its unicode equivalent. If no unicode
+     * equivalent is available, just pass through the Symbol font codepoint.
      */
-    public static char WingdingToUnicode(char w) =>
-        WingdingsToUnicode.TryGetValue(w, out char c) ? c : w;
+    public static char SymbolToUnicode(char w) =>
+        SymbolToUnicodeTable.TryGetValue(w, out char c) ? c : w;
 
     // ----------------------------------------------------------------
     // TABLE START
     // ----------------------------------------------------------------
 
-// Source: https://en.wikipedia.org/wiki/Wingdings
+// Source: https://en.wikipedia.org/wiki/Symbol_(typeface)
 // Downloaded HTML and selected first two columns, then saved as utf-8.
-// Python was used to construct the C# Wingdings lookup table.
-private static readonly Dictionary<char, char> WingdingsToUnicode = new Dictionary<char, char>
+// Python was used to construct the C# Symbol font lookup table.
+private static readonly Dictionary<char, char> SymbolToUnicodeTable = new Dictionary<char, char>
 {
     { '\uF021', '!' },
     { '\uF022', '∀' },
@@ -226,9 +226,9 @@ private static readonly Dictionary<char, char> WingdingsToUnicode = new Dictiona
     { '\uF0FE', '⎭' }
 };
 // Invert the above dict, but handle duplicate values by only including first occurrence.
-private static readonly Dictionary<char, char> UnicodeToWingdings = WingdingsToUnicode.Values.Distinct().ToDictionary(
+private static readonly Dictionary<char, char> UnicodeToSymbolTable = SymbolToUnicodeTable.Values.Distinct().ToDictionary(
     v => v,
-    v => WingdingsToUnicode.First(kv => kv.Value == v).Key
+    v => SymbolToUnicodeTable.First(kv => kv.Value == v).Key
 );
     // ----------------------------------------------------------------
     // TABLE END
