@@ -353,7 +353,7 @@ namespace ScriptAssistant.Word
                     stableId = string.Concat(paragraph.Runs.Select(r => r.Text)).Trim();
                     // Unlike ReadSlideScripts, a header without digits sets the number to null, so
                     // that section and its text are not yielded.
-                    currentSlideNumber = int.TryParse(Regex.Replace(stableId, @"[^\d]", ""), out int slideNumber) ? (int?)slideNumber : null;
+                    currentSlideNumber = int.TryParse(Regex.Replace(stableId, @"[^\d]", ""), out int slideNumber) ? slideNumber : null;
                 }
                 else if (paragraph.Style == DefaultParagraphStyleId)
                 {
@@ -425,8 +425,8 @@ namespace ScriptAssistant.Word
             }
 
             // Section and slide labels use navy text on a light band.
-            _sectionHeaderFontProperties = new FontProperties(_sectionHeaderFontProperties.Name, _sectionHeaderFontProperties.Size, System.Drawing.ColorTranslator.FromHtml("#143C5C"), System.Drawing.ColorTranslator.FromHtml("#EAF0F6"), false);
-            _slideHeaderFontProperties = new FontProperties(_slideHeaderFontProperties.Name, _slideHeaderFontProperties.Size, System.Drawing.ColorTranslator.FromHtml("#143C5C"), System.Drawing.ColorTranslator.FromHtml("#EAF0F6"), false);
+            _sectionHeaderFontProperties = new FontProperties(_sectionHeaderFontProperties.Name, _sectionHeaderFontProperties.Size, System.Drawing.ColorTranslator.FromHtml("#" + BrandNavy), System.Drawing.ColorTranslator.FromHtml("#EAF0F6"), false);
+            _slideHeaderFontProperties = new FontProperties(_slideHeaderFontProperties.Name, _slideHeaderFontProperties.Size, System.Drawing.ColorTranslator.FromHtml("#" + BrandNavy), System.Drawing.ColorTranslator.FromHtml("#EAF0F6"), false);
 
             AddStyleToDocument(TitleStyleId, fontProperties: new FontProperties("Calibri Light", 14, BrandNavy, null), lineSpacingMultiplier: 1, paragraphSpacingPoints: 6);
             AddStyleToDocument(FileHeaderStyleId, fontProperties: _notesFontProperties, paragraphSpacingPoints: _notesFontProperties.Size / 2);
@@ -509,13 +509,13 @@ namespace ScriptAssistant.Word
                 XWPFParagraph exportedTimestampParagraph = builder.BeginParagraph();
                 exportedTimestampParagraph.Style = FileHeaderStyleId;
                 XWPFRun exportedTimestampRun = exportedTimestampParagraph.CreateRun();
-                string _timestampLine = $"Created {script.ExportedTimestamp:MMM d, yyyy · h:mm tt}";
+                string timestampLine = $"Created {script.ExportedTimestamp:MMM d, yyyy · h:mm tt}";
                 // Optional attribution on the created-by line; omitted when unset.
                 if (!string.IsNullOrWhiteSpace(_authorName))
                 {
-                    _timestampLine += " by " + _authorName.Trim();
+                    timestampLine += " by " + _authorName.Trim();
                 }
-                exportedTimestampRun.AppendText(_timestampLine);
+                exportedTimestampRun.AppendText(timestampLine);
                 exportedTimestampRun.FontSize = 9;
                 exportedTimestampRun.SetColor(BrandGrey);
             }
@@ -586,7 +586,7 @@ namespace ScriptAssistant.Word
                         return;
                     }
                     // Files over 10 MB are skipped.
-                    if (new FileInfo(_customLogoPath!).Length > 10 * 1024 * 1024)
+                    if (new FileInfo(_customLogoPath!).Length > LogoImage.MaxBytes)
                     {
                         return;
                     }
@@ -726,9 +726,9 @@ namespace ScriptAssistant.Word
             // Cell width in twips scales with the label font. At 12pt, round(12 × 1.7 × 20) = 408,
             // plus 240 + 60, gives 708 twips.
             int labelFittedWidth = (int)System.Math.Round(_slideHeaderFontProperties.Size * 1.7 * 20);
-            CT_TblWidth labelWTW = tcPr.AddNewTcW();
-            labelWTW.type = ST_TblWidth.dxa;
-            labelWTW.w = (labelFittedWidth + 12 * 20 + 60).ToString();
+            CT_TblWidth labelCellWidth = tcPr.AddNewTcW();
+            labelCellWidth.type = ST_TblWidth.dxa;
+            labelCellWidth.w = (labelFittedWidth + 12 * 20 + 60).ToString();
         }
 
         // Font-size-scaled inset around the rotated slide label, in twips.
