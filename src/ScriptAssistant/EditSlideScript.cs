@@ -10,24 +10,24 @@ using Utilities;
 
 namespace ScriptAssistant
 {
+    /// <summary>
+    /// Implementation of SlideScriptEditor using an installed version of 
+    /// Microsoft Word.
+    /// 
+    /// 1. Write out a new .docx file into the user's temp directory
+    /// 2. Open it in Word to let them edit the script
+    /// 3. While it's opened by them, wait a little and re-check every once 
+    ///    in awhile; sometimes .docx files are locked by Word but cannot be 
+    ///    opened for edit by this program.
+    /// 4. After the doc is closed in Word (such that we can open it for 
+    ///    edit), read it in, then write the edited body back into the 
+    ///    slide script.
+    /// 
+    /// This has the effect of allowing ScriptAssistant to have "native 
+    /// editing" of slide scripts, including styling edits.
+    /// </summary>
     class EditSlideScript : ISlideScriptEditor
     {
-        /// <summary>
-        /// Implementation of SlideScriptEditor using an installed version of 
-        /// Microsoft Word.
-        /// 
-        /// 1. Write out a new .docx file into the user's temp directory
-        /// 2. Open it in Word to let them edit the script
-        /// 3. While it's opened by them, wait a little and re-check every once 
-        ///    in awhile; sometimes .docx files are locked by Word but cannot be 
-        ///    opened for edit by this program.
-        /// 4. After the doc is closed in Word (such that we can open it for 
-        ///    edit), read it in, then write the edited body back into the 
-        ///    slide script.
-        /// 
-        /// This has the effect of allowing ScriptAssistant to have "native 
-        /// editing" of slide scripts, including styling edits.
-        /// </summary>
         public bool IsCancelled = false;
 
         public async Task Edit(PresentationScript presentationScript, int slideIndex)
