@@ -22,7 +22,7 @@ namespace ScriptAssistant
         // SetWindowDisplayAffinity flag.
         private const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
 
-        // A5: the control strip must not steal foreground from fullscreen
+        // The control strip must not steal foreground from fullscreen
         // PowerPoint (which drops out of slideshow mode when it loses focus).
         private const int GWL_EXSTYLE = -20;
         private const int WS_EX_NOACTIVATE = 0x08000000;
@@ -31,7 +31,7 @@ namespace ScriptAssistant
         private const int HTCAPTION = 2;
         private const uint MOD_NOREPEAT = 0x4000;
 
-        // Strip hotkeys (A6). RegisterHotKey needs no foreground window.
+        // Strip hotkeys. RegisterHotKey needs no foreground window.
         private const uint MOD_CONTROL = 0x0002;
         private const uint VK_F6 = 0x75;
         private const uint VK_F7 = 0x76;
@@ -78,11 +78,11 @@ namespace ScriptAssistant
 
         private bool _startedShow;       // we launched this session's PowerPoint slideshow
 
-        // B18: on-camera pacing meter (the same PacingMeter the Present preview uses)
+        // On-camera pacing meter (the same PacingMeter the Present preview uses)
         // for the slide at the viewport's reading line.
         private PacingMeter _pacing;
 
-        // B16/B17 minimize-to-pill. The main layout lives in MainContent; minimizing hides it,
+        // Minimize-to-pill. The main layout lives in MainContent; minimizing hides it,
         // shrinks the strip to its own size, and shows the Play/Resume handle over the slideshow.
         private double _restoreWidth, _restoreHeight, _restoreLeft, _restoreTop;
         private bool _minimized;
@@ -173,7 +173,7 @@ namespace ScriptAssistant
 
         private void OnLoad(object sender, RoutedEventArgs e)
         {
-            // B17/B18: the pacing meter rides on top of the Present pill (top-right of the strip),
+            // The pacing meter rides on top of the Present pill (top-right of the strip),
             // matching the Present window, so it's readable over the fullscreen slideshow.
             _pacing = PacingMeter.TryAttach(RootHost, _script, () => LastSlideIndex,
                 System.Windows.HorizontalAlignment.Right, new Thickness(0, 28, 6, 0));
@@ -208,7 +208,7 @@ namespace ScriptAssistant
                 Color.FromArgb((byte)(opacityPct * 255 / 100), bg.R, bg.G, bg.B));
 
             _hwnd = new WindowInteropHelper(this).Handle;
-            // A3: hide the strip from screen recording unless revealing it for recording.
+            // Hide the strip from screen recording unless revealing it for recording.
             if (!CaptureGuard.RevealForRecording)
             {
                 _captureExcluded = CaptureGuard.TryHideFromCapture(_hwnd);
@@ -322,7 +322,7 @@ namespace ScriptAssistant
         private void OnSlower(object sender, RoutedEventArgs e) { ChangeSpeed(-5); }
         private void OnClose(object sender, RoutedEventArgs e) { Close(); }
 
-        // ---- B16 minimize / restore ----
+        // ---- minimize / restore ----
         private void OnMinimize(object sender, RoutedEventArgs e) { SetMinimized(true); }
         private void OnRestore(object sender, RoutedEventArgs e) { SetMinimized(false); }
 
@@ -340,11 +340,11 @@ namespace ScriptAssistant
                 // Min sizes are zeroed so SizeToContent can shrink to the pill; restore puts back
                 // the saved explicit size.
                 MinWidth = 0; MinHeight = 0;
-                // B17: shrink to the Play/Resume pill.
+                // Shrink to the Play/Resume pill.
                 SizeToContent = System.Windows.SizeToContent.WidthAndHeight;
                 // Layout is forced so the pill's final size is known before it is positioned.
                 UpdateLayout();
-                // B17: park the pill in the presentation monitor's top-center.
+                // Park the pill in the presentation monitor's top-center.
                 CaptureGuard.ParkPillTopCenter(this);
             }
             else
@@ -461,7 +461,7 @@ namespace ScriptAssistant
                     : System.Windows.Media.Brushes.Transparent;  // matches the other controls
         }
 
-        // Launch the PowerPoint fullscreen slideshow from here (D53) and minimize the main window.
+        // Launch the PowerPoint fullscreen slideshow from here and minimize the main window.
         private void OnStartShowClick(object sender, RoutedEventArgs e)
         {
             try
@@ -618,7 +618,7 @@ namespace ScriptAssistant
             _voiceTargetOffset = Math.Max(0, Math.Min(charTop - focal, Scroller.ScrollableHeight));
         }
 
-        // ---- edit a slide from the strip (A6 / F6) ----
+        // ---- edit a slide from the strip (F6) ----
         public int StartSlideIndex { get; set; }
 
         public System.Func<PresentationScript, int, System.Threading.Tasks.Task> EditSlideRequested;
@@ -683,7 +683,7 @@ namespace ScriptAssistant
             }
         }
 
-        // Rebuild the spoken text after an edit (B21).
+        // Rebuild the spoken text after an edit.
         private void RebuildContent()
         {
             if (_voiceMode) StopVoice();
@@ -699,7 +699,7 @@ namespace ScriptAssistant
             BuildContent();
         }
 
-        // B19: "Go to" — jump the smooth-scroll to the strip block of a slide.
+        // "Go to" — jump the smooth-scroll to the strip block of a slide.
         public void JumpToSlide(int index)
         {
             if (_wordBlocks.Count == 0) return;
@@ -716,7 +716,7 @@ namespace ScriptAssistant
             }
         }
 
-        // D26: current slide by position (the strip has no "first element" to ask).
+        // Current slide by position (the strip has no "first element" to ask).
         public int LastSlideIndex { get { return CurrentSlideIndex(); } }
 
         private int CurrentSlideIndex()
