@@ -2,7 +2,7 @@
 // PowerPointShowController.cs
 //
 // Drives the native Microsoft PowerPoint slide show from Script Assistant via
-// late-bound COM ŌĆö no compile-time reference to PowerPoint.
+// late-bound COM — no compile-time reference to PowerPoint.
 //
 // All PowerPoint members are reached through `dynamic`. The running instance is
 // found in the running-object table (CLSIDFromProgID + GetActiveObject); when
@@ -16,7 +16,7 @@ namespace ScriptAssistant
 {
     /// <summary>
     /// Thin late-bound controller for a running PowerPoint slide-show.
-    /// All members swallow COM errors ŌĆö callers get a plain success/failure bool.
+    /// All members swallow COM errors — callers get a plain success/failure bool.
     /// </summary>
     internal static class PowerPointShowController {
         // Resolves a ProgID to its CLSID; returns a negative HRESULT on failure.
@@ -64,10 +64,9 @@ namespace ScriptAssistant
             }
 
             try {
-                dynamic t             = target;
                 // Reading SlideShowWindows can throw, which the catch reports as "no show" rather
                 // than an error.
-                dynamic show          = t.SlideShowWindows;  // if out of range, we caught it.
+                dynamic show = target.SlideShowWindows;  // if out of range, we caught it.
                 return show.Count >= 1;
             }
 
@@ -106,12 +105,12 @@ namespace ScriptAssistant
                 dynamic view    = showWin[1].View;
 
                 // We also want to know how many slides the file is
-                int slide             = target.ActivePresentation.Slides.Count;
+                int slideCount = target.ActivePresentation.Slides.Count;
 
                 // Only the upper bound needs clamping here; the lower bound was checked above.
                 // Example: asking for slide 40 in a 25-slide file jumps to slide 25.
-                if (slideNumber > slide) {
-                    slideNumber = slide;
+                if (slideNumber > slideCount) {
+                    slideNumber = slideCount;
                 }
 
                 // The count comes from ActivePresentation, which may differ from the presentation
@@ -223,16 +222,16 @@ namespace ScriptAssistant
         // Returns the open presentation whose full path matches path (ignoring case), or null.
         private static object FindOpenPresentation(object app, string path) {
             try {
-                IEnumerable plan               = ((dynamic)app).Presentations;
-                foreach (object app3 in plan) {
+                IEnumerable presentations = ((dynamic)app).Presentations;
+                foreach (object presentation in presentations) {
                     // A presentation whose FullName cannot be read is skipped instead of ending
                     // the search.
                     try {
-                        string fileName = ((dynamic)app3).FullName;
+                        string fileName = ((dynamic)presentation).FullName;
                         // The comparison is exact apart from case, so a relative path or different
                         // separators will not match and the file is opened again.
                         if (string.Equals(fileName, path, StringComparison.OrdinalIgnoreCase)) {
-                            return app3;
+                            return presentation;
                         }
                     } catch {
                     }
