@@ -50,7 +50,7 @@ namespace ScriptAssistant
       }
     }
 
-    private void MenuItem_Click(object sender, RoutedEventArgs e)
+    private void OptionsMenuItem_Click(object sender, RoutedEventArgs e)
     {
       try
       {
@@ -291,20 +291,20 @@ namespace ScriptAssistant
         }
 
         // Dropping a tab on itself, or outside any tab, does nothing.
-        if (e.Data.GetData(typeof(TabItem)) is TabItem treeViewItem && targetTabItem != null && !targetTabItem.Equals(treeViewItem))
+        if (e.Data.GetData(typeof(TabItem)) is TabItem draggedTabItem && targetTabItem != null && !targetTabItem.Equals(draggedTabItem))
         {
-          int targetTaItemIndex = PreviewTabControl.Items.IndexOf(targetTabItem);
-          int itemToMoveIndex = PreviewTabControl.Items.IndexOf(treeViewItem);
+          int targetTabItemIndex = PreviewTabControl.Items.IndexOf(targetTabItem);
+          int itemToMoveIndex = PreviewTabControl.Items.IndexOf(draggedTabItem);
           // The target index is read before the removal. Moving right therefore lands at the
           // target's old slot, shifted by one.
-          PreviewTabControl.Items.Remove(treeViewItem);
-          PreviewTabControl.Items.Insert(targetTaItemIndex, treeViewItem);
+          PreviewTabControl.Items.Remove(draggedTabItem);
+          PreviewTabControl.Items.Insert(targetTabItemIndex, draggedTabItem);
 
           // Tabs are reloaded from the lower of the two indexes, since every tab from there on may
           // have changed position.
-          _viewModel.LoadDocumentsIntoTabs(Math.Min(itemToMoveIndex, targetTaItemIndex));
+          _viewModel.LoadDocumentsIntoTabs(Math.Min(itemToMoveIndex, targetTabItemIndex));
 
-          PreviewTabControl.SelectedIndex = targetTaItemIndex;
+          PreviewTabControl.SelectedIndex = targetTabItemIndex;
         }
       }
       catch (Exception ex)
