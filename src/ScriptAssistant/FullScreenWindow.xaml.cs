@@ -518,7 +518,7 @@ namespace ScriptAssistant
           }
         }
 
-        FrameworkElement? zoomSlider = (FrameworkElement?)WpfElements.FindFirstDescendant<System.Windows.Controls.Slider>(ScriptPageViewer);
+        FrameworkElement? zoomSlider = WpfElements.FindFirstDescendant<System.Windows.Controls.Slider>(ScriptPageViewer);
         if (zoomSlider == null)
         {
           throw new Exception("The FlowDocumentPageViewer's zoom slider was not found.");
@@ -957,8 +957,7 @@ namespace ScriptAssistant
               var charOffsetStartValue = ReflectionHelper.GetPropertyValue(startTextPointer, "CharOffset");
               if (charOffsetStartValue is int)
               {
-                int charOffset = (int)charOffsetStartValue;
-                startCharOffset = charOffset;
+                startCharOffset = (int)charOffsetStartValue;
               }
             }
 
@@ -969,8 +968,7 @@ namespace ScriptAssistant
               var charOffsetEndValue = ReflectionHelper.GetPropertyValue(endTextPointer, "CharOffset");
               if (charOffsetEndValue is int)
               {
-                int charOffset = (int)charOffsetEndValue;
-                endCharOffset = charOffset;
+                endCharOffset = (int)charOffsetEndValue;
               }
             }
           }
@@ -1043,42 +1041,42 @@ namespace ScriptAssistant
             // joining the pieces rebuilds the paragraph exactly.
             string[] sentences = Regex.Split(paragraphTextSb.ToString(),
               @"(?<=(?<!Dr|Mr|Mrs|Ms)[.!?]['’”""]*\s+)(?=[""“‘']*[A-Z])");
-            int i2 = 0;
-            while (i2 < sentences.Length)
+            int sentenceIndex = 0;
+            while (sentenceIndex < sentences.Length)
             {
               // The sentence fits when the text counted so far plus the sentence reaches no
               // further than the page's end character offset. Example: with 120 characters
               // counted, a 30-character sentence fits a page ending at 150. Because it ends
               // exactly on 150, the next page's offsets are loaded.
-              if (documentTextSb.Length + sentences[i2].Length <= endCharOffset)
+              if (documentTextSb.Length + sentences[sentenceIndex].Length <= endCharOffset)
               {
-                bool updatePageProperties = documentTextSb.Length + sentences[i2].Length == endCharOffset;
-                documentTextSb.Append(sentences[i2]);
-                if (sentences[i2] != String.Empty && !documentSentenceStartPages.Keys.Contains(
-                  documentSentenceCountBeforeParagraph + i2))
+                bool updatePageProperties = documentTextSb.Length + sentences[sentenceIndex].Length == endCharOffset;
+                documentTextSb.Append(sentences[sentenceIndex]);
+                if (sentences[sentenceIndex] != String.Empty && !documentSentenceStartPages.Keys.Contains(
+                  documentSentenceCountBeforeParagraph + sentenceIndex))
                 {
-                  documentSentenceStartPages.Add(documentSentenceCountBeforeParagraph + i2, pageId);
+                  documentSentenceStartPages.Add(documentSentenceCountBeforeParagraph + sentenceIndex, pageId);
                 }
 
-                if (sentences[i2] != String.Empty && !documentSentenceEndPages.Keys.Contains(
-                  documentSentenceCountBeforeParagraph + i2))
+                if (sentences[sentenceIndex] != String.Empty && !documentSentenceEndPages.Keys.Contains(
+                  documentSentenceCountBeforeParagraph + sentenceIndex))
                 {
-                  documentSentenceEndPages.Add(documentSentenceCountBeforeParagraph + i2, pageId);
+                  documentSentenceEndPages.Add(documentSentenceCountBeforeParagraph + sentenceIndex, pageId);
                 }
 
                 if (updatePageProperties && pageId < _documentPaginator.PageCount - 1)
                 {
                   GetPageProperties(++pageId, out startTextPointer, out startCharOffset, out endTextPointer, out endCharOffset);
                 }
-                i2++;
+                sentenceIndex++;
               }
               else if (GetPreviousSentenceEndPage(documentSentenceStartPages,
-                documentSentenceCountBeforeParagraph, i2) < pageId)
+                documentSentenceCountBeforeParagraph, sentenceIndex) < pageId)
               {
-                if (sentences[i2] != String.Empty && !documentSentenceEndPages.Keys.Contains(
-                  documentSentenceCountBeforeParagraph + i2))
+                if (sentences[sentenceIndex] != String.Empty && !documentSentenceEndPages.Keys.Contains(
+                  documentSentenceCountBeforeParagraph + sentenceIndex))
                 {
-                  documentSentenceEndPages.Add(documentSentenceCountBeforeParagraph + i2, pageId);
+                  documentSentenceEndPages.Add(documentSentenceCountBeforeParagraph + sentenceIndex, pageId);
                 }
 
                 // Advances one page at a time until the sentence fits. On the last page there is no
@@ -1091,7 +1089,7 @@ namespace ScriptAssistant
                   }
                   GetPageProperties(++pageId, out startTextPointer, out startCharOffset, out endTextPointer, out endCharOffset);
                 }
-                while (documentTextSb.Length + sentences[i2].Length > endCharOffset);
+                while (documentTextSb.Length + sentences[sentenceIndex].Length > endCharOffset);
               }
               else
               {
@@ -1099,7 +1097,7 @@ namespace ScriptAssistant
                 // first sentence, the whole paragraph moves to the next page. Otherwise a
                 // paragraph break is inserted before this sentence, so the page ends on a whole
                 // sentence.
-                if (i2 == 0)
+                if (sentenceIndex == 0)
                 {
                   paragraph.BreakPageBefore = true;
                   return;
@@ -1341,7 +1339,7 @@ namespace ScriptAssistant
         if (b is Paragraph p)
         {
           foreach (Inline inline in p.Inlines)
-            if ((inline as Run) is Run r && !string.IsNullOrWhiteSpace(r.Text)) { noScript = false; break; }
+            if (inline is Run r && !string.IsNullOrWhiteSpace(r.Text)) { noScript = false; break; }
         }
         else if (b is NestableList list && list.ListItems.Count > 0) { noScript = false; break; }
         if (!noScript) break;
