@@ -196,8 +196,8 @@ namespace ScriptAssistant
 
             // The radio buttons and the border highlight both follow the per-index choice set, so
             // the visible selection always matches what Import will use.
-            var sourceSelected = _toImportSlideScriptIndices.Contains(_index);
-            if (sourceSelected)
+            var importSelected = _toImportSlideScriptIndices.Contains(_index);
+            if (importSelected)
                 importNewScriptRadioButton.IsChecked = true;
             else
                 keepCurrentScriptRadioButton.IsChecked = true;
@@ -212,10 +212,10 @@ namespace ScriptAssistant
             var defaultBrush = Brushes.LightGray;
             // The highlighted border marks the version that will be kept for this slide: orange
             // and 2 px on the chosen side, light gray and 1 px on the other.
-            ExistingBorder.BorderBrush = sourceSelected ? defaultBrush : highlightBrush;
-            ExistingBorder.BorderThickness = new Thickness(sourceSelected ? 1 : 2);
-            ToImportBorder.BorderBrush = sourceSelected ? highlightBrush : defaultBrush;
-            ToImportBorder.BorderThickness = new Thickness(sourceSelected ? 2 : 1);
+            ExistingBorder.BorderBrush = importSelected ? defaultBrush : highlightBrush;
+            ExistingBorder.BorderThickness = new Thickness(importSelected ? 1 : 2);
+            ToImportBorder.BorderBrush = importSelected ? highlightBrush : defaultBrush;
+            ToImportBorder.BorderThickness = new Thickness(importSelected ? 2 : 1);
 
             // Drift warning: this slide was edited here since the export, yet the Word
             // file changed it too — the author must decide which version to keep.
@@ -325,8 +325,8 @@ namespace ScriptAssistant
             if (_wordChanges == null)
                 return null;
             // The dictionary is keyed by slide number, not list index.
-            int friendly = _existingPowerPointScript.SlideScripts[index].SlideNumber;
-            return _wordChanges.TryGetValue(friendly, out var change) ? change : null;
+            int slideNumber = _existingPowerPointScript.SlideScripts[index].SlideNumber;
+            return _wordChanges.TryGetValue(slideNumber, out var change) ? change : null;
         }
 
         /// <summary>Rebuilds the two script viewers according to the selected view mode.</summary>
@@ -382,7 +382,7 @@ namespace ScriptAssistant
             var doc = new FlowDocument
             {
                 FontFamily = new FontFamily(MainWindowViewModel.NotesFontProperties.Name),
-                FontSize = (double)MainWindowViewModel.NotesFontProperties.Size
+                FontSize = MainWindowViewModel.NotesFontProperties.Size
             };
             var para = new Paragraph { Margin = new Thickness(0, 0, 0, 2) };
             foreach (var piece in diff.Lines)
@@ -416,7 +416,7 @@ namespace ScriptAssistant
             var doc = new FlowDocument
             {
                 FontFamily = new FontFamily(MainWindowViewModel.NotesFontProperties.Name),
-                FontSize = (double)MainWindowViewModel.NotesFontProperties.Size
+                FontSize = MainWindowViewModel.NotesFontProperties.Size
             };
 
             foreach (var line in pane.Lines)
