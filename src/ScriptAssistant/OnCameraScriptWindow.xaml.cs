@@ -127,10 +127,10 @@ namespace ScriptAssistant
         {
             var family = new FontFamily(Settings.Default.Present_OnCameraFont);
             double size = Math.Max(12, Settings.Default.Present_OnCameraFontSize);
-            var black = new SolidColorBrush(Settings.Default.Present_OnCameraFontColor.ToMediaColor());
+            var textBrush = new SolidColorBrush(Settings.Default.Present_OnCameraFontColor.ToMediaColor());
             var heading = "#F58220".ToMediaBrush();
 
-            _normalBrush = black;
+            _normalBrush = textBrush;
             _spokenBrush = new SolidColorBrush(Settings.Default.Present_VoiceSpokenColor.ToMediaColor());
 
             var scripts = _script.SlideScripts;
@@ -151,7 +151,7 @@ namespace ScriptAssistant
                 {
                     FontFamily = family,
                     FontSize = size,
-                    Foreground = black,
+                    Foreground = textBrush,
                     TextWrapping = TextWrapping.Wrap,
                     LineHeight = size * 1.35,
                     LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
