@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using ScriptAssistant.Helpers;
 using Velopack;
 
 namespace ScriptAssistant.Updates

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using ScriptAssistant.Helpers;
 using Velopack;
 using Velopack.Sources;
 
