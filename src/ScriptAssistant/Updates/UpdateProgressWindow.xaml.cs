@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
@@ -52,13 +51,13 @@ namespace ScriptAssistant.Updates
             StartMarquee();
             try
             {
-                await _manager.DownloadUpdatesAsync(_info, OnDownloadProgress, default(CancellationToken)).ConfigureAwait(true);
+                await _manager.DownloadUpdatesAsync(_info, OnDownloadProgress).ConfigureAwait(true);
                 ShowInstallingState();
                 // Short pause so the finishing message can be seen before the process exits to
                 // install.
                 await Task.Delay(500).ConfigureAwait(true);
                 _allowClose = true;
-                _manager.ApplyUpdatesAndRestart(_info, null);
+                _manager.ApplyUpdatesAndRestart(_info);
             }
             catch (Exception ex)
             {

@@ -16,7 +16,7 @@ namespace ScriptAssistant.Updates
             {
                 // The startup check waits 2.5 s before it contacts the feed.
                 await Task.Delay(2500).ConfigureAwait(true);
-                var mgr = new UpdateManager(FeedUrl, null, null);
+                var mgr = new UpdateManager(FeedUrl);
                 // A non-installed run cannot apply updates, so the startup check quietly stops
                 // here.
                 if (!mgr.IsInstalled)
@@ -35,7 +35,7 @@ namespace ScriptAssistant.Updates
             }
             catch (Exception ex)
             {
-                Errors.ShowError(ex, "");
+                Errors.ShowError(ex);
             }
         }
 
@@ -43,7 +43,7 @@ namespace ScriptAssistant.Updates
         {
             try
             {
-                var mgr = new UpdateManager(FeedUrl, null, null);
+                var mgr = new UpdateManager(FeedUrl);
                 if (!mgr.IsInstalled)
                 {
                     MessageBox.Show("Automatic updates are available in the installed version of ScriptAssist.", "ScriptAssist", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -61,7 +61,7 @@ namespace ScriptAssistant.Updates
             }
             catch (Exception ex)
             {
-                Errors.ShowError(ex, "");
+                Errors.ShowError(ex);
             }
         }
 
