@@ -36,7 +36,6 @@ namespace ScriptAssistant.Ai
                 return new DirectAzureAiScriptClient();
 
             // Production path.
-            _ = ScriptAssistApiClient.IsConfigured;
             return new ScriptAssistApiClient();
         }
 
