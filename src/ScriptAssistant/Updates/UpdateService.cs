@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using ScriptAssistant.Helpers;
 using Velopack;
 using Velopack.Sources;
 
@@ -17,7 +16,7 @@ namespace ScriptAssistant.Updates
             {
                 // The startup check waits 2.5 s before it contacts the feed.
                 await Task.Delay(2500).ConfigureAwait(true);
-                var mgr = new UpdateManager(FeedUrl, null, null);
+                var mgr = new UpdateManager(FeedUrl);
                 // A non-installed run cannot apply updates, so the startup check quietly stops
                 // here.
                 if (!mgr.IsInstalled)
@@ -36,7 +35,7 @@ namespace ScriptAssistant.Updates
             }
             catch (Exception ex)
             {
-                Errors.ShowError(ex, "");
+                Errors.ShowError(ex);
             }
         }
 
@@ -44,7 +43,7 @@ namespace ScriptAssistant.Updates
         {
             try
             {
-                var mgr = new UpdateManager(FeedUrl, null, null);
+                var mgr = new UpdateManager(FeedUrl);
                 if (!mgr.IsInstalled)
                 {
                     MessageBox.Show("Automatic updates are available in the installed version of ScriptAssist.", "ScriptAssist", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -62,7 +61,7 @@ namespace ScriptAssistant.Updates
             }
             catch (Exception ex)
             {
-                Errors.ShowError(ex, "");
+                Errors.ShowError(ex);
             }
         }
 
